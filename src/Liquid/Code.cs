@@ -1,0 +1,75 @@
+using BrivoZo.Exec;
+
+namespace BrivoZo.Liquid
+{    
+    public class Code : Text
+    {        
+        protected bool isSyntaxHighlighted;
+        protected SyntaxHighlighter syntaxHighlighter;
+        
+        public bool IsSyntaxHighlighted
+        {
+            get
+            {
+                return isSyntaxHighlighted;
+            }
+            // Setting this does not create or free the highlighter; only Constructor creates it.
+            set
+            {
+                isSyntaxHighlighted = value;
+            }
+        }
+        
+        public Code(Sandbox sandbox, int id) : base(sandbox, id)
+        {
+        }
+        
+        public override string Inspect()
+        {
+            return "Code";
+        }
+        
+        public void Constructor(bool isSyntaxHighlighted)
+        {
+            Constructor();
+
+            dataType = DataType.Code;
+            fileFilter = "Code files (*.ldc;*.ldi)|*.ldc;*.ldi";
+            
+            this.isSyntaxHighlighted = isSyntaxHighlighted;
+
+            // The highlighter exists only when highlighting is requested at construction.
+            if (isSyntaxHighlighted)
+            {
+                syntaxHighlighter = sandbox.ObjectFactory.NewSyntaxHighlighter(thisId);
+            }
+        }
+        
+        public void SyntaxHighlight()
+        {
+            if (isSyntaxHighlighted)
+            {
+                // The end index is inclusive, so 10 cells highlight 0 through 9; with no cells the
+                // range is 0 to -1.
+                SyntaxHighlight(0, cells.Count - 1);
+            }
+        }
+        
+        public void SyntaxHighlight(int startIndex, int endIndex)
+        {
+            if (isSyntaxHighlighted)
+            {
+                syntaxHighlighter.Highlight(cells, startIndex, endIndex);
+            }
+        }
+        
+        protected override void shutdown()
+        {
+            // The highlighter is returned to the pool before the base text shuts down.
+            sandbox.ObjectPool.Free(syntaxHighlighter);
+            syntaxHighlighter = null;
+
+            base.shutdown();
+        }
+    }
+}
