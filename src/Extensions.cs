@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace BrivoZo
 {
-    static public class Extensions
+    static public partial class Extensions
     {
         /// <summary>
         /// Fill an array with a particular value

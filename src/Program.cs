@@ -81,7 +81,7 @@ namespace BrivoZo
         static private string liquidBasicPath = "";
         static private string liquidPath = "";
         static private string liquidLogsPath = "";
-        static private string assetsPath = AppDomain.CurrentDomain.BaseDirectory + "Assets\\";
+        static private string assetsPath = AppDomain.CurrentDomain.BaseDirectory + "Assets/";
         static private long startTime = 0;
         static private bool isFullScreen = false;
         static private bool hasTitleBar = false;
@@ -189,14 +189,15 @@ namespace BrivoZo
             }
 
             // Find the user's "My Documents" folder
-            string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\";
+            string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "/";
             if (documents == "")
             {
                 MessageBox.Show("Unable to find the " + documents + " folder", TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
-            liquidBasicPath = documents + "Liquid\\BASIC\\";
+            liquidPath = documents + "Liquid/";
+            liquidBasicPath = documents + "Liquid/BASIC/";
             // The user's Liquid\BASIC documents folder must already exist. Startup stops here and
             // never creates it.
             if (!Directory.Exists(liquidBasicPath))
@@ -204,6 +205,8 @@ namespace BrivoZo
                 MessageBox.Show("Unable to find the " + liquidBasicPath + " folder", TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
+            liquidLogsPath = liquidPath + "Logs/";
+            Directory.CreateDirectory(liquidLogsPath);
 
             // Separator lines are GUI_DELAY (80) characters wide.
             WriteLog(new string('=', GUI_DELAY));
@@ -267,7 +270,7 @@ namespace BrivoZo
 
                 // The order matters: colors, then the GL context setup, then the engines that draw
                 // with them, all after the window exists.
-                Color.Init();
+                Sprockets.Color.Init();
 
                 // Initialize the runtime environment
                 Sprockets.Graphics.InitGL();
@@ -483,6 +486,8 @@ namespace BrivoZo
         #region EXCEPTION_LOGGING
         static public void WriteLog(string info)
         {
+            DateTime now = DateTime.Now;
+            File.AppendAllText(liquidLogsPath + "BrivoZo.log", $"{now.ToString(DATESTAMP)}  {now.ToString(TIMESTAMP)}  {info}{Environment.NewLine}");
         }
         #endregion
         #region GAMEWINDOW
@@ -628,11 +633,11 @@ namespace BrivoZo
         /// </summary>
         static private void gameWindow_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.Button == MouseButton.Left)
+            if (e.Button == OpenTK.Input.MouseButton.Left)
             {
                 exec.MouseDown(e.IsPressed, 0);
             }
-            else if (e.Button == MouseButton.Right)
+            else if (e.Button == OpenTK.Input.MouseButton.Right)
             {
                 exec.MouseDown(e.IsPressed, 1);
             }
@@ -641,11 +646,11 @@ namespace BrivoZo
         static private void gameWindow_MouseUp(object sender, MouseButtonEventArgs e)
         {
             // The engine receives IsPressed, which is false on release.
-            if (e.Button == MouseButton.Left)
+            if (e.Button == OpenTK.Input.MouseButton.Left)
             {
                 exec.MouseUp(e.IsPressed, 0);
             }
-            else if (e.Button == MouseButton.Right)
+            else if (e.Button == OpenTK.Input.MouseButton.Right)
             {
                 exec.MouseUp(e.IsPressed, 1);
             }

@@ -1,3 +1,5 @@
+using FunctionDelegate = BrivoZo.Liquid.BasicInterpreter.FunctionDelegate;
+
 namespace BrivoZo
 {
     /// <summary>

@@ -327,7 +327,7 @@ namespace BrivoZo.Exec
                     {
                         if (mouseUpEventTime != 0 && Program.SystemClock <= mouseUpEventTime + 500)
                         {
-                            Program.GameWindow.WindowState = WindowState.Minimized;
+                            Program.GameWindow.WindowState = OpenTK.WindowState.Minimized;
                             if (button == 0)
                             {
                                 mouseUpEventTime = 0;

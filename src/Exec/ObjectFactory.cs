@@ -720,7 +720,7 @@ namespace BrivoZo.Exec
          * @param parentId The ID of the parent object.
          * @return The new Liquid object.
          */
-        public Liquid.ErrorReport NewErrorReport(Liquid.Process crashedProcess, ErrorCode errorCode, string errorData,
+        public Liquid.ErrorReport NewErrorReport(Liquid.Process crashedProcess, Liquid.ErrorCode errorCode, string errorData,
             int parentId)
         {
             var id = sandbox.ObjectPool.New(parentId, LiquidClass.ErrorReport);
@@ -743,7 +743,7 @@ namespace BrivoZo.Exec
          * @param parentId The ID of the parent object.
          * @return The new Liquid object.
          */
-        public Liquid.ErrorReport NewErrorReport(Liquid.Process crashedProcess, ErrorCode errorCode, string errorData,
+        public Liquid.ErrorReport NewErrorReport(Liquid.Process crashedProcess, Liquid.ErrorCode errorCode, string errorData,
             string filename, int lineNumber, int parentId)
         {
             var id = sandbox.ObjectPool.New(parentId, LiquidClass.ErrorReport);

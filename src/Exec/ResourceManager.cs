@@ -10,7 +10,7 @@ namespace BrivoZo.Exec
     /// lowercases its argument before the lookup. After FreeResources every dictionary is null, so
     /// any Has or Get call then throws a NullReferenceException.
     /// </summary>
-    public class ResourceManager
+    public partial class ResourceManager
     {
         private readonly Sandbox sandbox;
         private Dictionary<string, Shader> shaders;
@@ -47,7 +47,7 @@ namespace BrivoZo.Exec
         /// </summary>
         private Tileset loadIcons(int parentId)
         {
-            Image iconset = sandbox.ObjectFactory.NewImage(Program.AssetsPath + "Images\\IconSet-2.png", parentId);
+            Image iconset = sandbox.ObjectFactory.NewImage(Program.AssetsPath + "Images/IconSet-2.png", parentId);
             // Each pixel is packed with blue in the low byte, green next and red above that. The
             // alpha becomes the average of those three channels, so the icon can be tinted by
             // whatever colour it is drawn with. For example, 0xFF3060C0 gives b=192, g=96 and
@@ -84,27 +84,27 @@ namespace BrivoZo.Exec
 
         private Tileset loadBasicTileset(int parentId)
         {
-            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets\\BasicCharset.lts", parentId);
+            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets/BasicCharset.lts", parentId);
         }
 
         private Tileset loadC64Tileset(int parentId)
         {
-            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets\\C64.lts", parentId);
+            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets/C64.lts", parentId);
         }
 
         private Tileset loadNESTileset(int parentId)
         {
-            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets\\NES.lts", parentId);
+            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets/NES.lts", parentId);
         }
 
         private Tileset loadMSDOSTileset(int parentId)
         {
-            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets\\MS-DOS.lts", parentId);
+            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets/MS-DOS.lts", parentId);
         }
 
         private Tileset loadRetroTileset(int parentId)
         {
-            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets\\Retro.lts", parentId);
+            return sandbox.ObjectFactory.NewTileset(Program.AssetsPath + "CharacterSets/Retro.lts", parentId);
         }
 
         /// <summary>
@@ -119,10 +119,10 @@ namespace BrivoZo.Exec
 
             // All four shaders share the Sprite vertex stage and differ only in their fragment
             // stage. A new effect only needs a new .fs file with the same vertex shader.
-            shaders["default"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders\\Sprite.vs", assetsLocation + "Shaders\\Sprite.fs", parentId);
-            shaders["inverse"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders\\Sprite.vs", assetsLocation + "Shaders\\Inverse.fs", parentId);
-            shaders["grayscale"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders\\Sprite.vs", assetsLocation + "Shaders\\Grayscale.fs", parentId);
-            shaders["sepia"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders\\Sprite.vs", assetsLocation + "Shaders\\Sepia.fs", parentId);
+            shaders["default"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders/Sprite.vs", assetsLocation + "Shaders/Sprite.fs", parentId);
+            shaders["inverse"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders/Sprite.vs", assetsLocation + "Shaders/Inverse.fs", parentId);
+            shaders["grayscale"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders/Sprite.vs", assetsLocation + "Shaders/Grayscale.fs", parentId);
+            shaders["sepia"] = sandbox.ObjectFactory.NewShader(assetsLocation + "Shaders/Sprite.vs", assetsLocation + "Shaders/Sepia.fs", parentId);
 
             // Pool registration runs once the whole shader group exists. Every value in the
             // dictionary is registered exactly once.
@@ -135,66 +135,66 @@ namespace BrivoZo.Exec
             // The Material Design icons are loaded at size 20, and these entries are the only ones
             // the invert pass below reaches. An icon added here is inverted; one added after that
             // loop is not.
-            images["left"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Left.png", 20, parentId);
-            images["right"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Right.png", 20, parentId);
-            images["up"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Up.png", 20, parentId);
-            images["down"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Down.png", 20, parentId);
-            images["add"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Add.png", 20, parentId);
-            images["addcircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\AddCircle.png", 20, parentId);
-            images["noteadd"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\NoteAdd.png", 20, parentId);
-            images["remove"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Remove.png", 20, parentId);
-            images["removecircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\RemoveCircle.png", 20, parentId);
-            images["create"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\InsertDriveFile.png", 20, parentId);
-            images["open"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\FileOpen.png", 20, parentId);
-            images["save"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Save.png", 20, parentId);
-            images["rename"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Rename.png", 20, parentId);
-            images["delete"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Delete.png", 20, parentId);
-            images["deleteforever"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\DeleteForever.png", 20, parentId);
-            images["coronavirus"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Coronavirus.png", 20, parentId);
-            images["close"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Close.png", 20, parentId);
-            images["fliptoback"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\FlipToBack.png", 20, parentId);
-            images["fliptofront"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\FlipToFront.png", 20, parentId);
-            images["switcher"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\MoreVertical.png", 20, parentId);
-            images["launch"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Launch.png", 20, parentId);
-            images["open"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Folder.png", 20, parentId);
-            images["shell"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Computer.png", 20, parentId);
-            images["chat"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Psychology.png", 20, parentId);
-            images["code"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Games.png", 20, parentId);
-            images["home"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Home.png", 20, parentId);
-            images["project"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\WYSIWYG.png", 20, parentId);
-            images["creator"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\LightBulb.png", 20, parentId);
-            images["schema"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Schema.png", 20, parentId);
-            images["trainer"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Workspaces.png", 20, parentId);
-            images["bold"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Bold.png", 20, parentId);
-            images["italic"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Italic.png", 20, parentId);
-            images["underline"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Underline.png", 20, parentId);
-            images["textdecrease"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\TextDecrease.png", 20, parentId);
-            images["textincrease"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\TextIncrease.png", 20, parentId);
-            images["insertpicture"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\InsertPicture.png", 20, parentId);
-            images["selectall"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\SelectAll.png", 20, parentId);
-            images["contentcut"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\ContentCut.png", 20, parentId);
-            images["contentcopy"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\ContentCopy.png", 20, parentId);
-            images["contentpaste"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\ContentPaste.png", 20, parentId);
-            images["search"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Search.png", 20, parentId);
-            images["undo"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Undo.png", 20, parentId);
-            images["redo"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Redo.png", 20, parentId);
-            images["zoomin"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\ZoomIn.png", 20, parentId);
-            images["zoomout"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\ZoomOut.png", 20, parentId);
-            images["compile"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Settings.png", 20, parentId);
-            images["build"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Build.png", 20, parentId);
-            images["publish"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Publish.png", 20, parentId);
-            images["play"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Play.png", 20, parentId);
-            images["pause"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Pause.png", 20, parentId);
-            images["stop"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Stop.png", 20, parentId);
-            images["restart"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Restart.png", 20, parentId);
-            images["bug"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Bug.png", 20, parentId);
-            images["security"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\Security.png", 20, parentId);
+            images["left"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Left.png", 20, parentId);
+            images["right"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Right.png", 20, parentId);
+            images["up"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Up.png", 20, parentId);
+            images["down"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Down.png", 20, parentId);
+            images["add"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Add.png", 20, parentId);
+            images["addcircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/AddCircle.png", 20, parentId);
+            images["noteadd"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/NoteAdd.png", 20, parentId);
+            images["remove"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Remove.png", 20, parentId);
+            images["removecircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/RemoveCircle.png", 20, parentId);
+            images["create"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/InsertDriveFile.png", 20, parentId);
+            images["open"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/FileOpen.png", 20, parentId);
+            images["save"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Save.png", 20, parentId);
+            images["rename"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Rename.png", 20, parentId);
+            images["delete"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Delete.png", 20, parentId);
+            images["deleteforever"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/DeleteForever.png", 20, parentId);
+            images["coronavirus"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Coronavirus.png", 20, parentId);
+            images["close"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Close.png", 20, parentId);
+            images["fliptoback"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/FlipToBack.png", 20, parentId);
+            images["fliptofront"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/FlipToFront.png", 20, parentId);
+            images["switcher"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/MoreVertical.png", 20, parentId);
+            images["launch"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Launch.png", 20, parentId);
+            images["open"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Folder.png", 20, parentId);
+            images["shell"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Computer.png", 20, parentId);
+            images["chat"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Psychology.png", 20, parentId);
+            images["code"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Games.png", 20, parentId);
+            images["home"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Home.png", 20, parentId);
+            images["project"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/WYSIWYG.png", 20, parentId);
+            images["creator"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/LightBulb.png", 20, parentId);
+            images["schema"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Schema.png", 20, parentId);
+            images["trainer"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Workspaces.png", 20, parentId);
+            images["bold"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Bold.png", 20, parentId);
+            images["italic"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Italic.png", 20, parentId);
+            images["underline"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Underline.png", 20, parentId);
+            images["textdecrease"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/TextDecrease.png", 20, parentId);
+            images["textincrease"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/TextIncrease.png", 20, parentId);
+            images["insertpicture"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/InsertPicture.png", 20, parentId);
+            images["selectall"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/SelectAll.png", 20, parentId);
+            images["contentcut"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/ContentCut.png", 20, parentId);
+            images["contentcopy"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/ContentCopy.png", 20, parentId);
+            images["contentpaste"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/ContentPaste.png", 20, parentId);
+            images["search"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Search.png", 20, parentId);
+            images["undo"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Undo.png", 20, parentId);
+            images["redo"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Redo.png", 20, parentId);
+            images["zoomin"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/ZoomIn.png", 20, parentId);
+            images["zoomout"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/ZoomOut.png", 20, parentId);
+            images["compile"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Settings.png", 20, parentId);
+            images["build"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Build.png", 20, parentId);
+            images["publish"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Publish.png", 20, parentId);
+            images["play"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Play.png", 20, parentId);
+            images["pause"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Pause.png", 20, parentId);
+            images["stop"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Stop.png", 20, parentId);
+            images["restart"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Restart.png", 20, parentId);
+            images["bug"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Bug.png", 20, parentId);
+            images["security"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/Security.png", 20, parentId);
             // These four circle icons use the overload without a size, but they are still inverted
             // because they are loaded before the invert pass.
-            images["playcircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\PlayCircle.png", parentId);
-            images["pausecircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\PauseCircle.png", parentId);
-            images["slowmotioncircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\SlowMotionCircle.png", parentId);
-            images["stopcircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\MaterialDesign\\StopCircle.png", parentId);
+            images["playcircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/PlayCircle.png", parentId);
+            images["pausecircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/PauseCircle.png", parentId);
+            images["slowmotioncircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/SlowMotionCircle.png", parentId);
+            images["stopcircle"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/MaterialDesign/StopCircle.png", parentId);
 
             // Inverts every image loaded so far, which is only the Material Design set. The filter
             // is a temporary object and is freed straight away, while the image it changed stays
@@ -210,42 +210,42 @@ namespace BrivoZo.Exec
             // The GUI images, window controls, symbols and brushes are added after the inversion,
             // so they keep their original colours. Moving any of them above the invert loop would
             // invert them too.
-            images["checkmark"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Checkmark.png", parentId);
-            images["checkbox1"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Checkbox-1.png", parentId);
-            images["checkbox2"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Checkbox-2.png", parentId);
+            images["checkmark"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Checkmark.png", parentId);
+            images["checkbox1"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Checkbox-1.png", parentId);
+            images["checkbox2"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Checkbox-2.png", parentId);
 
-            images["radiobutton1"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\RadioButton-1.png", parentId);
-            images["radiobutton2"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\RadioButton-2.png", parentId);
+            images["radiobutton1"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/RadioButton-1.png", parentId);
+            images["radiobutton2"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/RadioButton-2.png", parentId);
 
-            images["arrowleft"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Arrow-Left.png", parentId);
-            images["arrowright"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Arrow-Right.png", parentId);
-            images["arrowup"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Arrow-Up.png", parentId);
-            images["arrowdown"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Arrow-Down.png", parentId);
-            images["windowclose"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-Close.png", parentId);
-            images["windowclose-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-Close-hover.png", parentId);
-            images["windowmaximize"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-Maximize.png", parentId);
-            images["windowmaximize-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-Maximize-hover.png", parentId);
-            images["windowminimize"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-Minimize.png", parentId);
-            images["windowminimize-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-Minimize-hover.png", parentId);
-            images["windowresize"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-Resize.png", parentId);
-            images["windowrestoredown"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-RestoreDown.png", parentId);
-            images["windowrestoredown-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Window-RestoreDown-hover.png", parentId);
+            images["arrowleft"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Arrow-Left.png", parentId);
+            images["arrowright"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Arrow-Right.png", parentId);
+            images["arrowup"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Arrow-Up.png", parentId);
+            images["arrowdown"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Arrow-Down.png", parentId);
+            images["windowclose"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-Close.png", parentId);
+            images["windowclose-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-Close-hover.png", parentId);
+            images["windowmaximize"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-Maximize.png", parentId);
+            images["windowmaximize-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-Maximize-hover.png", parentId);
+            images["windowminimize"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-Minimize.png", parentId);
+            images["windowminimize-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-Minimize-hover.png", parentId);
+            images["windowresize"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-Resize.png", parentId);
+            images["windowrestoredown"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-RestoreDown.png", parentId);
+            images["windowrestoredown-hover"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Window-RestoreDown-hover.png", parentId);
 
-            images["error"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Error.png", parentId);
-            images["info"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Info.png", parentId);
-            images["question"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Question.png", parentId);
-            images["warning"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons\\GUI\\Warning.png", parentId);
-            images["shader"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images\\Shader.bmp", parentId);
+            images["error"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Error.png", parentId);
+            images["info"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Info.png", parentId);
+            images["question"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Question.png", parentId);
+            images["warning"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Icons/GUI/Warning.png", parentId);
+            images["shader"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images/Shader.bmp", parentId);
 
-            images["brushes"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images\\Brushes.png", parentId);
+            images["brushes"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images/Brushes.png", parentId);
 
             // The player symbols are loaded at size 40 and the sound image at 128. The other GUI
             // images use the overload without a size.
-            images["basicplay"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images\\Symbol Player Play.png", 40, parentId);
-            images["basicpause"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images\\Symbol Player Pause.png", 40, parentId);
-            images["basicslow"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images\\Symbol Player Slow.png", 40, parentId);
-            images["basicstop"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images\\Symbol Player Stop.png", 40, parentId);
-            images["basicsound"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images\\Sound.png", 128, parentId);
+            images["basicplay"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images/Symbol Player Play.png", 40, parentId);
+            images["basicpause"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images/Symbol Player Pause.png", 40, parentId);
+            images["basicslow"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images/Symbol Player Slow.png", 40, parentId);
+            images["basicstop"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images/Symbol Player Stop.png", 40, parentId);
+            images["basicsound"] = sandbox.ObjectFactory.NewImage(assetsLocation + "Images/Sound.png", 128, parentId);
 
             // Registers every image once, including the inverted Material Design icons, because
             // the loop runs after all images are in the dictionary.
@@ -257,7 +257,7 @@ namespace BrivoZo.Exec
 
             // Only one single-file font is loaded. HasFont and GetFont see only this dictionary,
             // not the font families.
-            fonts["twenties"] = sandbox.ObjectFactory.NewFont(assetsLocation + "Fonts\\MBPictureHouseOne-Regular.ttf", 40, parentId);
+            fonts["twenties"] = sandbox.ObjectFactory.NewFont(assetsLocation + "Fonts/MBPictureHouseOne-Regular.ttf", 40, parentId);
 
             foreach (KeyValuePair<string, Font> res in fonts)
             {
@@ -267,10 +267,10 @@ namespace BrivoZo.Exec
 
             // The first argument repeats the dictionary key. A family is loaded from a folder plus
             // a file extension, not from a single file.
-            fontFamilies["sans"] = sandbox.ObjectFactory.NewFontFamily("sans", "Source Sans Pro", assetsLocation + "Fonts\\SourceSansPro", ".otf", parentId);
-            fontFamilies["code"] = sandbox.ObjectFactory.NewFontFamily("code", "Source Code Pro", assetsLocation + "Fonts\\SourceCodePro", ".otf", parentId);
-            fontFamilies["barlow"] = sandbox.ObjectFactory.NewFontFamily("barlow", "Barlow Condensed", assetsLocation + "Fonts\\BarlowCondensed", ".ttf", parentId);
-            fontFamilies["metropolis"] = sandbox.ObjectFactory.NewFontFamily("metropolis", "Metropolis", assetsLocation + "Fonts\\Metropolis", ".otf", parentId);
+            fontFamilies["sans"] = sandbox.ObjectFactory.NewFontFamily("sans", "Source Sans Pro", assetsLocation + "Fonts/SourceSansPro", ".otf", parentId);
+            fontFamilies["code"] = sandbox.ObjectFactory.NewFontFamily("code", "Source Code Pro", assetsLocation + "Fonts/SourceCodePro", ".otf", parentId);
+            fontFamilies["barlow"] = sandbox.ObjectFactory.NewFontFamily("barlow", "Barlow Condensed", assetsLocation + "Fonts/BarlowCondensed", ".ttf", parentId);
+            fontFamilies["metropolis"] = sandbox.ObjectFactory.NewFontFamily("metropolis", "Metropolis", assetsLocation + "Fonts/Metropolis", ".otf", parentId);
 
             foreach (KeyValuePair<string, FontFamily> res in fontFamilies)
             {

@@ -1,5 +1,4 @@
 using System;
-using static BrivoZo.Liquid.Card;
 
 namespace BrivoZo.Liquid
 {

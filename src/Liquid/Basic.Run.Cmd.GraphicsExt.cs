@@ -1,5 +1,4 @@
 using System;
-using static BrivoZo.Liquid.Card;
 
 namespace BrivoZo.Liquid
 {
@@ -18,7 +17,7 @@ namespace BrivoZo.Liquid
         // character's code, so "A" selects index 65.
         Value colorIndexValue = vmStack.Pop();
         int colorIndex = 0;
-        if (colorIndexValue.Type == Value.ValueType.Real)
+        if (colorIndexValue.Type == ValueType.Real)
         {
             colorIndex = (int)colorIndexValue.Real;
         }

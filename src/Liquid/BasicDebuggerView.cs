@@ -276,7 +276,7 @@ namespace BrivoZo.Liquid
         bitmap.Print(x, y, variableName.Substring(0, Math.Min(variableName.Length, noOfCharsToPrint)), HorizontalAlignment.Left, VerticalAlignment.Top);
 
         Value value = variable.Value;
-        bitmap.Ink = (value.Type == Value.TYPE_STRING) ? 0xFF288CDC : 0xFF50C88C;
+        bitmap.Ink = (value.Type == ValueType.String) ? 0xFF288CDC : 0xFF50C88C;
         bitmap.Print(screenWidth + 4, y, value.ToString(), HorizontalAlignment.Left, VerticalAlignment.Top);
         bitmap.Ink = 0xFFFFFFFF;
 
@@ -323,7 +323,7 @@ namespace BrivoZo.Liquid
           // new text is printed.
           bitmap.RectangleFill(screenWidth, y - 1, bitmap.Width - 1, y + 23);
 
-          bitmap.Ink = (value.Type == Value.TYPE_STRING) ? 0xFF288CDC : 0xFF50C88C;
+          bitmap.Ink = (value.Type == ValueType.String) ? 0xFF288CDC : 0xFF50C88C;
           bitmap.Print(screenWidth + 4, y, value.ToString(), HorizontalAlignment.Left, VerticalAlignment.Top);
           bitmap.Ink = 0xFFFFFFFF;
 
@@ -419,7 +419,7 @@ namespace BrivoZo.Liquid
       gl.Scale(sx, sy);
 
       BasicView.FatScreen screen = basicView.Screen;
-      if (screen.Mode != BasicView.FatSprite.MODE_UNKNOWN)
+      if (screen.Mode != BasicView.Mode.None)
       {
         Sprite sprite = screen.Sprite;
         if (sprite != null && sprite.IsVisible)
@@ -558,7 +558,7 @@ namespace BrivoZo.Liquid
         Bitmap textmapBackground = textmap.Background;
         if (textmapBackground != null)
         {
-          TilesetFont tilesetFont = textmap.Tileset;
+          Tileset tilesetFont = textmap.Tileset;
 
           gl.PushMatrix();
           // The background bitmap holds one pixel per tile, so it is scaled up by the tile size.

@@ -1301,7 +1301,7 @@ namespace BrivoZo.Liquid
             }
 
             // The search value's type decides between numeric and string comparison.
-            if (value.Type == Value.ValueType.Real)
+            if (value.Type == ValueType.Real)
             {
                 bool success = false;
                 for (int i = first; i <= last; i++)

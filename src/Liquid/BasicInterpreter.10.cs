@@ -7,7 +7,6 @@ namespace BrivoZo.Liquid
     public partial class BasicInterpreter : AppletKit
     {
         // This builds a (hopefully) end-user-friendly message from a BasicError.
-        private BasicError error;
         /// <summary>
         /// Builds the message from the error kind alone, so it reads no instance state and can stay
         /// static. Any label, key or filename the message refers to is not known here; it only gets

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Drawing.Imaging;
 using FreeImageAPI;
 using BrivoZo;
-using BrivoZo.Compiler;
 using BrivoZo.DSL;
 using BrivoZo.Liquid;
 
@@ -525,7 +524,7 @@ namespace BrivoZo.Liquid
                     State = State.Running,
                     PC = fiber.StartPC,
                     StackFrame = stackFrame,
-                    RefBindings = refBinding.Split(",").ToList()
+                    RefBindings = refBinding.Split(',').ToList()
                 };
 
                 fiberStates[name] = fiberState;
@@ -817,7 +816,7 @@ namespace BrivoZo.Liquid
                     }
 
                     dx.Variable.IsUpdated = true;
-                    System.Array.Copy(sx.Array.Items[sx.Index].Fields, sx.Offset,
+                    System.Array.Copy(sx.Variable.Fields, sx.Offset,
                         dx.Array.Items[dx.Index].Fields, dx.Offset, dx.Length);
                 }
             }

@@ -147,13 +147,12 @@ namespace BrivoZo.Liquid
             pc++;
             break;
           case pCode.STL1:
-            // A fresh list is sized with SetCount and filled through its span rather than with
+            // A fresh list is sized from an array and filled through its indexer rather than with
             // Add.
             v1 = vmStack.Pop();        // Push arg
             int STL1argc = 1;
-            var STL1argv = new List<Value>(STL1argc);
-            CollectionsMarshal.SetCount(STL1argv, STL1argc);
-            var STL1Span = CollectionsMarshal.AsSpan( STL1argv );
+            var STL1argv = new List<Value>(new Value[STL1argc]);
+            var STL1Span = STL1argv;
             int STL1i = 0;
             STL1Span[STL1i] = v1;
 
@@ -168,9 +167,8 @@ namespace BrivoZo.Liquid
             v2 = vmStack.Pop();        // Push args
             v1 = vmStack.Pop();        // Push args
             int STL2argc = 2;
-            var STL2argv = new List<Value>(STL2argc);
-            CollectionsMarshal.SetCount(STL2argv, STL2argc);
-            var STL2Span = CollectionsMarshal.AsSpan( STL2argv );
+            var STL2argv = new List<Value>(new Value[STL2argc]);
+            var STL2Span = STL2argv;
             int STL2i = 0;
             STL2Span[STL2i] = v1; STL2i++;
             STL2Span[STL2i] = v2;
@@ -184,9 +182,8 @@ namespace BrivoZo.Liquid
             v2 = vmStack.Pop();
             v1 = vmStack.Pop();
             int STL3argc = 3;
-            var STL3argv = new List<Value>(STL3argc);
-            CollectionsMarshal.SetCount(STL3argv, STL3argc);
-            var STL3Span = CollectionsMarshal.AsSpan( STL3argv );
+            var STL3argv = new List<Value>(new Value[STL3argc]);
+            var STL3Span = STL3argv;
             int STL3i = 0;
             STL3Span[STL3i] = v1; STL3i++;
             STL3Span[STL3i] = v2; STL3i++;
@@ -800,7 +797,7 @@ namespace BrivoZo.Liquid
             if (dataIndex < dataBucket.Count)
             {
               v1 = dataBucket[dataIndex++];
-              if (v1.Type == VariableType.Number)
+              if (v1.Type == ValueType.Real)
               {
                 vmStack.Push(v1);
               }

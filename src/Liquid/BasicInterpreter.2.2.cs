@@ -1,6 +1,5 @@
 using System.Reflection.Metadata.Ecma335;
 
-using BrivoZo.Kernal;
 
 namespace BrivoZo.Liquid;
 

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BrivoZo.Analysts;
 using BrivoZo.Sprockets;
-using BrivoZo.Drivers;
 
 namespace BrivoZo.Liquid
 {
@@ -264,7 +262,7 @@ namespace BrivoZo.Liquid
 
           return fatToken.Text;
         case Token.Value:
-          if (fatToken.Value.Type == DataTypes.String)
+          if (fatToken.Value.Type == ValueType.String)
           {
             return fatToken.Text ?? "";
           }

@@ -4,13 +4,10 @@ using System.Drawing;
 using System.IO;
 using System.Media;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Speech.AudioFormat;
 using System.Speech.Synthesis;
 using OpenAI_API;
-using BrivoZo.Entry;
-using BrivoZo.Liquid.Essence;
 using BrivoZo.Sprockets;
 using WinFormsKeys = System.Windows.Forms.Keys;
 
@@ -647,7 +644,7 @@ namespace BrivoZo.Liquid
 
         if (negate)
         {
-          if (value.Type != ValueType.Number)
+          if (value.Type != ValueType.Real)
           {
             throw new BasicException(BasicError.TypeMismatch);
           }

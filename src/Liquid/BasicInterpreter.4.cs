@@ -1,10 +1,8 @@
 using System.Media;
-using BrivoZo.Sprockets.Events;
 using System.Text.RegularExpressions;
 using BrivoZo.Sprockets;
 using System.Numerics;
 using System.Diagnostics;
-using BrivoZo.Sprockets.Media;
 
 namespace BrivoZo.Liquid;
 
@@ -306,27 +304,27 @@ public partial class BasicInterpreter : AppletKit
 
 			// Comparisons accept real or string operands but always yield a Real result, so "a" <
 			// "b" can be used in numeric context.
-			case Token.Equal:   type          = ValueType.Real; code  = (type1 == ValueType.Real ? pCode.RealEq         : pCode.StrEq); sIfy = true; break;
+			case Token.Equal:   type          = ValueType.Real; code  = (type1 == ValueType.Real ? pCode.Equal         : pCode.StringEqual); sIfy = true; break;
 
 			case Token.NotEqual:
-				type = ValueType.Real; code   = (type1 == ValueType.Real ? pCode.RealNeq        : pCode.StrNeq);
+				type = ValueType.Real; code   = (type1 == ValueType.Real ? pCode.NotEqual        : pCode.StringNotEqual);
 				sIfy = true;
 				break;
 
-			case Token.Less: type = ValueType.Real; code = (type1 == ValueType.Real ? pCode.RealLess     : pCode.StrLess); sIfy = true; break;
+			case Token.Less: type = ValueType.Real; code = (type1 == ValueType.Real ? pCode.Less     : pCode.StringLess); sIfy = true; break;
 
 			case Token.Greater:
-				type = ValueType.Real; code = (type1 == ValueType.Real ? pCode.RealGreater  : pCode.StrGreater);
+				type = ValueType.Real; code = (type1 == ValueType.Real ? pCode.Greater  : pCode.StringGreater);
 				sIfy = true;
 				break;
 
 			case Token.LessEqual:
-				type = ValueType.Real; code = (type1 == ValueType.Real ? pCode.RealLessEq   : pCode.StrLessEq);
+				type = ValueType.Real; code = (type1 == ValueType.Real ? pCode.LessEqual   : pCode.StringLessEqual);
 				sIfy = true;
 				break;
 
 			case Token.GreaterEqual:
-				type = ValueType.Real; code   = (type1 == ValueType.Real ? pCode.RealGreaterEq : pCode.StrGreaterEq);
+				type = ValueType.Real; code   = (type1 == ValueType.Real ? pCode.GreaterEqual : pCode.StringGreaterEqual);
 				sIfy = true;
 				break;
 
@@ -334,7 +332,7 @@ public partial class BasicInterpreter : AppletKit
 
 			case Token.ShiftRight:  code  = pCode.ShiftRight; break;
 
-			case Token.Add:     code      = (type1 == ValueType.Real ? pCode.RealAdd      : pCode.StrAdd); sIfy = true; break;
+			case Token.Add:     code      = (type1 == ValueType.Real ? pCode.Add      : pCode.Concatenate); sIfy = true; break;
 
 			case Token.Subtract:    code  = pCode.Subtract; break;
 

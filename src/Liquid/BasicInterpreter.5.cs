@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Reflection.Metadata.Ecma335;
 
-using BrivoZo.Kernal;
 
 namespace BrivoZo.Liquid;
 
@@ -341,7 +340,7 @@ public partial class BasicInterpreter : AppletKit
                 }
                 else
                 {
-                    FileInfo info = new FileInfo(path2);
+                    System.IO.FileInfo info = new System.IO.FileInfo(path2);
                     string timeDate = $"{info.LastWriteTime:MM/dd/yyyy HH:mm:ss}";
                     // Sizes use thousands separators and are right-aligned to ENTER characters, so
                     // 12345 shows as 12,345.

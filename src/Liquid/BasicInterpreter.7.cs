@@ -703,7 +703,7 @@ public partial class BasicInterpreter : AppletKit
                 throw new BasicException(BasicError.TypeMismatch);
             }
 
-            if (returnValueType == ValueType.Double && returnVarType != VariableType.Double)
+            if (returnValueType == ValueType.Real && returnVarType != VariableType.Double)
             {
                 addInstruction(pCode.Cast, (double)returnVarType);
             }

@@ -5,33 +5,6 @@ namespace BrivoZo.Liquid
     public partial class BasicInterpreter : AppletKit
     {
 
-        private Scanner scanner;
-        /// <summary>
-        /// blitzTPrint reads this when the line ends to decide whether a newline is emitted.
-        /// </summary>
-        private Token prevToken;
-        private Token currToken;
-        /// <summary>
-        /// When set, TINPUT is refused with IllegalDirect.
-        /// </summary>
-        private bool directMode;
-        /// <summary>
-        /// When clear, real values in a print list use TPrintRealLegacy instead of TPrint.
-        /// </summary>
-        private bool modernMode;
-
-        /// <summary>
-        /// When false, print statements fail to compile with PrintStatementNotAllowed.
-        /// </summary>
-        public bool HasPrint { get; set; }
-        /// <summary>
-        /// When false, TINPUT fails to compile with InputStatementNotAllowed.
-        /// </summary>
-        public bool HasInput { get; set; }
-        /// <summary>
-        /// SortedList keeps entries in ascending key order whatever the order of insertion.
-        /// </summary>
-        public SortedList<int, string> Code { get; }
 
         #region Blitz
 

@@ -3,7 +3,6 @@ using System.ComponentModel.Design;
 using System.Drawing;
 using System.Net.NetworkInformation;
 using System.Reflection.Metadata;
-using System.Runtime.Intrinsics.Arm;
 using System.Security.Principal;
 using System.Windows.Forms;
 using Point = System.Drawing.Point;

@@ -181,7 +181,7 @@ namespace BrivoZo.Liquid
             for (int i = last; i >= (first + 1); i--)
             {
                 // Pick a random element j to swap element i with (first <= j <= i)
-                int random = Program.Random.Range(0, i - first);
+                int random = Program.Random.Next(0, i - first + 1);
                 // Adding first keeps the chosen element inside the slice, so items outside [first,
                 // last] are never moved.
                 int j = first + random;
@@ -291,7 +291,7 @@ namespace BrivoZo.Liquid
             // way.
             switch (lhs.Type)
             {
-                case ValueKind.Real:
+                case ValueType.Real:
                     // If either side is NaN, both tests fail and 0 is returned, so NaN compares
                     // equal to everything.
                     if (lhs.Real < rhs.Real)

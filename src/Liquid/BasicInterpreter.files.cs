@@ -10,12 +10,6 @@ using System.Reflection.Metadata;
 using System.Security.Policy;
 using System.Windows.Forms;
 
-using Data.Sqlite;
-
-using AppKit;
-using Authentication;
-using BrivoZo.Liquid.Streams;
-using Media;
 using OpenAI_API;
 
 public partial class BasicInterpreter : AppletKit
@@ -1349,16 +1343,16 @@ public partial class BasicInterpreter : AppletKit
 		switch (this.currToken)
 		{
 			case Token.Up:
-				return AppKit.ScrollDirection.Up;
+				return ScrollDirection.Up;
 
 			case Token.Down:
-				return AppKit.ScrollDirection.Down;
+				return ScrollDirection.Down;
 
 			case Token.Left:
-				return AppKit.ScrollDirection.Left;
+				return ScrollDirection.Left;
 
 			case Token.Right:
-				return AppKit.ScrollDirection.Right;
+				return ScrollDirection.Right;
 		}
 
 		throw new BasicException(BasicError.ValidModifierExpected);

@@ -161,8 +161,8 @@ namespace BrivoZo.Liquid
 			hsbRight = xOffset + viewWidth - 1;
 
 			documentHeight = GetHeight();
-			vsbTop = ap;
-			vsbBottom = ap + viewHeight - 1;
+			vsbTop = yOffset;
+			vsbBottom = yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}
@@ -205,7 +205,7 @@ namespace BrivoZo.Liquid
 			int iconWidth = (showIcons && icon != -1) ? 16 + PAD : 0;
 
 			var caption = node.Caption;
-			var captionWidth = font.GetWidth(caption);
+			var captionWidth = an.GetWidth(caption);
 			// The caption column is at least as wide as the thumbnail box plus its border.
 			if (node.ResourceType != ResourceType.None) captionWidth = Math.Max(captionWidth, THUMBNAIL_SIZE + PAD + 4);
 
@@ -668,8 +668,8 @@ namespace BrivoZo.Liquid
 			{
 				// Each wheel notch scrolls five rows. The offset is clamped at 0 but not at the
 				// bottom, and calcScrollBars updates the bars.
-				ap -= delta * 5 * fontHeightInPixels;
-				if (ap < 0) ap = 0;
+				yOffset -= delta * 5 * fontHeightInPixels;
+				if (yOffset < 0) yOffset = 0;
 
                 calcScrollBars();
 
@@ -812,11 +812,11 @@ namespace BrivoZo.Liquid
 			
 			base.render(gl);
 
-			gl.SetFont(font);
+			gl.SetFont(an);
             gl.SetTileset(sandbox.GetResourceTileset("Icons"));
 
 			int x = -xOffset;
-			int y = -ap;
+			int y = -yOffset;
 
 			if (y >= viewHeight) return;
 
@@ -1069,8 +1069,8 @@ namespace BrivoZo.Liquid
 			var image = expanded ? sandbox.GetResourceImage("Down") : sandbox.GetResourceImage("Right");
 
 			// Get text placement
-			int baselineY = y + font.Ascender + 1;
-			int textY = y + font.Descender + 1;
+			int baselineY = y + an.Ascender + 1;
+			int textY = y + an.Descender + 1;
 
 			// Caret
 			if (nodes != null)

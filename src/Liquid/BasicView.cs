@@ -845,7 +845,7 @@ namespace BrivoZo.Liquid {
                 }
                 else {
                     string fileName = "Brush-" + i + ".png";
-                    string path = Program.AssetsPath + @"Brushes\" + fileName;
+                    string path = Program.AssetsPath + @"Brushes/" + fileName;
                     bitmap = sandbox.ObjectFactory.NewBitmap(path, thisId);
                 }
                 brushes[i] = bitmap;
@@ -5149,7 +5149,7 @@ namespace BrivoZo.Liquid {
             textmap = null;
             sandbox.ObjectPool.Free(textmapSprite);
             textmapSprite = null;
-            Tileset tileset = sandbox.ObjectFactory.NewTileset(Program.AssetsPath + @"CharacterSets\BasicCharset.lts", thisId);
+            Tileset tileset = sandbox.ObjectFactory.NewTileset(Program.AssetsPath + @"CharacterSets/BasicCharset.lts", thisId);
             int tileWidth = tileset.TileWidth;
             int tileHeight = tileset.TileHeight;
             // Integer division: any leftover pixels narrower than a tile are not covered.
@@ -5169,7 +5169,7 @@ namespace BrivoZo.Liquid {
 
 
         public void TextResetTileset() {
-            Tileset tileset = sandbox.ObjectFactory.NewTileset(Program.AssetsPath + @"CharacterSets\BasicCharset.lts", thisId);
+            Tileset tileset = sandbox.ObjectFactory.NewTileset(Program.AssetsPath + @"CharacterSets/BasicCharset.lts", thisId);
             textmap.SetTileset(tileset);
             sandbox.ObjectPool.Free(tileset);
             tileset = null;
@@ -5762,7 +5762,7 @@ namespace BrivoZo.Liquid {
         protected override void renderChildren(Ortho gl) {
             gl.PushMatrix();
             if (!isLocked) {
-                gl.Translate(x1 - xOffset, y1 - ap);
+                gl.Translate(x1 - xOffset, y1 - yOffset);
             }
             else {
                 gl.Translate(x1, y1);

@@ -1,10 +1,7 @@
 using System.Windows.Forms;
 
-using OpenTK.Windowing.GraphicsLibraryFramework;
 
 using BrivoZo.Exec;
-using BrivoZo.Extras;
-using BrivoZo.Sprockets.Multimedia;
 
 namespace BrivoZo.Liquid {
   /// <summary>

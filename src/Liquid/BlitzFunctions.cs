@@ -583,7 +583,7 @@ namespace BrivoZo.Liquid
             {
                 char k = key[i];
                 ValueType t = args[i].Type;
-                if (k == '#' && t != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+                if (k == '#' && t != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
                 if (k == '$' && t != ValueType.String) throw new BasicException(BasicError.TypeMismatch);
             }
         }
@@ -637,7 +637,7 @@ namespace BrivoZo.Liquid
                     if (isRef) throw new BasicException(BasicError.MustNotPassRef);
                 }
                 // The plain type checks still run for '#' and '$' slots after the reference rules.
-                if (k == '#' && t != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+                if (k == '#' && t != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
                 if (k == '$' && t != ValueType.String) throw new BasicException(BasicError.TypeMismatch);
             }
         }
@@ -655,7 +655,7 @@ namespace BrivoZo.Liquid
             {
                 char k = key[i];
                 ValueType t = args[i].Type;
-                if (k == '#' && t != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+                if (k == '#' && t != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
                 if (k == '$' && t != ValueType.String) throw new BasicException(BasicError.TypeMismatch);
                 if (k == '!')
                 {
@@ -756,7 +756,7 @@ namespace BrivoZo.Liquid
                     {
                         // s[1..] drops only the leading '0', keeping the '.', so "0.25" becomes "
                         // .25".
-                        s = " " + s[1..];
+                        s = " " + s.Substring(1);
                     }
                     else
                     {
@@ -768,7 +768,7 @@ namespace BrivoZo.Liquid
                     if (s.StartsWith("-0."))
                     {
                         // s[2..] drops "-0" and the '-' is put back, so "-0.75" becomes "-.75".
-                        s = "-" + s[2..];
+                        s = "-" + s.Substring(2);
                     }
                 }
             }
@@ -971,14 +971,14 @@ namespace BrivoZo.Liquid
             // The number of arguments must be at aleast 2:
             if (args.Count < 2) throw new BasicException(BasicError.InvalidNumberOfArguments);
             // The first argument must be a number:
-            if (args[0].Type != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+            if (args[0].Type != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
             // Set the minimum value to the first argument:
             double x = args[0].Real;
             // Loop through the rest of the arguments:
             for (int i = 1; i < args.Count; i++)
             {
                 // Check if the argument is a number:
-                if (args[i].Type != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+                if (args[i].Type != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
                 // Check if the argument is less than the current minimum:
                 if (args[i].Real < x)
                 {
@@ -999,14 +999,14 @@ namespace BrivoZo.Liquid
             // The number of arguments must be at aleast 2:
             if (args.Count < 2) throw new BasicException(BasicError.InvalidNumberOfArguments);
             // The first argument must be a number:
-            if (args[0].Type != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+            if (args[0].Type != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
             // Set the maximum value to the first argument:
             double x = args[0].Real;
             // Loop through the rest of the arguments:
             for (int i = 1; i < args.Count; i++)
             {
                 // Check if the argument is a number:
-                if (args[i].Type != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+                if (args[i].Type != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
                 // Check if the argument is greater than the current maximum:
                 if (args[i].Real > x)
                 {
@@ -1034,8 +1034,8 @@ namespace BrivoZo.Liquid
         }
 
         /// <summary>
-        /// Both bounds are truncated to int and must be in order. Whether 'to' itself can be
-        /// returned depends on Program.Random.Range.
+        /// Both bounds are truncated to int and must be in order. 'to' itself can be
+        /// returned.
         /// </summary>
         public Value Range(List<Value> args)
         {
@@ -1043,7 +1043,7 @@ namespace BrivoZo.Liquid
             int from = (int) args[0].Real;
             int to = (int) args[1].Real;
             if (from > to) throw new BasicException(BasicError.IllegalQuantity);
-            return new Value(Program.Random.Range(from, to));
+            return new Value(Program.Random.Next(from, to + 1));
         }
 
         /// <summary>
@@ -1174,7 +1174,7 @@ namespace BrivoZo.Liquid
             string s = "";
             for (int i = 0; i < args.Count; i++)
             {
-                if (args[i].Type != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+                if (args[i].Type != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
                 double d = args[i].Real;
                 if (d < 0 || d > 255) throw new BasicException(BasicError.IllegalQuantity);
                 // A fraction is truncated by the ushort cast, so 65.9 gives "A".
@@ -1229,7 +1229,7 @@ namespace BrivoZo.Liquid
             for (int i = 0; i < args.Count; i++)
             {
                 string s = args[i].ToString();
-                if (args[i].Type == ValueType.Number)
+                if (args[i].Type == ValueType.Real)
                 {
                     str += s + ",";
                 }
@@ -1297,7 +1297,7 @@ namespace BrivoZo.Liquid
             // A length equal to or longer than the string returns the whole string rather than
             // failing.
             if (length >= s.Length) return new Value(s);
-            return new Value(s[..length]);
+            return new Value(s.Substring(0, length));
         }
 
         public Value Len(List<Value> args)
@@ -1316,7 +1316,7 @@ namespace BrivoZo.Liquid
             // and long text is cut on the right. For example, "abc" with 5 gives "abc  ", and
             // "abcdef" with 3 gives "abc".
             s = s.PadRight(length);
-            if (s.Length > length) s = s[..length];
+            if (s.Length > length) s = s.Substring(0, length);
             return new Value(s);
         }
 
@@ -1357,7 +1357,7 @@ namespace BrivoZo.Liquid
                     int start1 = (int) args[1].Real;
                     if (start1 < 1) throw new BasicException(BasicError.IllegalQuantity);
                     if (start1 > s1.Length) return Value.Empty;
-                    return new Value(s1[(start1 - 1)..]);
+                    return new Value(s1.Substring(start1 - 1));
                 // With length version:
                 case 3:
                     parseArguments("$##", args);
@@ -1371,7 +1371,7 @@ namespace BrivoZo.Liquid
                     if (length < 0) throw new BasicException(BasicError.IllegalQuantity);
                     if (start2 + length > s2.Length)
                     {
-                        return new Value(s2[(start2 - 1)..]);
+                        return new Value(s2.Substring(start2 - 1));
                     }
                     else
                     {
@@ -1401,7 +1401,7 @@ namespace BrivoZo.Liquid
                 // Only a field that both starts and ends with a quote loses its outer quotes. For
                 // example, "\"a,b\"" gives a,b.
                 if (dest[0] == '"' && dest[dest.Length - 1] == '"') {
-                    dest = dest[1..^1];
+                    dest = dest.Substring(1, dest.Length - 2);
                 }
                 // A doubled quote inside the field becomes a single quote.
                 dest = dest.Replace("\"\"", "\"");
@@ -1490,7 +1490,7 @@ namespace BrivoZo.Liquid
             // Right-justifies s in exactly 'length' characters. Short text is padded on the left,
             // and long text keeps its right end. For example, "abcdef" with 3 gives "def".
             s = s.PadLeft(length);
-            if (s.Length > length) s = s[(s.Length - length)..];
+            if (s.Length > length) s = s.Substring(s.Length - length);
             return new Value(s);
         }
 
@@ -1537,11 +1537,11 @@ namespace BrivoZo.Liquid
             // with 2 and 3 keeps "a" and then "ef".
             if (index + count - 1 < str.Length)
             {
-                str = str[..(index-1)] + str[(index + count - 1)..];
+                str = str.Substring(0, index - 1) + str.Substring(index + count - 1);
             }
             else
             {
-                str = str[..(index - 1)];
+                str = str.Substring(0, index - 1);
             }
             return new Value(str);
         }
@@ -1559,7 +1559,7 @@ namespace BrivoZo.Liquid
             if (index < 1) throw new BasicException(BasicError.IllegalQuantity);
             if (index - 1 < str1.Length)
             {
-                str1 = str1[..(index-1)] + str2 + str1[(index - 1)..];
+                str1 = str1.Substring(0, index - 1) + str2 + str1.Substring(index - 1);
             }
             else
             {
@@ -1581,7 +1581,7 @@ namespace BrivoZo.Liquid
             if (index < 1 || index > str.Length) throw new BasicException(BasicError.IllegalQuantity);
             // Both an empty replacement and one that is too long are reported as StringTooLong.
             if (chr.Length != 1) throw new BasicException(BasicError.StringTooLong);
-            str = str[..(index - 1)] + chr + str[index..];
+            str = str.Substring(0, index - 1) + chr + str.Substring(index);
             return new Value(str);
         }
 
@@ -1617,7 +1617,7 @@ namespace BrivoZo.Liquid
             // The string is reversed by UTF-16 units, so a surrogate pair comes out in swapped
             // order.
             char[] chars = args[0].String.ToCharArray();
-            Array.Reverse(chars);
+            System.Array.Reverse(chars);
             return new Value(new String(chars));
         }
 
@@ -1671,7 +1671,7 @@ namespace BrivoZo.Liquid
             bool errorChar = false;
             // Only the first argument is type-checked. The second chooses which overload of
             // PrintUsing is called.
-            if (value.Type == ValueType.Number) {
+            if (value.Type == ValueType.Real) {
                 s = Util.PrintUsing(format, value.Real, out errorChar);
             }
             else {
@@ -1896,9 +1896,9 @@ namespace BrivoZo.Liquid
                     // The RGB outputs are clamped to 0..255 before the byte casts, so out-of-range
                     // results saturate rather than wrapping.
                     Color.HSV2RGB(h1, s1, v1, out float r1, out float g1, out float b1);
-                    byte rr = (byte)Math.Clamp(r1, 0, 255);
-                    byte gg = (byte)Math.Clamp(g1, 0, 255);
-                    byte bb = (byte)Math.Clamp(b1, 0, 255);
+                    byte rr = (byte)Util.Clamp(r1, 0, 255);
+                    byte gg = (byte)Util.Clamp(g1, 0, 255);
+                    byte bb = (byte)Util.Clamp(b1, 0, 255);
                     uint co1 = Color.Cast(rr, gg, bb, 255);
                     return new Value(co1);
                 // With alpha version:
@@ -1911,9 +1911,9 @@ namespace BrivoZo.Liquid
                     // alpha.
                     byte a = (byte)args[3].Real;
                     Color.HSV2RGB(h2, s2, v2, out float r2, out float g2, out float b2);
-                    byte rr2 = (byte)Math.Clamp(r2, 0, 255);
-                    byte gg2 = (byte)Math.Clamp(g2, 0, 255);
-                    byte bb2 = (byte)Math.Clamp(b2, 0, 255);
+                    byte rr2 = (byte)Util.Clamp(r2, 0, 255);
+                    byte gg2 = (byte)Util.Clamp(g2, 0, 255);
+                    byte bb2 = (byte)Util.Clamp(b2, 0, 255);
                     uint co2 = Color.Cast(rr2, gg2, bb2, a);
                     return new Value(co2);
                 default:
@@ -1930,18 +1930,18 @@ namespace BrivoZo.Liquid
                     parseArguments("###", args);
                     // Each channel is clamped before the cast, so 300 gives 255 and -5 gives 0.
                     // With three arguments the alpha is always 255.
-                    byte r = (byte)Math.Clamp(args[0].Real, 0d, 255d);
-                    byte g = (byte)Math.Clamp(args[1].Real, 0d, 255d);
-                    byte b = (byte)Math.Clamp(args[2].Real, 0d, 255d);
+                    byte r = (byte)Util.Clamp(args[0].Real, 0d, 255d);
+                    byte g = (byte)Util.Clamp(args[1].Real, 0d, 255d);
+                    byte b = (byte)Util.Clamp(args[2].Real, 0d, 255d);
                     uint co1 = Color.Cast(r, g, b, 255);
                     return new Value(co1);
                 // With alpha version:
                 case 4:
                     parseArguments("####", args);
-                    byte r2 = (byte)Math.Clamp(args[0].Real, 0d, 255d);
-                    byte g2 = (byte)Math.Clamp(args[1].Real, 0d, 255d);
-                    byte b2 = (byte)Math.Clamp(args[2].Real, 0d, 255d);
-                    byte a2 = (byte)Math.Clamp(args[3].Real, 0d, 255d);
+                    byte r2 = (byte)Util.Clamp(args[0].Real, 0d, 255d);
+                    byte g2 = (byte)Util.Clamp(args[1].Real, 0d, 255d);
+                    byte b2 = (byte)Util.Clamp(args[2].Real, 0d, 255d);
+                    byte a2 = (byte)Util.Clamp(args[3].Real, 0d, 255d);
                     uint co2 = Color.Cast(r2, g2, b2, a2);
                     return new Value(co2);
                 default:
@@ -2841,7 +2841,7 @@ namespace BrivoZo.Liquid
             // Accepts either a character code or a one-character string, so tchar(65) and
             // tchar("A") give the same result.
             int n = 0;
-            if (args[0].Type == ValueType.Number)
+            if (args[0].Type == ValueType.Real)
             {
                 // Handle when type is a number:
                 n = (int) args[0].Real;
@@ -3062,9 +3062,9 @@ namespace BrivoZo.Liquid
                 case 2:
                     // With two arguments the second can be another sprite number or a tag string.
                     // Its Value type decides which SpriteHit overload is used.
-                    if (args[0].Type != ValueType.Number) throw new BasicException(BasicError.TypeMismatch);
+                    if (args[0].Type != ValueType.Real) throw new BasicException(BasicError.TypeMismatch);
                     n1 = (int) args[0].Real;
-                    if (args[1].Type == ValueType.Number) 
+                    if (args[1].Type == ValueType.Real) 
                     {
                         int n2 = (int) args[1].Real;
                         return new Value(basicInterpreter.BasicView.SpriteHit(n1, n2));

@@ -111,8 +111,8 @@ namespace BrivoZo.Liquid
             this.hsbRight = this.xOffset + this.viewWidth - 1;
 
             this.documentHeight = this.code.SumHeight;
-            this.vsbTop = this.ap;
-            this.vsbBottom = this.ap + this.viewHeight - 1;
+            this.vsbTop = this.yOffset;
+            this.vsbBottom = this.yOffset + this.viewHeight - 1;
 
             this.updateScrollBars();
         }
@@ -147,13 +147,13 @@ namespace BrivoZo.Liquid
             int bottom = top + h - 1;
             if (top < this.vsbTop)
             {
-                this.ap = y;
+                this.yOffset = y;
             }
             else if (bottom > this.vsbBottom)
             {
                 // Same minimal shift downward, so the cursor's bottom row lands on the last
                 // visible row.
-                this.ap = this.vsbTop + bottom - this.vsbBottom;
+                this.yOffset = this.vsbTop + bottom - this.vsbBottom;
             }
         }
 
@@ -167,7 +167,7 @@ namespace BrivoZo.Liquid
                     Input.MouseXPosition,
                     region,
                     lineNumberWidth);
-                this.text.MoveCursorTo(true, index);
+                this.text.MoveCursorTo(index, true);
             }
 
             return;
@@ -301,9 +301,9 @@ namespace BrivoZo.Liquid
             Font font = this.sandbox.GetResourceFont("Code", 15, FontFamily.Style.Regular);
             gl.SetFont(font);
 
-            // Starts at the first line visible at scroll position ap; overflow is how far that
+            // Starts at the first line visible at scroll position yOffset; overflow is how far that
             // line is hidden above the top, so drawing begins at a negative y.
-            int lineNumber = this.text.GetLineNumberUsingCoord(this.ap, out int overflow);
+            int lineNumber = this.text.GetLineNumberUsingCoord(this.yOffset, out int overflow);
             int y = -overflow;
 
             gl.Ink = 0xFF80F0F0u;

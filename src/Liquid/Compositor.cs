@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using OpenTK;
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using Color = BrivoZo.Sprockets.Color;
 
 namespace BrivoZo.Liquid;

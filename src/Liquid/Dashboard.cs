@@ -1,7 +1,5 @@
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.FileSystem;
-using BrivoZo.Sprockets.Graphics;
-using BrivoZo.Sprockets.Widgets;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid {
   /// <summary>
@@ -28,7 +26,7 @@ namespace BrivoZo.Liquid {
       menuBar.Active    = false;
       menuBar.Draggable = false;
       Background(0xFF000000);
-      Background(Program.AssetsPath + @"Wallpaper\Dashboard.jpg", true);
+      Background(Program.AssetsPath + @"Wallpaper/Dashboard.jpg", true);
 
       int width  = screen.BackingStore.Width;
       int height = screen.BackingStore.Height;

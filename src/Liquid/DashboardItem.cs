@@ -2,15 +2,10 @@ using System;
 using System.Threading;
 
 using OpenTK.Graphics.OpenGL;
-using OpenTK.Windowing.GraphicsLibraryFramework;
 
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
-using BrivoZo.Diagnostics;
+using static BrivoZo.Sprockets.Graphics;
 using BrivoZo.Exec;
-using BrivoZo.Standard;
-using BrivoZo.Sprockets.Forms;
-using BrivoZo.Sprockets.Multimedia;
 
 namespace BrivoZo.Liquid {
 

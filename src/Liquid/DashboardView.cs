@@ -5,8 +5,7 @@ using OpenTK.Graphics.OpenGL;
 
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
-using BrivoZo.Sprockets.Widgets;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid {
 

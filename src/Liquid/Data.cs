@@ -148,7 +148,7 @@ namespace BrivoZo.Liquid
             // the modal dialog can take an arbitrary amount of time.
             if (path == "")
             {
-                path = Program.OpenFileDialog(fileFilter);
+                path = Program.OpenFileDialog(fileFilter, true);
                 process.LastTime = Program.AtomicClock;
                 if (path == "") return false;
             }

@@ -1,5 +1,5 @@
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using OpenTK.Graphics.OpenGL;
 using System;
 using System.Collections.Generic;
@@ -1040,11 +1040,11 @@ namespace BrivoZo.Liquid
             float[] d2=nestedData2[i];
             List<DrawInstruction> instructions=nestedDrawInstructions[i];
             if(d1!=null&&d2!=null&&instructions.Count>0)
-               Ortho.DrawList(d1,d2,instructions);
+               Sprockets.Graphics.Ortho.DrawList(d1,d2,instructions);
          }
 
          if(data1!=null&&data2!=null&&drawInstructions.Count>0)
-            Ortho.DrawList(data1,data2,drawInstructions);
+            Sprockets.Graphics.Ortho.DrawList(data1,data2,drawInstructions);
       }
       #endregion
 

@@ -2,6 +2,7 @@ using OpenTK.Graphics.OpenGL;
 using System.Collections.Generic;
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
+using static BrivoZo.Sprockets.Graphics;
 using static BrivoZo.Sprockets.Graphics.Perspective;
 
 namespace BrivoZo.Liquid

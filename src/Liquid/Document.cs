@@ -126,7 +126,7 @@ namespace BrivoZo.Liquid
             base.eventHandler(evt);
 
             string type = evt.Type;
-            Dictionary<string, object> parameters = evt.Parameters;
+            string parameters = evt.Parameters;
 
             switch (type)
             {

@@ -10,7 +10,7 @@ public struct FatToken
     public string? Text { get; set; }
     public string Lexeme { get; set; }
     public bool IsInt { get; set; } 
-    public Value? Value { get; set; }
+    public Value Value { get; set; }
     public int LineNumber { get; set; }
     public int LinePosition { get; set; }
     public override string ToString() 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Metadata.Ecma335;
 
-using static LiquidLib.LiquidControl;
 
 
 using BrivoZo.Exec;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Linq;
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using System;
 
 namespace BrivoZo.Liquid

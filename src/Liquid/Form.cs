@@ -673,7 +673,7 @@ namespace BrivoZo.Liquid
             // while the view scrolls.
             if (this.isLocked == false)
             {
-                gl.Translate(this.x1 - this.xOffset, this.y1 - this.ap);
+                gl.Translate(this.x1 - this.xOffset, this.y1 - this.yOffset);
             }
             else
             {

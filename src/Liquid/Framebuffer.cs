@@ -1,6 +1,6 @@
 using System;
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {

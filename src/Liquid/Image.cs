@@ -3,7 +3,7 @@ using System.Xml;
 using OpenTK.Graphics.OpenGL;
 using FreeImageAPI;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using BrivoZo.Exec;
 
 namespace BrivoZo.Liquid;
@@ -934,7 +934,7 @@ public class Image : Document {
       // An optional suffix, for example a file extension, is cut from each lowercased name, so
       // lookups use the bare sprite name.
       if (stripText != "" && name.EndsWith(stripText)) {
-        name = name[0..(name.Length - stripText.Length)];
+        name = name.Substring(0, name.Length - stripText.Length);
       }
       int x = getNamedInt(attributes, "x");
       int y = getNamedInt(attributes, "y");

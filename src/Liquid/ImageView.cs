@@ -155,8 +155,8 @@ namespace BrivoZo.Liquid
             this.documentHeight = (this.sprite != null) ?
                 (int)Math.Round(this.image.Height * this.zoom) :
                 0;
-            this.vsbTop = this.ap;
-            this.vsbBottom = this.ap + this.viewHeight - 1;
+            this.vsbTop = this.yOffset;
+            this.vsbBottom = this.yOffset + this.viewHeight - 1;
 
             this.updateScrollBars();
         }
@@ -266,10 +266,10 @@ namespace BrivoZo.Liquid
                 if (Input.ControlKey == false)
                 {
                     // Scroll
-                    this.ap -= delta * 10 * 10;
-                    if (this.ap < 0)
+                    this.yOffset -= delta * 10 * 10;
+                    if (this.yOffset < 0)
                     {
-                        this.ap = 0;
+                        this.yOffset = 0;
                     }
 
                     this.calcScrollBars();

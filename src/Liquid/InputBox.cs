@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using BrivoZo.Exec;
-using BrivoZo.Value;
 
 namespace BrivoZo.Liquid
 {

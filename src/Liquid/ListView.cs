@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BrivoZo.Enginuity;
 using BrivoZo.Exec;
 using Math = System.Math;
-using Dix.Util;
 
 namespace BrivoZo.Liquid
 {
@@ -117,8 +115,8 @@ namespace BrivoZo.Liquid
 
 			documentHeight = GetHeight();
 
-			vsbTop = ap;
-			vsbBottom = ap + viewHeight - 1;
+			vsbTop = yOffset;
+			vsbBottom = yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}
@@ -448,9 +446,9 @@ namespace BrivoZo.Liquid
 			{
 				// One wheel notch moves five rows of font height; only the top is clamped, the
 				// bottom is left to the scroll bar code.
-				ap -= delta * 5 * fontHeightInPixels;
+				yOffset -= delta * 5 * fontHeightInPixels;
 
-				if (ap < 0) ap = 0;
+				if (yOffset < 0) yOffset = 0;
 
 				calcScrollBars();
 
@@ -476,7 +474,7 @@ namespace BrivoZo.Liquid
 			uint foregroundColor = GetAttribute("foreground-color").CastToColor();
 
 			int originX = -xOffset;
-			int originY = -ap;
+			int originY = -yOffset;
 
 			if (originY >= viewHeight)	// click above list
 				return;
@@ -583,7 +581,7 @@ namespace BrivoZo.Liquid
 			uint foregroundColor = GetAttribute("foreground-color").CastToColor();
 
 			int originX = -xOffset;
-			int originY = -ap;
+			int originY = -yOffset;
 
 			if (originY >= viewHeight)	// click above list
 				return;

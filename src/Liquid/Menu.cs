@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using System;
-using BrivoZo.Sprockets.IO;
-using BrivoZo.Sprockets.Native;
 
 namespace BrivoZo.Liquid {
   /// <summary>

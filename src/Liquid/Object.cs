@@ -416,6 +416,7 @@ namespace BrivoZo.Liquid
         public void VMessageHandler(LiquidClass liquidClass, Message message)  { messageHandler(message); }
         public void VShutdown(LiquidClass liquidClass)                         { shutdown(); }
         protected virtual int compare(int lhs, int rhs)                        { return lhs < rhs ? -1 : lhs > rhs ? 1 : 0; }
+        protected virtual Object clone()                                        { return sandbox.ObjectPool.Copy(this); }
         protected virtual void interrupt(int deltaTime)                                 { }
         protected virtual void messageHandler(Message message)
         {

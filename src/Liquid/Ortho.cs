@@ -1,9 +1,7 @@
 using System;
 using OpenTK.Graphics.OpenGL;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
-using BrivoZo.Sprockets.IO;
-using BrivoZo.Sprockets.Native;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid {
   /// <summary>
@@ -695,7 +693,7 @@ namespace BrivoZo.Liquid {
 
       Object from = evt.From;
       string type = evt.Type;
-      string[] parameters = evt.Parameters;
+      string parameters = evt.Parameters;
 
       if (type == "dispose") {
         if (from == tileset) {

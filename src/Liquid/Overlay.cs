@@ -43,7 +43,7 @@ namespace BrivoZo.Liquid
 		{
 			if (text == null)
 			{
-				RaiseError(Exec.ErrorCode.NullObject, "");
+				RaiseError(ErrorCode.NullObject, "");
 				return;
 			}
 			SetText(text);
@@ -166,7 +166,7 @@ namespace BrivoZo.Liquid
 						if (!(g is Control))
 							alignX += parentAlignX;
 						else
-							alignX += parentAlignX - (int)(g.Width * ((Control)g).AnchorX);
+							alignX += parentAlignX - (int)(((Control)g).Width * ((Control)g).AnchorX);
 					}
 					parent = parent.GetParent();
 				}
@@ -218,7 +218,7 @@ namespace BrivoZo.Liquid
 			{
 				int mouseX = Input.MouseXPosition;
 				int i = mapScreenCoordsToIndex(mouseX, lineNumber);
-				text.MoveCursorTo(true, i);
+				text.MoveCursorTo(i, true);
 			}
 		}
 
@@ -292,7 +292,7 @@ namespace BrivoZo.Liquid
 		{
 			if (text == null)
 			{
-				RaiseError(Exec.ErrorCode.NullObject, "");
+				RaiseError(ErrorCode.NullObject, "");
 				return;
 			}
 
@@ -752,7 +752,7 @@ namespace BrivoZo.Liquid
 		{
 			if (tilemap == null)
 			{
-				RaiseError(Exec.ErrorCode.NullObject, "");
+				RaiseError(ErrorCode.NullObject, "");
 				return;
 			}
 			SetTilemap(tilemap);
@@ -764,7 +764,7 @@ namespace BrivoZo.Liquid
 		{
 			if (tilemap == null)
 			{
-				RaiseError(Exec.ErrorCode.NullObject, "");
+				RaiseError(ErrorCode.NullObject, "");
 				return;
 			}
 			SetTilemap(tilemap);
@@ -819,7 +819,7 @@ namespace BrivoZo.Liquid
 		{
 			if (tilemap == null)
 			{
-				RaiseError(Exec.ErrorCode.NullObject, "");
+				RaiseError(ErrorCode.NullObject, "");
 				return;
 			}
 

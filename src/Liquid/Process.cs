@@ -5,12 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-using OpenTK.Windowing.GraphicsLibraryFramework;
 
 using BrivoZo.Exec;
-using BrivoZo.Extras;
-using BrivoZo.Sprockets.FileSystem;
-using BrivoZo.Sprockets.Forms;
 using BrivoZo;
 
 namespace BrivoZo.Liquid {

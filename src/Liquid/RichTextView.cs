@@ -57,8 +57,8 @@ namespace BrivoZo.Liquid
 
 			documentHeight = richText.SumHeight;
 
-			vsbTop = ap;
-			vsbBottom = ap + viewHeight - 1;
+			vsbTop = yOffset;
+			vsbBottom = yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}

@@ -1,4 +1,3 @@
-using static BrivoZo.Liquid.Executor;
 
 namespace BrivoZo.Liquid
 {
@@ -1149,7 +1148,7 @@ namespace BrivoZo.Liquid
                 }
                 else if(token == Token.Value)
                 {
-                    if(fatToken.Value.Type == Value.NUMBER)
+                    if(fatToken.Value.Type == ValueType.Real)
                     {
                         // A number is shown bare and a string is shown in quotes, so the value 5
                         // and the string "5" can be told apart.

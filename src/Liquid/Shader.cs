@@ -1,7 +1,6 @@
 using System;
 using System.IO;
-using BrivoZo.Sprockets.Graphics;
-using BrivoZo.Sprockets.Native;
+using static BrivoZo.Sprockets.Graphics;
 using Path = System.IO.Path;
 
 namespace BrivoZo.Liquid {

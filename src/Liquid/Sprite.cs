@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using OpenTK;
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {

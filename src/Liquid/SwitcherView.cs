@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {
@@ -236,8 +236,8 @@ namespace BrivoZo.Liquid
       hsbRight = xOffset + viewWidth - 1;
 
       documentHeight = GetHeight();
-      vsbTop = ap;
-      vsbBottom = ap + viewHeight - 1;
+      vsbTop = yOffset;
+      vsbBottom = yOffset + viewHeight - 1;
 
       updateScrollBars();
     }
@@ -979,10 +979,10 @@ namespace BrivoZo.Liquid
       {
         // Each wheel step scrolls five text rows. The top is clamped at 0, but the bottom is not
         // clamped here.
-        ap -= delta * 5 * fontHeightInPixels;
-        if (ap < 0)
+        yOffset -= delta * 5 * fontHeightInPixels;
+        if (yOffset < 0)
         {
-          ap = 0;
+          yOffset = 0;
         }
         calcScrollBars();
         return;
@@ -1102,7 +1102,7 @@ namespace BrivoZo.Liquid
 
       int nodeId = 1;
       int x = -xOffset;
-      int y = -ap;
+      int y = -yOffset;
       // The tree is drawn only while y is inside the view. Once y reaches viewHeight, rendering
       // stops and later nodes get no regions.
       if (y >= viewHeight)
@@ -1227,7 +1227,7 @@ namespace BrivoZo.Liquid
             int canvasHeight;
             double scaleX;
             double scaleY;
-            GLFramebuffer.CalcImageScale(screenWidth, screenHeight, w, h, out canvasWidth, out canvasHeight, out scaleX, out scaleY);
+            Graphics.CalcImageScale(screenWidth, screenHeight, w, h, out canvasWidth, out canvasHeight, out scaleX, out scaleY);
 
             gl.PushMatrix();
             gl.Translate(screenX, screenY);
@@ -1267,7 +1267,7 @@ namespace BrivoZo.Liquid
             int canvasHeight;
             double scaleX;
             double scaleY;
-            GLFramebuffer.CalcImageScale(windowWidth, windowHeight, w, h, out canvasWidth, out canvasHeight, out scaleX, out scaleY);
+            Graphics.CalcImageScale(windowWidth, windowHeight, w, h, out canvasWidth, out canvasHeight, out scaleX, out scaleY);
 
             if (window.Collapsed == true)
             {
@@ -1300,7 +1300,7 @@ namespace BrivoZo.Liquid
             int canvasHeight;
             double scaleX;
             double scaleY;
-            GLFramebuffer.CalcImageScale(glFramebufferWidth, glFramebufferHeight, w, h, out canvasWidth, out canvasHeight, out scaleX, out scaleY);
+            Graphics.CalcImageScale(glFramebufferWidth, glFramebufferHeight, w, h, out canvasWidth, out canvasHeight, out scaleX, out scaleY);
 
             gl.PushMatrix();
             gl.Translate(glFramebufferX, glFramebufferY);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using BrivoZo.Exec;
+using BrivoZo.Sprockets;
 
 namespace BrivoZo.Liquid
 {

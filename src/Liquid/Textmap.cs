@@ -1,5 +1,5 @@
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using BrivoZo.Exec;
 using System;
 using System.IO;
@@ -237,7 +237,7 @@ namespace BrivoZo.Liquid
 
             screenData.Fill(spaceTile);
             colorData.Fill(0xffffffff);
-            highlightData.Fill(0x00000000);
+            highlightData.Fill(0x00000000u);
             attributeData.Fill((int)TextmapAttribute.None);
             logicalLine.Fill(false);
             // alloc must come after width and height are set, because it sizes the bitmap from
@@ -286,7 +286,7 @@ namespace BrivoZo.Liquid
 
             screenData.Fill(spaceTile);
             colorData.Fill(0xffffffff);
-            highlightData.Fill(0x00000000);
+            highlightData.Fill(0x00000000u);
             attributeData.Fill((int)TextmapAttribute.None);
             logicalLine.Fill(false);
             alloc();
@@ -896,7 +896,7 @@ namespace BrivoZo.Liquid
         {
             screenData.Fill(spaceTile);
             colorData.Fill(0xffffffff);
-            highlightData.Fill(0x00000000);
+            highlightData.Fill(0x00000000u);
             attributeData.Fill((int)TextmapAttribute.None);
             logicalLine.Fill(false);
             cursorX = 0;
@@ -1969,7 +1969,7 @@ namespace BrivoZo.Liquid
         }
 
         // M-Doc
-        public override void onKeyDown(object from, object to, int key)
+        public override void onKeyDown(Object from, Object to, int key)
         {
             // BASIC editing handles keys over the whole screen, not just the input buffer, so it
             // takes another path.
@@ -2082,7 +2082,7 @@ namespace BrivoZo.Liquid
         }
 
         // M-Doc
-        public override void onKeyPress(object from, object to, int key)
+        public override void onKeyPress(Object from, Object to, int key)
         {
             if (editMode == EditMode.BASIC)
             {
@@ -2156,7 +2156,7 @@ namespace BrivoZo.Liquid
         }
 
         // M-Textmap
-        protected void onKeyDownBasic(object from, object to, int key)
+        protected void onKeyDownBasic(Object from, Object to, int key)
         {
             if (Input.AltKey || Input.ControlKey)
             {
@@ -2355,7 +2355,7 @@ namespace BrivoZo.Liquid
         }
 
         // M-Textmap
-        protected void onKeyPressedBasic(object from, object to, int key)
+        protected void onKeyPressedBasic(Object from, Object to, int key)
         {
             var dest = cursorY * columns + cursorX;
             var first = cursorY;

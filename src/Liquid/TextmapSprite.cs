@@ -1,7 +1,7 @@
 using System;
 
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 using Color = BrivoZo.Sprockets.Color;
 
 namespace BrivoZo.Liquid

@@ -75,8 +75,8 @@ namespace BrivoZo.Liquid
 
 			documentHeight = textmap != null ? textmap.Rows * textmap.Tileset.TileHeight: 0;
 
-			vsbTop = ap;
-			vsbBottom = ap + viewHeight - 1;
+			vsbTop = yOffset;
+			vsbBottom = yOffset + viewHeight - 1;
 
 			updateScrollBars();
 		}

@@ -2,7 +2,7 @@ using FreeImageAPI;
 
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 using System;
 using System.IO;
@@ -1979,17 +1979,17 @@ namespace BrivoZo.Liquid
             {
                 int cx = cursorX * tileWidth;
                 int cy = cursorY * tileHeight;
-                bitmap.Ink = cursorColor;
+                this.bitmap.Ink = cursorColor;
                 if (cursorInsertMode)
-                    bitmap.RectangleFill(x1 + cx, y1 + cy + tileHeight / 2, x1 + cx + tileWidth - 1, y1 + cy + tileHeight - 1);
+                    this.bitmap.RectangleFill(x1 + cx, y1 + cy + tileHeight / 2, x1 + cx + tileWidth - 1, y1 + cy + tileHeight - 1);
                 else
-                    bitmap.RectangleFill(x1 + cx, y1 + cy, x1 + cx + tileWidth - 1, y1 + cy + tileHeight - 1);
+                    this.bitmap.RectangleFill(x1 + cx, y1 + cy, x1 + cx + tileWidth - 1, y1 + cy + tileHeight - 1);
             }
-            bitmap.IsModified = true;
-            bitmap.IsRefreshed = false;
+            this.bitmap.IsModified = true;
+            this.bitmap.IsRefreshed = false;
         }
 
-        public override void onKeyDown(object from, object to, int key)
+        public override void onKeyDown(Object from, Object to, int key)
         {
             if (state != 1)
                 return;
@@ -2077,7 +2077,7 @@ namespace BrivoZo.Liquid
             base.onKeyDown(from, to, key);
         }
 
-        public override void onKeyPress(object from, object to, int key)
+        public override void onKeyPress(Object from, Object to, int key)
         {
             if (state != 1)
                 return;

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Xml;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {

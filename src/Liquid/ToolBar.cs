@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using BrivoZo.Liquid.Compiler;
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
-using BrivoZo.Sprockets.Forms;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid
 {
@@ -89,7 +87,7 @@ namespace BrivoZo.Liquid
 		}
 
 		public int AddButton(string key, int region, string tag = "",
-			System.Object firstResponder = null, string messageType = "")
+			Object firstResponder = null, string messageType = "")
 		{
 			// The resource image is copied into the pool so the toolbar holds its own reference,
 			// released again in RemoveItem and SetButton.
@@ -264,7 +262,7 @@ namespace BrivoZo.Liquid
 
 		// Protected interface
 
-		override public void onClicked(System.Object from, System.Object to, int region)
+		override public void onClicked(Object from, Object to, int region)
 		{
 			var item = find(region);
 			// Clicks on disabled items or items without a message type are ignored; a null
@@ -426,7 +424,7 @@ namespace BrivoZo.Liquid
 			public uint Background;
 			public Image Button;
 			public int Region;
-			public System.Object FirstResponder;
+			public Object FirstResponder;
 			public string MessageType;
 			public Font Font;
 			public string Text;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BrivoZo.Exec;
 using BrivoZo.Sprockets;
 
-using ErrorCode = BrivoZo.Exec.Error.Code;
 
 namespace BrivoZo.Liquid {
     public class TreeView : View {
@@ -88,8 +87,8 @@ namespace BrivoZo.Liquid {
             hsbRight = xOffset + viewWidth - 1;
 
             documentHeight = GetHeight();
-            vsbTop = ap;
-            vsbBottom = ap + viewHeight - 1;
+            vsbTop = yOffset;
+            vsbBottom = yOffset + viewHeight - 1;
 
             updateScrollBars();
         }
@@ -458,9 +457,9 @@ namespace BrivoZo.Liquid {
             if (to == this) {
                 // A wheel step of 1 scrolls five rows. Only the top is clamped here, and scrolling
                 // past the bottom is left to updateScrollBars.
-                ap -= delta * 5 * fontHeightInPixels;
-                if (ap < 0) {
-                    ap = 0;
+                yOffset -= delta * 5 * fontHeightInPixels;
+                if (yOffset < 0) {
+                    yOffset = 0;
                 }
 
                 calcScrollBars();
@@ -479,9 +478,9 @@ namespace BrivoZo.Liquid {
 
             int index = 1;
             int x = -xOffset;
-            int y = -ap;
+            int y = -yOffset;
 
-            // The start is -ap, and ap is clamped at 0, so y begins at or above 0.
+            // The start is -yOffset, and yOffset is clamped at 0, so y begins at or above 0.
             if (y >= viewHeight) {
                 return;
             }
@@ -592,7 +591,7 @@ namespace BrivoZo.Liquid {
 
             int index = 1;
             int x = -xOffset;
-            int y = -ap;
+            int y = -yOffset;
 
             if (y >= viewHeight) {
                 return;

@@ -367,8 +367,8 @@ namespace BrivoZo.Liquid
             // The value is clamped to 0..(document - view). If the document is smaller than the
             // view, the upper bound is negative; the result then depends on how Clamp orders its
             // checks. updateScrollBars corrects it afterwards using the bar's position.
-            this.xOffset = hasHSB ? Misc.Util.Clamp(xOffset, 0, documentWidth - viewWidth): 0;
-            this.yOffset = hasVSB ? Misc.Util.Clamp(yOffset, 0, documentHeight - viewHeight): 0;
+            this.xOffset = hasHSB ? Util.Clamp(xOffset, 0, documentWidth - viewWidth): 0;
+            this.yOffset = hasVSB ? Util.Clamp(yOffset, 0, documentHeight - viewHeight): 0;
             calcScrollBars();
         }
 
@@ -413,13 +413,13 @@ namespace BrivoZo.Liquid
                     // The bar sends its new position as the parameter string. Only the offset
                     // changes here; the bars are not rebuilt, because they already hold that
                     // position.
-                    xOffset = Misc.Util.Int(message.Parameters);
+                    xOffset = Util.Int(message.Parameters);
                     inSync = false;
                     return;
                 }
                 else if ((vsb != null) && (message.From == vsb) && (message.Type == "vsbChanged"))
                 {
-                    yOffset = Misc.Util.Int(message.Parameters);
+                    yOffset = Util.Int(message.Parameters);
                     inSync = false;
                     return;
                 }
@@ -443,7 +443,7 @@ namespace BrivoZo.Liquid
             }
         }
 
-        protected override void render(Drawing.Ortho gl)
+        protected override void render(Ortho gl)
         {
             prefresh();
 
@@ -539,7 +539,7 @@ namespace BrivoZo.Liquid
             }
         }
 
-        protected override void renderChildren(Drawing.Ortho gl)
+        protected override void renderChildren(Ortho gl)
         {
             gl.PushMatrix();
             // A locked view draws its children without scrolling, so they stay fixed while the

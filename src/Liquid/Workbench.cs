@@ -1,7 +1,7 @@
 using System;
 
 using BrivoZo.Exec;
-using BrivoZo.Sprockets.Graphics;
+using static BrivoZo.Sprockets.Graphics;
 
 namespace BrivoZo.Liquid {
   /// <summary>
@@ -22,7 +22,7 @@ namespace BrivoZo.Liquid {
       base.Constructor(arguments);
       menuBar.Draggable = false;
 
-      Background(Program.AssetsPath + @"Wallpaper\Workbench.jpg", true);
+      Background(Program.AssetsPath + @"Wallpaper/Workbench.jpg", true);
 
       beep         = true;
       closeCaption = "This will close all Sandboxes. Are you sure you want to exit BrivoZo?";

@@ -71,7 +71,7 @@ namespace BrivoZo.Liquid
             {
                 response = await chat.GetResponseFromChatbotAsync();
                 // Line endings become a single CR to match the BASIC side's line convention.
-                response = response.ReplaceLineEndings("\r"); // since we're in Basic
+                response = response.Replace("\r\n", "\r").Replace("\n", "\r"); // since we're in Basic
             }
             catch (Exception e)
             {
