@@ -605,7 +605,7 @@ namespace BrivoZo.Exec
 			
 			processes.Remove(process);
 			
-			root.BroadcastEvent("processRemove", $"{process.ThisId}");
+			root?.BroadcastEvent("processRemove", $"{process.ThisId}");
 		}
 		
 		// Evolve updates the environment state given the elapsed time.

@@ -103,11 +103,11 @@ public class Control : GraphicElement
 		regions = new Dictionary<int, Rect>();
 
 		// Allocate the attribute references.
-		aBorderColor = sandbox.ObjectFactory.NewAttribute(0, thisId);
+		aBorderColor = sandbox.ObjectFactory.NewAttribute(0u, thisId);
 		SetBorderColor(0);
-		aBackgroundColor = sandbox.ObjectFactory.NewAttribute(0, thisId);
+		aBackgroundColor = sandbox.ObjectFactory.NewAttribute(0u, thisId);
 		SetBackgroundColor(0);
-		aForegroundColor = sandbox.ObjectFactory.NewAttribute(0, thisId);
+		aForegroundColor = sandbox.ObjectFactory.NewAttribute(0u, thisId);
       // Only the foreground attribute is subscribed to change events.
       SubscribeEvent(aForegroundColor, "attributeChanged");
 		SetForegroundColor(0xff000000);

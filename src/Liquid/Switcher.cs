@@ -37,6 +37,8 @@ public class Switcher : Control
 		switcherView.VAlign(VerticalAlignment.Top);
 		switcherView.SetBackgroundColor(0xF0202020);
 		switcherView.Show();
+		// The root node, named after the sandbox, that the process nodes hang from.
+		switcherView.Add(0, -1, Color.White, sandbox.Name, true);
 
 		isClosing = false;
 	}

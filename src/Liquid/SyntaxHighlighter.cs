@@ -180,7 +180,7 @@ namespace BrivoZo.Liquid
         /// </summary>
         public void Highlight(List<Text.Cell> cells, int startIndex, int endIndex)
         {
-            int n = endIndex - startIndex + 1;
+            int n = Math.Min(endIndex, cells.Count - 1) - startIndex + 1;
             if (n <= 0)
             {
                 return;
@@ -198,6 +198,7 @@ namespace BrivoZo.Liquid
             {
                 Text.Cell cell = cells[startIndex + i];
                 cell.Ink = inks[i];
+                cell.IsCapitalized = uppers[i];
                 cells[startIndex + i] = cell;
             }
         }

@@ -136,7 +136,7 @@ namespace BrivoZo.Liquid
             // The initial height includes the header so the whole view fits below the title bar.
             int _H = this.view.Height + HEADER;
             uint titleBarColor = this.getTitleBarColor(false);
-            this.aTitleBarColor = this.sandbox.ObjectFactory.NewAttribute(0x00, this.thisId);
+            this.aTitleBarColor = this.sandbox.ObjectFactory.NewAttribute(0x00u, this.thisId);
             this.SubscribeEvent(this.aTitleBarColor, "attributeChanged");
             this.SetTitleBarColor(titleBarColor);
             this.RegisterEvent("windowMaximized");

@@ -174,6 +174,7 @@ static void findSymbols(void)
     monoClassFromName = dlsym(RTLD_DEFAULT, "mono_class_from_name");
     monoMethodFromName = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
     monoInvoke = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+    if (!monoRootDomain || !monoDetach || !monoCorlib || !monoClassFromName || !monoMethodFromName || !monoInvoke) monoAttach = NULL;
 }
 
 static void findMethod(void)
@@ -182,19 +183,25 @@ static void findMethod(void)
     if (klass) setEventMethod = monoMethodFromName(klass, "SetEvent_internal", 1);
 }
 
-/* Called only from a player thread, without any lock held. The thread is attached to mono at its
-   first call and stays attached until it ends (a thread detached while still running is left
-   half known to mono's collector, which then waits for it forever). */
-static void setEvent(void *handle, void **attached)
+/* Each event is set by a thread of its own that attaches to mono, sets it and ends: a player
+   thread that stayed attached while it waits would hold up mono's collections (hybrid suspend)
+   and its exit (devices are often never closed). */
+static void *setEventThread(void *handle)
 {
+    void *thread = monoAttach(monoRootDomain()), *exc = NULL, *args[1] = { &handle };
+    pthread_once(&methodOnce, findMethod);
+    if (setEventMethod) monoInvoke(setEventMethod, NULL, args, &exc);
+    monoDetach(thread);
+    return NULL;
+}
+
+static void setEvent(void *handle)
+{
+    pthread_t thread;
     if (handle == NULL) return;
     pthread_once(&symbolsOnce, findSymbols);
-    if (!monoRootDomain || !monoAttach || !monoDetach || !monoCorlib || !monoClassFromName || !monoMethodFromName || !monoInvoke) return;
-    if (*attached == NULL) *attached = monoAttach(monoRootDomain());
-    pthread_once(&methodOnce, findMethod);
-    if (setEventMethod == NULL) return;
-    void *exc = NULL, *args[1] = { &handle };
-    monoInvoke(setEventMethod, NULL, args, &exc);
+    if (monoAttach == NULL || pthread_create(&thread, NULL, setEventThread, handle) != 0) return;
+    pthread_detach(thread);
 }
 
 /* --- the device --- */
@@ -214,7 +221,6 @@ static void *player(void *arg)
     uint32_t slice = d->fmt.nAvgBytesPerSec / 50 / d->fmt.nBlockAlign * d->fmt.nBlockAlign;
     struct timespec clock;
     int running = 0;
-    void *attached = NULL;
     if (slice == 0) slice = d->fmt.nBlockAlign;
 
     pthread_mutex_lock(&d->lock);
@@ -241,12 +247,11 @@ static void *player(void *arg)
             d->offset = 0;
             h->dwFlags = (h->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
             pthread_mutex_unlock(&d->lock);
-            setEvent(d->event, &attached);
+            setEvent(d->event);
             pthread_mutex_lock(&d->lock);
         }
     }
     pthread_mutex_unlock(&d->lock);
-    if (attached) monoDetach(attached);
     return NULL;
 }
 
