@@ -47,6 +47,13 @@ public partial class BasicInterpreter : AppletKit
 						throw new BasicException
 							(BasicError.MustNotPassRef);
 					gExprValue(); // no store, leave value on stack
+					// The comma after a value argument is consumed as after a ref argument below.
+					if (i < parameters.Count - 1)
+					{
+						if (currToken != Token.Comma)
+							throw new BasicException(BasicError.InvalidNumberOfArguments);
+						GetNextToken();
+					}
 					continue;
 				}
 
@@ -171,6 +178,13 @@ public partial class BasicInterpreter : AppletKit
 						throw new BasicException
 							(BasicError.MustNotPassRef);
 					gExprValue(); // no store, leave value on stack
+					// The comma after a value argument is consumed as after a ref argument below.
+					if (i < parameters.Count - 1)
+					{
+						if (currToken != Token.Comma)
+							throw new BasicException(BasicError.InvalidNumberOfArguments);
+						GetNextToken();
+					}
 					continue;
 				}
 

@@ -288,7 +288,7 @@ public partial class BasicInterpreter : AppletKit
             // relies on currentDirectory ending with a separator.
             if (Directory.Exists(path + filespec))
             {
-                path = path + filespec + "\\";
+                path = path + filespec + "/";
             }
             else
             {

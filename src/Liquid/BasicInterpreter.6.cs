@@ -317,14 +317,20 @@ namespace BrivoZo.Liquid
 
         private void blitzLineInput()
         {
+            GetNextToken();
+            // LINE INPUT # reads a line from a file as INPUT # does for a string.
+            if (currToken == Token.Hash)
+            {
+                blitzInputHash();
+                return;
+            }
+
             // LINE INPUT follows the same permission and direct-mode rules as INPUT.
             if (!HasInput)
                 throw new BasicException(BasicError.InputStatementNotAllowed);
 
             if (directMode)
                 throw new BasicException(BasicError.IllegalDirect);
-
-            GetNextToken();
 
             // The prompt is optional and, if given, must be a string literal followed by a
             // semicolon.

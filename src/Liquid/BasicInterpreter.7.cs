@@ -158,10 +158,13 @@ public partial class BasicInterpreter : AppletKit
                     throw new BasicException(BasicError.TypeMismatch);
                 }
                 ConsumeParens();
+                // The handle is duplicated for each array, as in GET #; the Discard drops it.
+                addInstruction(pCode.Dupe);
                 addInstruction(pCode.Push, arrayName);
                 addInstruction(pCode.Kernal, Command.ArrayLoadFile);
 
-            } while (currToken != Token.Comma);
+            } while (currToken == Token.Comma);
+            addInstruction(pCode.Discard);
         }
     }
 
@@ -206,10 +209,13 @@ public partial class BasicInterpreter : AppletKit
                     throw new BasicException(BasicError.TypeMismatch);
                 }
                 ConsumeParens();
+                // The handle is duplicated for each array, as in GET #; the Discard drops it.
+                addInstruction(pCode.Dupe);
                 addInstruction(pCode.Push, arrayName);
                 addInstruction(pCode.Kernal, Command.ArraySaveFile);
 
-            } while (currToken != Token.Comma);
+            } while (currToken == Token.Comma);
+            addInstruction(pCode.Discard);
         }
     }
 

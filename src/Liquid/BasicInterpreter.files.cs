@@ -71,9 +71,8 @@ public partial class BasicInterpreter : AppletKit
 			this.GetNextToken();
 
 			this.addInstruction(pCode.Dupe);
-			// Only a Double expression goes through FileWrite. Every other type returned by
-			// gExprValue is written as a string.
-			if ((int)this.gExprValue() == (int)VariableType.Double)
+			// A real expression goes through FileWrite and a string through FileWriteString.
+			if (this.gExprValue() == ValueType.Real)
 				this.addInstruction(pCode.Kernal, Command.FileWrite);
 			else
 				this.addInstruction(pCode.Kernal, Command.FileWriteString);

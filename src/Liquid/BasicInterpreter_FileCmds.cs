@@ -489,7 +489,7 @@ namespace BrivoZo.Liquid
 			if (newFilename == "")
 			{
 				newFilename = oldFilename;
-				cpNewFile = newDir+"\\"+newFilename;
+				cpNewFile = Path.Combine(newDir, newFilename);
 			}
 			// Move must change the folder and keep the name. Renaming is left to cmdFileRename.
 			if (oldDir == newDir || oldFilename != newFilename)

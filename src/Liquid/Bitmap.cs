@@ -2267,7 +2267,7 @@ namespace BrivoZo.Liquid
 				RaiseError(ErrorCode.NullObject);
 				return;
 			}
-			int width = tileset.GetWidth(text);
+			int width = tileset.GetWidth(tileset.LookupChars(text));
 			int height = tileset.TileHeight;
 			switch (hAlign)
 			{

@@ -498,7 +498,7 @@ namespace BrivoZo.Liquid
             string output = "";
             if (path.Length > 0)
             {
-                if (path[0] == '\\' || path[0] == '$')
+                if (path[0] == System.IO.Path.DirectorySeparatorChar || path[0] == '$')
                     output = path;
                 else
                 {

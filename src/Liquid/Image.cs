@@ -819,12 +819,9 @@ public class Image : Document {
   }
 
   public uint Sample(double x, double y) {
-    // Coordinates wrap into the texture, so 1.25 samples like 0.25. A negative input keeps its
-    // sign after %, so it gives a negative index.
-    x %= 1.0;
-    y %= 1.0;
-    int a = (int)(x * Width);
-    int b = (int)(y * Height);
+    // Coordinates wrap into the texture, so 1.25 samples like 0.25 and -0.25 like 0.75.
+    int a = ((int)Math.Floor(x * Width) % Width + Width) % Width;
+    int b = ((int)Math.Floor(y * Height) % Height + Height) % Height;
     return Data[b * Width + a];
   }
 

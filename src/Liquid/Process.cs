@@ -442,7 +442,7 @@ namespace BrivoZo.Liquid {
       try {
         foreach (string directory in Directory.GetDirectories(currentDirectory, searchPattern)) {
           string d = directory;
-          int n = d.LastIndexOf('\\');
+          int n = d.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
           if (n != -1) {
             d = d.Substring(n + 1);
           }
@@ -462,7 +462,7 @@ namespace BrivoZo.Liquid {
       try {
         foreach (string directory in Directory.GetDirectories(currentDirectory, searchPattern)) {
           string d = directory;
-          int n = d.LastIndexOf('\\');
+          int n = d.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
           if (n != -1) {
             d = d.Substring(n + 1);
           }

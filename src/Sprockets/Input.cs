@@ -60,7 +60,7 @@ public static class Input
     {
         get
         {
-            return (Control.ModifierKeys & Keys.Shift) == Keys.Shift;
+            return (Control.ModifierKeys & Keys.Shift) == Keys.Shift || isKeyDown(Key.ShiftLeft, Key.ShiftRight);
         }
     }
 
@@ -68,7 +68,7 @@ public static class Input
     {
         get
         {
-            return (Control.ModifierKeys & Keys.Control) == Keys.Control;
+            return (Control.ModifierKeys & Keys.Control) == Keys.Control || isKeyDown(Key.ControlLeft, Key.ControlRight);
         }
     }
 
@@ -76,8 +76,16 @@ public static class Input
     {
         get
         {
-            return (Control.ModifierKeys & Keys.Alt) == Keys.Alt;
+            return (Control.ModifierKeys & Keys.Alt) == Keys.Alt || isKeyDown(Key.AltLeft, Key.AltRight);
         }
+    }
+
+    // WinForms' ModifierKeys sees only keys sent to WinForms windows under Mono, not those sent to
+    // the game window, so the keyboard's own state is read as well.
+    private static bool isKeyDown(Key left, Key right)
+    {
+        KeyboardState state = Keyboard.GetState();
+        return state.IsKeyDown(left) || state.IsKeyDown(right);
     }
 
     public static void ClearClipboardContents()
@@ -207,7 +215,7 @@ public static class Input
     {
         bool capsLock  = Control.IsKeyLocked(Keys.CapsLock);
         bool numLock   = Control.IsKeyLocked(Keys.NumLock);
-        bool shiftKey  = (Control.ModifierKeys & Keys.Shift)   == Keys.Shift;
+        bool shiftKey  = ShiftKey;
 
         switch (key)
         {
