@@ -136,9 +136,8 @@ namespace BrivoZo
                 {
                     DateTime applicationTime = DateTime.Now;
                     string formattedTime = applicationTime.ToString("yyyy-MM-dd HH:mm:ss");
-                    // The log path is used as a file name to append to, and each entry ends with a
-                    // quoted newline sequence.
-                    System.IO.File.AppendAllText(logPath, formattedTime + ": " + contents + "'\n'");
+                    // The log path is used as a file name to append to, one line per entry.
+                    System.IO.File.AppendAllText(logPath, formattedTime + ": " + contents + "\n");
                 }
                 catch (Exception)
                 {
@@ -261,7 +260,7 @@ namespace BrivoZo
                     int affected = command.ExecuteNonQuery();
                     // The command is logged only after it succeeds, with its affected row count,
                     // so failed commands never reach the log.
-                    log(sql + $" ({affected} affected");
+                    log(sql + $" ({affected} affected)");
                     return affected;
                 }
                 catch (Exception e)

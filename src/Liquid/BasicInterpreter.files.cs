@@ -323,9 +323,9 @@ public partial class BasicInterpreter : AppletKit
 		if (db == null)
 			throw new BasicException(BasicError.DatabaseNotOpen);
 
-		// This keeps a multi-line error on one line for the program. For example "a\r\nb" becomes
-		// "a: b".
-		return db.GetError().Replace("\r\n", ": ");
+		// This keeps a multi-line error on one line for the program. For example "a", a line
+		// break and "b" become "a: b".
+		return db.GetError().Replace(Environment.NewLine, ": ");
 	}
 
 	public String blitzDBGetAllTables(int handle)
