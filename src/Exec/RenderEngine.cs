@@ -64,8 +64,9 @@ namespace BrivoZo.Exec
             sandboxes = new List<Sandbox>();
             renderMode = RenderMode.Fill;
             blitterMode = RenderMode.Fill;
-            background = newBackground(512);
-            signalLost = newSignalLost(320, 200);
+            // Blank placeholders: the art for the background and the lost-signal screen is missing.
+            background = new Graphics.GLTexture(512, 512);
+            signalLost = new Graphics.GLTexture(320, 200);
             fpsTime = Program.SystemClock;
         }
 
@@ -266,38 +267,6 @@ namespace BrivoZo.Exec
             }
 
             sandbox.RenderTime = Program.AtomicClock - start;
-        }
-
-        /// <summary>
-        /// A size x size disc shading from Liquid blue in the middle to black at the rim; the
-        /// Compositor turns it about its centre behind the screens.
-        /// </summary>
-        private static Graphics.GLTexture newBackground(int size)
-        {
-            uint[] data = new uint[size * size];
-            float r = size / 2.0f;
-            for (int y = 0; y < size; y++)
-            {
-                for (int x = 0; x < size; x++)
-                {
-                    float d = (float)System.Math.Sqrt((x - r) * (x - r) + (y - r) * (y - r)) / r;
-                    data[y * size + x] = Color.Gradient(Color.LiquidBlue, Color.Black, System.Math.Min(d, 1.0f));
-                }
-            }
-            return new Graphics.GLTexture(size, size, data);
-        }
-
-        /// <summary>
-        /// Grey snow, stretched over a sandbox whose signal is lost.
-        /// </summary>
-        private static Graphics.GLTexture newSignalLost(int width, int height)
-        {
-            uint[] data = new uint[width * height];
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = Color.Black | (uint)Program.Random.Next(256) * 0x010101u;
-            }
-            return new Graphics.GLTexture(width, height, data);
         }
     }
 }
