@@ -149,6 +149,11 @@ namespace BrivoZo
         static public Random Random { get { return random; } }
         static public bool HasOpenAI { get { return hasOpenAi; } }
         static public string OpenAIAPIKey { get { return openAiApiKey; } }
+        /// <summary>
+        /// The OpenAI service address the clients use; OPENAI_API_URL_FORMAT names another one, such
+        /// as the stand-in server stubs/openai_server.py (http://127.0.0.1:PORT/{0}/{1}).
+        /// </summary>
+        static public string OpenAIApiUrlFormat => Environment.GetEnvironmentVariable("OPENAI_API_URL_FORMAT") ?? "https://api.openai.com/{0}/{1}";
         static public Exec.Exec Exec { get { return exec; } }
         static public Exec.RenderEngine RenderEngine { get { return renderEngine; } }
         #endregion

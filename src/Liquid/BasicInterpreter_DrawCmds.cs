@@ -87,11 +87,13 @@ namespace BrivoZo.Liquid
 			if (File.Exists(imageGeneratorFile))
 			{
 				// The current bitmap selection is saved and restored, so loading into the target
-				// bitmap leaves the program's selection unchanged.
+				// bitmap leaves the program's selection unchanged. Before any BITMAP statement
+				// there is none (0, which BitmapSelect refuses), and the target stays selected.
 				int prevId = basicView.SelectedBitmap;
 				basicView.BitmapSelect(generateBitmapId);
 				basicView.BitmapLoad(imageGeneratorFile);
-				basicView.BitmapSelect(prevId);
+				if (prevId != 0)
+					basicView.BitmapSelect(prevId);
 				File.Delete(imageGeneratorFile);
 				generateBitmapId = 0;
 			}

@@ -47,6 +47,7 @@ namespace BrivoZo.Liquid
             try
             {
                 api = new OpenAIAPI(Program.OpenAIAPIKey);
+                api.ApiUrlFormat = Program.OpenAIApiUrlFormat;
             }
             catch (Exception e)
             {
