@@ -569,8 +569,8 @@ namespace BrivoZo.Liquid
             globalTint = gl.GlobalTint;
             
             gl.PushMatrix();
-            // Reset runs after PushMatrix, so the saved parent matrix is still restored in
-            // postRender.
+            // Reset restores the drawing defaults and keeps the parent's matrix, so the element is
+            // placed relative to its parent; postRender pops back to that matrix.
             gl.Reset();
             gl.GlobalTint = gl.MixColors(tint, globalTint);
             gl.DepthLink(thisId);

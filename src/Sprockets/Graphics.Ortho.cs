@@ -119,12 +119,15 @@ namespace BrivoZo.Sprockets
             }
 
             /// <summary>
-            /// Drops the model-view transform, so what follows is placed in view pixels.
+            /// Restores the drawing defaults an element starts from: white ink and one-pixel lines
+            /// and points. The transform is kept, so an element is placed relative to its parent
+            /// (a view moves its children by its position and scroll offset).
             /// </summary>
             public static void Reset()
             {
-                GL.MatrixMode(MatrixMode.Modelview);
-                GL.LoadIdentity();
+                Ink = 0xFFFFFFFF;
+                LineWidth(1f);
+                PointSize(1f);
             }
 
             static void loadProjection()
