@@ -1,100 +1,146 @@
-// Stand-in for System.Speech (System.Speech.Synthesis), the Windows speech API: mono lacks it, and
-// the System.Speech package's netstandard2.0 DLL throws PlatformNotSupportedException off Windows.
-// It declares only the members this project calls, with System.Speech's names, and speaks through
-// Debian's espeak-ng command (package espeak-ng), which plays on the default audio device.
+// Stand-in for Microsoft's System.Speech (SAPI text to speech), which mono lacks: it replaces the
+// System.Speech package DLL. It holds only what the project calls (LiquidSound.cs's Voice):
+// SpeechSynthesizer.GetInstalledVoices/SelectVoice/Speak/SpeakAsync/Volume/
+// SetOutputToDefaultAudioDevice, InstalledVoice.VoiceInfo and VoiceInfo.Name.
+// The text is spoken by Debian's espeak-ng (run as a process) into a temporary WAV file, which is
+// played on the default audio device through NAudio's WaveOutEvent, that is stubs/winmm's
+// libwinmm.so: it appends the speech to the WAV file named by the environment variable
+// BRIVOZO_AUDIO_OUT, or plays it to nothing when that is not set. Voice names are espeak-ng's
+// language names ("en-us", "de", "fr", ...).
 
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using NAudio.Wave;
 
-namespace System.Speech.AudioFormat
-{
-}
+// Imported by BasicInterpreter.3.cs; nothing in it is used.
+namespace System.Speech.AudioFormat { }
 
 namespace System.Speech.Synthesis
 {
-    public class VoiceInfo
+    public sealed class VoiceInfo
     {
+        internal VoiceInfo(string name) { Name = name; }
+
         public string Name { get; }
-        public string Culture { get; }
-
-        internal VoiceInfo(string name, string culture)
-        {
-            Name = name;
-            Culture = culture;
-        }
     }
 
-    public class InstalledVoice
+    public sealed class InstalledVoice
     {
+        internal InstalledVoice(VoiceInfo voiceInfo) { VoiceInfo = voiceInfo; }
+
         public VoiceInfo VoiceInfo { get; }
-
-        internal InstalledVoice(VoiceInfo voiceInfo)
-        {
-            VoiceInfo = voiceInfo;
-        }
     }
 
-    public class SpeechSynthesizer : IDisposable
+    public sealed class SpeechSynthesizer
     {
-        private string voice = "en";
+        private readonly object queueLock = new object();
+        // Texts are spoken one after another, in the order Speak and SpeakAsync were called.
+        private Task queue = Task.FromResult(0);
+        private string voice;
 
-        /// <summary>0 to 100, as in System.Speech; espeak-ng's amplitude runs 0 to 200 with 100 normal.</summary>
+        /// <summary>
+        /// 0 to 100, passed to espeak-ng as its amplitude (100 is espeak-ng's normal level).
+        /// </summary>
         public int Volume { get; set; } = 100;
 
-        public void SetOutputToDefaultAudioDevice()
-        {
-        }
+        /// <summary>
+        /// The default audio device is the only output there is: nothing to switch.
+        /// </summary>
+        public void SetOutputToDefaultAudioDevice() { }
 
-        /// <summary>The lines of `espeak-ng --voices`: priority, language, age/gender, name, file.</summary>
         public ReadOnlyCollection<InstalledVoice> GetInstalledVoices()
         {
-            Process espeak = start("--voices");
-            string[] lines = espeak.StandardOutput.ReadToEnd().Split('\n');
-            espeak.WaitForExit();
-            return lines.Skip(1)
-                .Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                .Where(fields => fields.Length >= 4)
-                .Select(fields => new InstalledVoice(new VoiceInfo(fields[3], fields[1])))
-                .ToList().AsReadOnly();
+            // After a heading line, each line reads "Pty Language Age/Gender VoiceName File ...".
+            List<InstalledVoice> voices = [];
+            foreach (string line in espeak("--voices", null).Split('\n').Skip(1))
+            {
+                string[] fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length > 1)
+                {
+                    voices.Add(new InstalledVoice(new VoiceInfo(fields[1])));
+                }
+            }
+            return voices.AsReadOnly();
         }
 
         public void SelectVoice(string name)
         {
-            InstalledVoice found = GetInstalledVoices().FirstOrDefault(v => v.VoiceInfo.Name == name);
-            if (found == null)
+            if (!GetInstalledVoices().Any(installed => installed.VoiceInfo.Name == name))
             {
-                throw new ArgumentException("Voice not found: " + name);
+                throw new ArgumentException("Cannot set voice. No matching voice is installed or the voice was disabled.", nameof(name));
             }
-            voice = found.VoiceInfo.Culture;
+            voice = name;
         }
 
+        /// <summary>
+        /// Returns when the text has been spoken, after any texts queued before it.
+        /// </summary>
         public void Speak(string textToSpeak)
         {
-            SpeakAsync(textToSpeak).WaitForExit();
+            enqueue(textToSpeak).GetAwaiter().GetResult();
         }
 
-        public Process SpeakAsync(string textToSpeak)
+        public void SpeakAsync(string textToSpeak)
         {
-            Process espeak = start($"-v {voice} -a {Volume} --stdin");
-            espeak.StandardInput.Write(textToSpeak);
-            espeak.StandardInput.Close();
-            return espeak;
+            enqueue(textToSpeak);
         }
 
-        public void Dispose()
+        private Task enqueue(string text)
         {
+            string selected = voice;
+            int volume = Volume;
+            lock (queueLock)
+            {
+                queue = queue.ContinueWith(_ => say(text, selected, volume), TaskScheduler.Default);
+                return queue;
+            }
         }
 
-        private static Process start(string arguments)
+        private static void say(string text, string voice, int volume)
         {
-            return Process.Start(new ProcessStartInfo("espeak-ng", arguments)
+            string file = Path.GetTempFileName();
+            try
+            {
+                espeak((voice == null ? "" : "-v " + voice + " ") + "-a " + volume + " -w \"" + file + "\" --stdin", text);
+                using (WaveFileReader reader = new WaveFileReader(file))
+                using (WaveOutEvent device = new WaveOutEvent())
+                {
+                    device.Init(reader);
+                    device.Play();
+                    // Polled: WaveOutEvent's PlaybackStopped may be posted to the caller's UI thread.
+                    while (device.PlaybackState == PlaybackState.Playing)
+                    {
+                        Thread.Sleep(10);
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        private static string espeak(string arguments, string input)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("espeak-ng", arguments)
             {
                 UseShellExecute = false,
-                RedirectStandardInput = true,
+                RedirectStandardInput = input != null,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
+            };
+            using (Process process = Process.Start(info))
+            {
+                if (input != null)
+                {
+                    process.StandardInput.Write(input);
+                    process.StandardInput.Close();
+                }
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
         }
     }
 }

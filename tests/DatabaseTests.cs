@@ -19,17 +19,6 @@ namespace Tests
             this.program = program;
         }
 
-        /// <summary>Runs a program file on a cleared screen; returns the non-blank rows after the RUN line, trimmed.</summary>
-        private List<string> run(string code)
-        {
-            program.TypeLine("CLS");
-            program.RunProgramFile(code);
-            var lines = program.ScreenLines().Select(l => l.Trim()).Where(l => l != "").Skip(1).ToList();
-            // A program file without line numbers switches to modern mode; the default is legacy.
-            program.TypeLine("LEGACY");
-            return lines;
-        }
-
         private string folder => program.Run(() => program.Interpreter.CurrentDirectory);
 
         [Fact]
@@ -37,7 +26,7 @@ namespace Tests
         {
             try
             {
-                var lines = run(
+                var lines = program.RunLines(
                     "DB 1 OPEN \"db-people.db\"\n" +
                     "DB 1 LOG \"db-people.log\"\n" +
                     "DB 1 WRITE \"CREATE TABLE people (name TEXT, age INTEGER)\"\n" +
@@ -67,7 +56,7 @@ namespace Tests
         public void StatementsAndFunctionsRaiseTheirErrors()
         {
             // Each trapped error differs from the one before it, so ERR shows that the line raised it.
-            var lines = run(
+            var lines = program.RunLines(
                 "TRAP RESUME NEXT\n" +
                 "DB 1 NEW\nDB 1 WRITE \"CREATE TABLE t (k TEXT)\"\n" +
                 "DB 1 WRITE \"INSERT INTO nowhere VALUES (1)\"\nPRINT ERR$(ERR) + \" \" + db.error$(1)\n" +

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -132,6 +133,20 @@ namespace Tests
             {
                 File.Delete(path);
             }
+        }
+
+        /// <summary>
+        /// Runs the code as a program file on a cleared screen and returns the non-blank rows after
+        /// the RUN line, trimmed. A program file without line numbers switches to modern mode, so
+        /// legacy, the default, is set back afterwards.
+        /// </summary>
+        public List<string> RunLines(string code)
+        {
+            TypeLine("CLS");
+            RunProgramFile(code);
+            var lines = ScreenLines().Select(l => l.Trim()).Where(l => l != "").Skip(1).ToList();
+            TypeLine("LEGACY");
+            return lines;
         }
 
         /// <summary>The BASIC screen's text grid, one string per row, without trailing blanks.</summary>
