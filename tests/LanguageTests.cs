@@ -22,26 +22,6 @@ namespace Tests
             this.program = program;
         }
 
-        /// <summary>Runs a program file on a cleared screen; returns the non-blank rows after the RUN line, trimmed.</summary>
-        private List<string> run(string code)
-        {
-            program.TypeLine("CLS");
-            try
-            {
-                program.RunProgramFile(code);
-            }
-            catch (System.TimeoutException)
-            {
-                // A program that never ends is stopped, so the next test finds the line editor.
-                program.Run(() => program.Interpreter.StopProgram());
-                throw;
-            }
-            var lines = output().Skip(1).ToList();
-            // A program file without line numbers switches to modern mode; the default is legacy.
-            program.TypeLine("LEGACY");
-            return lines;
-        }
-
         /// <summary>Clears the screen, types the lines one after another and returns the non-blank rows, trimmed.</summary>
         private List<string> type(params string[] lines)
         {
@@ -158,7 +138,7 @@ namespace Tests
         [Fact]
         public void LetAndIfInBlockAndOneLineForms()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "FOR A = 1 TO 5 STEP 2\n" +
                 "IF A > 4 THEN\nPRINT \"BIG\"\nELSE IF A > 2 THEN\nPRINT \"MID\"\nELSE\nPRINT \"SMALL\"\nEND IF\n" +
                 "IF A = 3 THEN\nPRINT \"THREE\"\nEND IF\n" +
@@ -174,7 +154,7 @@ namespace Tests
         [Fact]
         public void ForWhileAndDoLoops()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "FOR I = 1 TO 10 STEP 4\nPRINT \"F\" + STR$(I)\nNEXT I\n" +
                 "FOR A = 1 TO 2: FOR B = 1 TO 2\nPRINT A * 10 + B\nNEXT B, A\n" +
                 "N = 0\nWHILE N < 3\nN = N + 1\nWEND\nPRINT \"W\" + STR$(N)\n" +
@@ -188,7 +168,7 @@ namespace Tests
         [Fact]
         public void SelectCaseTakesValuesListsRangesAndElse()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "FOR I = 1 TO 6\nSELECT CASE I\nCASE 1\nPRINT \"ONE\"\nCASE 2, 3\nPRINT \"TWO-THREE\"\n" +
                 "CASE 4 TO 5\nPRINT \"FOUR-FIVE\"\nCASE ELSE\nPRINT \"OTHER\"\nEND SELECT\nNEXT\n" +
                 "S$ = \"B\"\nSELECT S$\nCASE \"X\"\nPRINT \"X\"\nCASE \"A\" TO \"C\"\nPRINT \"A-C\"\nEND SELECT\n" +
@@ -200,7 +180,7 @@ namespace Tests
         [Fact]
         public void GotoGosubAndOnGotoGosubInNumberedLines()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "10 GOSUB 100\n20 PRINT \"BACK\"\n30 N = 2\n40 ON N GOTO 60, 70\n50 PRINT \"NONE\"\n" +
                 "60 PRINT \"SIXTY\"\n70 PRINT \"SEVENTY\"\n75 ON 3 GOTO 60, 70\n80 ON 1 GOSUB 100, 200\n90 GOTO 200\n" +
                 "100 PRINT \"SUB\"\n110 RETURN\n200 PRINT \"END\"\n");
@@ -211,7 +191,7 @@ namespace Tests
         [Fact]
         public void DimAndRedimArraysOfUpToEightDimensionsAndTypedVariables()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "DIM A(10), B$(2, 3)\nA(3) = 5\nB$(1, 2) = \"HI\"\nPRINT A(3)\nPRINT B$(1, 2)\n" +
                 "DIM C(1,1,1,1,1,1,1,1)\nC(1,1,1,1,1,1,1,1) = 8\nPRINT C(1,1,1,1,1,1,1,1)\n" +
                 "REDIM PRESERVE A(20)\nA(20) = 1\nPRINT A(3) + A(20)\nREDIM A(5)\nPRINT A(3)\n" +
@@ -223,7 +203,7 @@ namespace Tests
         [Fact]
         public void DataReadAndRestore()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "DATA 1, \"TWO\"\nSECOND:\nDATA -3, 4\n" +
                 "READ A, B$, C\nPRINT A\nPRINT B$\nPRINT C\n" +
                 "RESTORE\nREAD D\nPRINT D\nRESTORE SECOND\nDIM E(1)\nREAD E(1)\nPRINT E(1)\n");
@@ -234,7 +214,7 @@ namespace Tests
         [Fact]
         public void ConstAndUserDefinedTypes()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "CONST K = 6.5\nTYPE VEC\nFIELD X, Y\nEND TYPE\nTYPE SEG\nFIELD A AS VEC, B AS VEC, NAME$\nEND TYPE\n" +
                 "DIM S AS SEG\nS.A.X = 1\nS.B.Y = 2\nS.NAME$ = \"L\"\nDIM PTS(2) AS VEC\nPTS(2).Y = 7\n" +
                 "PRINT K\nPRINT S.A.X + S.B.Y + PTS(2).Y\nPRINT S.NAME$\nDIM T AS SEG\nT = S\nPRINT T.B.Y\n");
@@ -245,7 +225,7 @@ namespace Tests
         [Fact]
         public void ContinueExitAndClr()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "FOR I = 1 TO 5\nIF I = 2 THEN CONTINUE\nIF I = 4 THEN EXIT FOR\nPRINT I\nNEXT\nPRINT \"I\" + STR$(I)\n" +
                 "DO\nIF I = 9 THEN EXIT DO\nI = I + 1\nLOOP\nPRINT \"I\" + STR$(I)\n" +
                 "CLR\nPRINT \"I\" + STR$(I)\n");
@@ -257,7 +237,7 @@ namespace Tests
         public void DefFunctionAndCall()
         {
             // A function of two arguments checks that every argument is read before the call.
-            var lines = run(
+            var lines = program.RunLines(
                 "DEF FNA(X) = X * 2\nPRINT FNA(4)\n" +
                 "FUNCTION SUMUP(A, B)\nRETURN A + B\nEND FUNCTION\nPRINT SUMUP(2, 3)\n" +
                 "CALL SUMUP(10, 1) TO R\nPRINT R\n" +
@@ -270,7 +250,7 @@ namespace Tests
         [Fact]
         public void FibersStartYieldAndResume()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "FIBER COUNTER()\nFOR I = 1 TO 2\nPRINT \"F\" + STR$(I)\nYIELD\nNEXT\nEND FIBER\n" +
                 "FIBER GEN()\nFOR K = 1 TO 3\nYIELD RETURN K * 10\nNEXT\nEND FIBER\n" +
                 "START COUNTER()\nPRINT \"MAIN\"\nRESUME COUNTER()\nPRINT FIBER.ISDONE(COUNTER())\n" +
@@ -284,7 +264,7 @@ namespace Tests
         [Fact]
         public void ErrorTrapResumeAndWhenError()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "TRAP HANDLER\nERROR 5\nPRINT \"NEXT\"\nTRAP RESUME NEXT\nX = 1 / 0\nPRINT \"ERR\" + STR$(ERR)\nTRAP OFF\n" +
                 "WHEN ERROR\nPRINT \"WHEN\" + STR$(ERR)\nEXIT WHEN\nEND WHEN\nERROR 9\nPRINT \"AFTER\"\nEND\n" +
                 "HANDLER:\nPRINT \"TRAPPED\" + STR$(ERR) + STR$(ERL)\nRESUME NEXT\n");
@@ -295,18 +275,18 @@ namespace Tests
         [Fact]
         public void EndStopsQuietlyAndStopReportsABreak()
         {
-            Assert.Equal(new[] { "BEFORE" }, run("PRINT \"BEFORE\"\nEND\nPRINT \"AFTER\"\n"));
-            Assert.Equal(new[] { "BEFORE", "Break in line 20" }, run("PRINT \"BEFORE\"\nSTOP\nPRINT \"AFTER\"\n"));
+            Assert.Equal(new[] { "BEFORE" }, program.RunLines("PRINT \"BEFORE\"\nEND\nPRINT \"AFTER\"\n"));
+            Assert.Equal(new[] { "BEFORE", "Break in line 20" }, program.RunLines("PRINT \"BEFORE\"\nSTOP\nPRINT \"AFTER\"\n"));
         }
 
         [Fact]
         public void TrackEchoesStoresUntilTrackOffAndBreakSetsTheFlag()
         {
-            var lines = run("BREAK OFF\nTRACK A\nA = 9\nPRINT\nTRACK OFF A\nA = 10\nPRINT A\n");
+            var lines = program.RunLines("BREAK OFF\nTRACK A\nA = 9\nPRINT\nTRACK OFF A\nA = 10\nPRINT A\n");
             Assert.Equal(new[] { "[a=9]", "10" }, lines);
             Assert.False(breakOn());
 
-            run("BREAK OFF\nBREAK ON\n");
+            program.RunLines("BREAK OFF\nBREAK ON\n");
             Assert.True(breakOn());
         }
 
@@ -332,7 +312,7 @@ namespace Tests
         [Fact]
         public void BuiltinFunctionsAndReservedVariables()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "PRINT CINT(3.6) + CLNG(7.2) + CBYT(300)\nPRINT BIN$(5) + OCT$(8) + HEX$(255)\n" +
                 "PRINT ABS(-3) + SQR(16) + INT(3.7) + SGN(-4) + FLOOR(1.8) + CEIL(1.2) + CLAMP(5, 0, 3) + ROUND(2.4)\n" +
                 "PRINT MAX(3, 9) - MIN(3, 9) + NORM(3, 4) + LERP(0, 10, 0.5) + BIT.SET(0, 3)\n" +
@@ -352,7 +332,7 @@ namespace Tests
         [Fact]
         public void OperatorPrecedenceAndAssociativity()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "PRINT 2 + 3 * 4 - 6 / 2\nPRINT (2 + 3) * 4\nPRINT 10 - 4 - 3\nPRINT 2 ^ 3 * 2\nPRINT -2 ^ 2\n" +
                 "PRINT 7 MOD 3 + 1\nPRINT 1 + 2 = 3\nPRINT 1 = 1 AND 2 > 3 OR 1 < 2\nPRINT NOT 0\n");
 
@@ -364,7 +344,7 @@ namespace Tests
         {
             // A loop whose start is already past the limit runs no pass and leaves the start value;
             // otherwise the counter ends one step past the limit.
-            var lines = run(
+            var lines = program.RunLines(
                 "FOR I = 1 TO 2 STEP 0.5\nPRINT I\nNEXT\nPRINT \"A\" + STR$(I)\n" +
                 "FOR I = 5 TO 1 STEP -2\nPRINT I\nNEXT\nPRINT \"B\" + STR$(I)\n" +
                 "FOR I = 3 TO 1\nPRINT \"NEVER\"\nNEXT\nPRINT \"C\" + STR$(I)\n" +
@@ -377,7 +357,7 @@ namespace Tests
         [Fact]
         public void NestedBlocksWithContinueAndExitOfTheirKind()
         {
-            var lines = run(
+            var lines = program.RunLines(
                 "FOR I = 1 TO 3\nJ = 0\nWHILE J < 3\nJ = J + 1\nIF J = 2 THEN CONTINUE WHILE\n" +
                 "SELECT CASE I\nCASE 2\nIF J = 3 THEN EXIT WHILE\nPRINT \"S\" + STR$(I) + STR$(J)\n" +
                 "CASE ELSE\nDO\nIF J = 1 THEN EXIT DO\nPRINT \"D\" + STR$(I) + STR$(J)\nEXIT DO\nLOOP\nEND SELECT\nWEND\n" +
@@ -390,38 +370,38 @@ namespace Tests
         public void BlockMismatchesAreReportedWhenCompiling()
         {
             // Nothing runs: the PRINT before the bad line is compiled but never started.
-            Assert.Equal(new[] { "EXIT FOR Without FOR error in line 20", "00020 EXIT FOR" }, run("PRINT \"X\"\nEXIT FOR\n"));
-            Assert.Contains("EXIT FOR Without FOR error in line 20", run("WHILE 1\nCONTINUE FOR\nWEND\n"));
-            Assert.Contains("FOR Without NEXT error in line 20", run("FOR I = 1 TO 2\nPRINT I\n"));
-            Assert.Contains("IF Without END IF error in line 20", run("IF 1 THEN\nPRINT 1\n"));
-            Assert.Contains("Variable Is Constant error in line 20", run("CONST K = 1\nK = 2\n"));
+            Assert.Equal(new[] { "EXIT FOR Without FOR error in line 20", "00020 EXIT FOR" }, program.RunLines("PRINT \"X\"\nEXIT FOR\n"));
+            Assert.Contains("EXIT FOR Without FOR error in line 20", program.RunLines("WHILE 1\nCONTINUE FOR\nWEND\n"));
+            Assert.Contains("FOR Without NEXT error in line 20", program.RunLines("FOR I = 1 TO 2\nPRINT I\n"));
+            Assert.Contains("IF Without END IF error in line 20", program.RunLines("IF 1 THEN\nPRINT 1\n"));
+            Assert.Contains("Variable Is Constant error in line 20", program.RunLines("CONST K = 1\nK = 2\n"));
         }
 
         [Fact]
         public void GosubNestsReturnsInOrderAndReportsItsLimits()
         {
             Assert.Equal(new[] { "A1", "B", "A2", "MAIN" },
-                run("GOSUB A\nPRINT \"MAIN\"\nEND\nA:\nPRINT \"A1\"\nGOSUB B\nPRINT \"A2\"\nRETURN\nB:\nPRINT \"B\"\nRETURN\n"));
-            Assert.Contains("Stack Overflow error in line 60", run("N = 0\nGOSUB DEEP\nEND\nDEEP:\nN = N + 1\nGOSUB DEEP\nRETURN\n"));
-            Assert.Contains("RETURN Without GOSUB error in line 20", run("PRINT 1\nRETURN\n"));
+                program.RunLines("GOSUB A\nPRINT \"MAIN\"\nEND\nA:\nPRINT \"A1\"\nGOSUB B\nPRINT \"A2\"\nRETURN\nB:\nPRINT \"B\"\nRETURN\n"));
+            Assert.Contains("Stack Overflow error in line 60", program.RunLines("N = 0\nGOSUB DEEP\nEND\nDEEP:\nN = N + 1\nGOSUB DEEP\nRETURN\n"));
+            Assert.Contains("RETURN Without GOSUB error in line 20", program.RunLines("PRINT 1\nRETURN\n"));
         }
 
         [Fact]
         public void DataPointerRunsOutAndChecksTypes()
         {
             Assert.Equal(new[] { "3", "Out Of Data error in line 40", "00040 READ C" },
-                run("DATA 1, 2\nREAD A, B\nPRINT A + B\nREAD C\n"));
-            Assert.Contains("Type Mismatch error in line 20", run("DATA \"S\"\nREAD A\n"));
+                program.RunLines("DATA 1, 2\nREAD A, B\nPRINT A + B\nREAD C\n"));
+            Assert.Contains("Type Mismatch error in line 20", program.RunLines("DATA \"S\"\nREAD A\n"));
         }
 
         [Fact]
         public void ArrayBoundsAndDimensionErrors()
         {
-            Assert.Equal(new[] { "OK", "Bad Subscript error in line 40" }, run("DIM A(3)\nA(3) = 1\nPRINT \"OK\"\nA(4) = 1\n").Take(2));
-            Assert.Contains("Bad Subscript error in line 20", run("DIM A(3)\nPRINT A(-1)\n"));
-            Assert.Contains("Illegal Quantity error in line 10", run("DIM A(-1)\n"));
-            Assert.Contains("Out Of Memory error in line 10", run("DIM D(1,1,1,1,1,1,1,1,1)\n"));
-            Assert.Contains("Undeclared Array error in line 10", run("Z(2) = 1\n"));
+            Assert.Equal(new[] { "OK", "Bad Subscript error in line 40" }, program.RunLines("DIM A(3)\nA(3) = 1\nPRINT \"OK\"\nA(4) = 1\n").Take(2));
+            Assert.Contains("Bad Subscript error in line 20", program.RunLines("DIM A(3)\nPRINT A(-1)\n"));
+            Assert.Contains("Illegal Quantity error in line 10", program.RunLines("DIM A(-1)\n"));
+            Assert.Contains("Out Of Memory error in line 10", program.RunLines("DIM D(1,1,1,1,1,1,1,1,1)\n"));
+            Assert.Contains("Undeclared Array error in line 10", program.RunLines("Z(2) = 1\n"));
         }
 
         [Fact]
@@ -429,9 +409,9 @@ namespace Tests
         {
             // RESUME label continues there; an error with TRAP OFF ends the program.
             Assert.Equal(new[] { "ERR3430", "DONE" },
-                run("TRAP H\nDIM A(2)\nA(3) = 1\nPRINT \"NEVER\"\nH:\nPRINT \"ERR\" + STR$(ERR) + STR$(ERL)\nRESUME DONE\nDONE:\nPRINT \"DONE\"\n"));
+                program.RunLines("TRAP H\nDIM A(2)\nA(3) = 1\nPRINT \"NEVER\"\nH:\nPRINT \"ERR\" + STR$(ERR) + STR$(ERL)\nRESUME DONE\nDONE:\nPRINT \"DONE\"\n"));
             Assert.Equal(new[] { "Bad Subscript error in line 40", "00040 A(3) = 1" },
-                run("TRAP H\nTRAP OFF\nDIM A(2)\nA(3) = 1\nEND\nH:\nPRINT \"NEVER\"\n"));
+                program.RunLines("TRAP H\nTRAP OFF\nDIM A(2)\nA(3) = 1\nEND\nH:\nPRINT \"NEVER\"\n"));
         }
     }
 }

@@ -143,7 +143,16 @@ namespace Tests
         public List<string> RunLines(string code)
         {
             TypeLine("CLS");
-            RunProgramFile(code);
+            try
+            {
+                RunProgramFile(code);
+            }
+            catch (TimeoutException)
+            {
+                // A program that never ends is stopped, so the next test finds the line editor.
+                Run(() => Interpreter.StopProgram());
+                throw;
+            }
             var lines = ScreenLines().Select(l => l.Trim()).Where(l => l != "").Skip(1).ToList();
             TypeLine("LEGACY");
             return lines;

@@ -340,16 +340,7 @@ public partial class BasicInterpreter
     {
         // TRACE ON pushes 1 and TRACE OFF pushes 0 before the Kernal call. Any other word fails in
         // Match(Token.Off).
-        if (currToken == Token.On)
-        {
-            addInstruction(pCode.Push, Value.One);
-        }
-        else
-        {
-            Match(Token.Off);
-            addInstruction(pCode.Push, Value.Zero);
-        }
-        GetNextToken();
+        gOnOff();
         addInstruction(pCode.Kernal, Command.Trace);
     }
 }

@@ -631,25 +631,7 @@ namespace BrivoZo.Liquid
         GetNextToken();
 
         // Only a literal may follow "=", and only a numeric literal may be negated.
-        Boolean negate = (currToken == Token.Subtract);
-
-        if (negate)
-        {
-          GetNextToken();
-        }
-
-        Match(Token.Value);
-
-        Value value = scanner.Value;
-
-        if (negate)
-        {
-          if (value.Type != ValueType.Real)
-          {
-            throw new BasicException(BasicError.TypeMismatch);
-          }
-          value.Real = -value.Real;
-        }
+        Value value = gLiteral();
 
         // The literal's type must match the type implied by the identifier's name.
         if (getValueType(identifier) != value.Type)

@@ -47,6 +47,15 @@ public partial class BasicInterpreter
     private void blitzBreak()
     {
         // BREAK ON pushes 1 and BREAK OFF pushes 0, as TRACE does.
+        gOnOff();
+        addInstruction(pCode.Kernal, Command.Break);
+    }
+
+    /// <summary>
+    /// ON pushes 1 and OFF pushes 0; any other word fails in Match(Token.Off).
+    /// </summary>
+    private void gOnOff()
+    {
         if (currToken == Token.On)
         {
             addInstruction(pCode.Push, Value.One);
@@ -57,7 +66,6 @@ public partial class BasicInterpreter
             addInstruction(pCode.Push, Value.Zero);
         }
         GetNextToken();
-        addInstruction(pCode.Kernal, Command.Break);
     }
 
     private void blitzClr()
@@ -896,23 +904,7 @@ public partial class BasicInterpreter
         // may be negated.
         while (true)
         {
-            bool negate = currToken == Token.Subtract;
-            if (negate)
-            {
-                GetNextToken();
-            }
-
-            Match(Token.Value);
-            Value value = scanner.Value;
-            if (negate)
-            {
-                if (value.Type != ValueType.Real)
-                {
-                    throw new BasicException(BasicError.TypeMismatch);
-                }
-                value.Real = -value.Real;
-            }
-            dataBucket.Add(value);
+            dataBucket.Add(gLiteral());
 
             GetNextToken();
             if (currToken != Token.Comma)
@@ -921,6 +913,30 @@ public partial class BasicInterpreter
             }
             GetNextToken();
         }
+    }
+
+    /// <summary>
+    /// A literal value, which only for a number may be negated. Leaves the scanner on the literal.
+    /// </summary>
+    private Value gLiteral()
+    {
+        bool negate = currToken == Token.Subtract;
+        if (negate)
+        {
+            GetNextToken();
+        }
+
+        Match(Token.Value);
+        Value value = scanner.Value;
+        if (negate)
+        {
+            if (value.Type != ValueType.Real)
+            {
+                throw new BasicException(BasicError.TypeMismatch);
+            }
+            value.Real = -value.Real;
+        }
+        return value;
     }
 
     private void blitzRead()

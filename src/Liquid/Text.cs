@@ -1005,13 +1005,8 @@ namespace BrivoZo.Liquid
 
         protected override void loadFile(string path)
         {
-            string actualPath = process.FileManager.FindMedia(path);
-            if (actualPath == "")
-            {
-                RaiseError(ErrorCode.FileNotFound, System.IO.Path.GetFileName(path));
-                return;
-            }
-            initFileStructure(actualPath);
+            base.loadFile(path);
+            if (process.IsErrorRaised) return;
             SetLines(Util.CleanText(File.ReadAllText(this.path)).Split('\n'));
             isModified = false;
         }
