@@ -141,7 +141,8 @@ namespace BrivoZo.Sprockets
 
             /// <summary>
             /// Readies a 2D draw: the 2D projection, the pick value as a constant depth (written
-            /// whatever is below), the built-in program with the global tint, and the texture.
+            /// whatever is below, except under a fully transparent texel, so the mouse reaches
+            /// what shows through), the built-in program with the global tint, and the texture.
             /// </summary>
             static void prepare(int texture, int shaderProgram = 0)
             {
@@ -150,6 +151,7 @@ namespace BrivoZo.Sprockets
                 double z = (double)depth / DEPTH_MAX;
                 GL.DepthRange(z, z);
                 GL.DepthFunc(DepthFunction.Always);
+                GL.AlphaFunc(texture != 0 ? AlphaFunction.Greater : AlphaFunction.Always, 0f);
                 useProgram(shaderProgram, texture, GlobalTint);
             }
 

@@ -80,6 +80,7 @@ namespace BrivoZo.Sprockets
                     loadProjection();
                 GL.DepthRange(0.0, 1.0);
                 GL.DepthFunc(depthFunction);
+                GL.AlphaFunc(AlphaFunction.Always, 0f);
                 useProgram(0, texture, GlobalTint);
             }
 

@@ -113,6 +113,7 @@ void main() {
             GL.Enable(EnableCap.Blend);
             GL.BlendFuncSeparate(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha, BlendingFactorSrc.One, BlendingFactorDest.OneMinusSrcAlpha);
             GL.Enable(EnableCap.DepthTest);
+            GL.Enable(EnableCap.AlphaTest);
             GL.Disable(EnableCap.CullFace);
             GL.ClearDepth(1.0);
             GL.ClearStencil(0);
