@@ -207,20 +207,53 @@ namespace Tests
         // A click on the debugger's Slow button, with the X pointer moved there and back.
         private void clickSlow(BasicDebuggerView debugger)
         {
-            var at = program.Run(() => Program.GameWindow.PointToScreen(new System.Drawing.Point(1280 - 426 / 2 + 30, 780)));
+            clickDebugger(debugger, 1280 - 426 / 2 + 30, 780, -5);
+            program.WaitFor(() => interpreter.MessageQueue.Count == 0 && !interpreter.TakeStepInProgram, "the step");
+        }
+
+        // A click at (x, y) in the window on the debugger's button of that region.
+        private void clickDebugger(BasicDebuggerView debugger, int x, int y, int region)
+        {
+            var at = program.Run(() => Program.GameWindow.PointToScreen(new System.Drawing.Point(x, y)));
             string[] was = xdotoolOutput("getmouselocation").Split(' ');
             xdotool($"mousemove {at.X} {at.Y}");
             try
             {
-                program.WaitFor(() => Program.Exec.Home.MouseHover == debugger.ThisId && Program.Exec.Home.MouseHoverRegion == -5, "the Slow button");
+                program.WaitFor(() => Program.Exec.Home.MouseHover == debugger.ThisId && Program.Exec.Home.MouseHoverRegion == region, "the debugger's button");
                 program.Run(() => Program.Exec.MouseDown(true, 0));
                 program.Run(() => Program.Exec.MouseUp(false, 0));
-                program.WaitFor(() => interpreter.MessageQueue.Count == 0 && !interpreter.TakeStepInProgram, "the step");
+                program.WaitFor(() => interpreter.MessageQueue.Count == 0, "the click");
             }
             finally
             {
                 xdotool($"mousemove {was[0].Substring(2)} {was[1].Substring(2)}");
             }
+        }
+
+        [Fact]
+        public void DebuggerVariablesTabListsAndUpdatesTheVariablesOfARunningProgram()
+        {
+            BasicDebuggerView debugger = program.Run(() => view.BasicDebuggerView);
+            program.RunProgramFile("A = 1\nB$ = \"X\"\nWHILE A > 0\nA = A + 1\nWEND\n", () =>
+            {
+                program.WaitFor(() => interpreter.Variables.Count >= 2, "the variables");
+                with("ctrl", F1);
+                // The right arrow of the title bar turns to the Variables tab, drawn every frame.
+                clickDebugger(debugger, 1280 - 13, 28, -2);
+                int frames = 0;
+                program.WaitFor(() => ++frames > 10, "ten frames");
+                Assert.True(program.Run(() => interpreter.IsProgramRunning));
+                Bitmap bitmap = program.Run(() => field<Bitmap>(debugger, "variablesBitmap"));
+                uint[] pixels = program.Run(() => bitmap.Data.ToArray());
+                Assert.Contains(0xFF288CDCu, pixels);               // the string's value
+                Assert.Contains(0xFF50C88Cu, pixels);               // the number's value
+                Assert.Contains(0xFFFFFFFFu, pixels);               // the names
+
+                clickDebugger(debugger, 854 + 13, 28, -1);
+                with("ctrl", F1);
+                with("ctrl", 'c');
+            });
+            program.TypeLine("NEW");
         }
 
         [Fact]

@@ -301,7 +301,8 @@ namespace BrivoZo.Liquid
       int noOfCharsToPrint = screenWidth / font.GetWidth(' ') - 1;
 
       Dictionary<string, BasicInterpreter.Variable> variables = basicInterpreter.Variables;
-      foreach (KeyValuePair<string, BasicInterpreter.Variable> kvp in variables)
+      // A copy is enumerated, as the loop writes entries back into the dictionary.
+      foreach (KeyValuePair<string, BasicInterpreter.Variable> kvp in new List<KeyValuePair<string, BasicInterpreter.Variable>>(variables))
       {
         string variableName = kvp.Key;
         BasicInterpreter.Variable variable = kvp.Value;
