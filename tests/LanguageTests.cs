@@ -91,6 +91,23 @@ namespace Tests
         }
 
         [Fact]
+        public void DirOfASubfolderListsItsFilesAfterAChdir()
+        {
+            string sub = Path.Combine(folder, "lang-sub");
+            try
+            {
+                type("MKDIR \"lang-sub\"");
+                File.WriteAllText(Path.Combine(sub, "lang-inside.txt"), "");
+                var lines = type("CHDIR \"lang-sub\"", "CHDIR \"..\"", "DIR \"lang-sub\"");
+                Assert.Contains(after(lines, "DIR \"lang-sub\""), l => l.Contains("lang-inside.txt"));
+            }
+            finally
+            {
+                Directory.Delete(sub, true);
+            }
+        }
+
+        [Fact]
         public void AutoNumbersTypedLinesAndFormatIndentsBlocks()
         {
             // AUTO prompts the next number after each line; an empty numbered line ends it.

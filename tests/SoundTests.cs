@@ -97,9 +97,10 @@ namespace Tests
         [Fact]
         public void SoundPlaysPausesResumesStopsAndSetsTheVolumeOfAWavFile()
         {
-            // 1 s of a sawtooth that is never 0: longer than what WaveOutEvent reads ahead (0.3 s),
-            // as Resume rewinds a sound whose reader has reached the end
-            short[] tone = Enumerable.Range(0, Rate).Select(i => (short)(2000 + i * 97 % 16000)).ToArray();
+            // 1.05 s of a sawtooth that is never 0: longer than what WaveOutEvent reads ahead
+            // (0.3 s), as Resume rewinds a sound whose reader has reached the end; seven of its
+            // 150 ms buffers (3,308 samples), so no padding follows the sound's last sample
+            short[] tone = Enumerable.Range(0, 7 * 3308).Select(i => (short)(2000 + i * 97 % 16000)).ToArray();
             string file = writeWav(tone);
             int before = samples(recording).Length;
             try
@@ -111,7 +112,7 @@ namespace Tests
                     "SOUND 1 PLAY\nPAUSE 100\nSOUND 1 STOP\nPRINT SOUND.ISPLAYING(1); \" \"; SOUND.POSITION(1)\n" +
                     "SOUND 1 FREE\nPRINT SOUND.EXISTS(1)\n");
 
-                Assert.Equal(new[] { "-1 1", "0", "0 0", "0" }, lines);
+                Assert.Equal(new[] { "-1 1.05", "0", "0 0", "0" }, lines);
                 // Played whole, then at half volume with a pause in it, then stopped early.
                 var played = runs(samples(recording).Skip(before).ToArray());
                 Assert.Equal(4, played.Count);

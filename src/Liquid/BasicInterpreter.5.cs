@@ -284,11 +284,11 @@ public partial class BasicInterpreter : AppletKit
             string filespec = value.String;
 
             // A string naming an existing subfolder moves the listing into it; any other string
-            // becomes the search pattern. The path is joined by plain concatenation, so this
-            // relies on currentDirectory ending with a separator.
-            if (Directory.Exists(path + filespec))
+            // becomes the search pattern. Path.Combine joins them whether or not currentDirectory
+            // ends with a separator (after a CHDIR it does not).
+            if (Directory.Exists(Path.Combine(path, filespec)))
             {
-                path = path + filespec + "/";
+                path = Path.Combine(path, filespec) + "/";
             }
             else
             {

@@ -164,8 +164,9 @@ static void wavAppend(Device *d, const unsigned char *data, uint32_t bytes, cons
     size_t cap = (size_t)((frames + 1) / step + 2) * wav.channels, n = 0;
     double *out = malloc(cap * sizeof *out);
     #define IN(i, c) ((i) < 0 ? d->prev[c] : readSample(f, data + (size_t)(i) * f->nBlockAlign + (size_t)(c) * bps) * gain[(c) & 1])
-    for (; d->t < frames - 1 && n + wav.channels <= cap; d->t += step) {
-        long i = (long)(d->t < 0 ? -1 : d->t);
+    for (; d->t <= frames - 1 && n + wav.channels <= cap; d->t += step) {
+        /* the last frame ends the span before it, so it is played with its own buffer */
+        long i = d->t < 0 ? -1 : d->t < frames - 1 ? (long)d->t : (long)frames - 2;
         double w = d->t - i;
         for (int c = 0; c < wav.channels; c++) {
             double v = 0;
