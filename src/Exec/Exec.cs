@@ -196,9 +196,12 @@ namespace BrivoZo.Exec
                 }
             }
 
-            // This is reset on every key up, so a release after switching sandboxes is not
-            // forwarded.
-            keySandbox = null;
+            // This is reset on a key up in another sandbox, so a release after switching
+            // sandboxes is not forwarded.
+            if (activeSandbox != keySandbox)
+            {
+                keySandbox = null;
+            }
         }
 
         public void KeyPress(int key)
