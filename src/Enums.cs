@@ -50,6 +50,7 @@ namespace BrivoZo
         ErrorReport,
         FileManager,
         Font,
+        FontFamily,
         Form,
         Framebuffer,
         GraphicElement,

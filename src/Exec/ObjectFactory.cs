@@ -816,9 +816,9 @@ namespace BrivoZo.Exec
         public Liquid.FontFamily NewFontFamily(string tag, string name, string path, string fileExtension,
             int parentId)
         {
-            // The id is reserved with LiquidClass.Font while the object built is a FontFamily; any
+            // The id is reserved with LiquidClass.FontFamily to match the object built; any
             // code that reads the class from the pool sees the tag given here.
-            var id = sandbox.ObjectPool.New(parentId, LiquidClass.Font);
+            var id = sandbox.ObjectPool.New(parentId, LiquidClass.FontFamily);
             var obj = new Liquid.FontFamily(sandbox, id);
             sandbox.ObjectPool[id] = obj;
             obj.Constructor(tag, name, path, fileExtension);
