@@ -212,7 +212,7 @@ public class Attribute : Object
 			return;
 		}
 
-		sandbox.ObjectPool.Free(validator);
+		sandbox.ObjectPool.Copy(validator);
 		validators.Add(validator);
 
 		// raise invalid event
