@@ -1148,7 +1148,7 @@ namespace BrivoZo.Liquid
             var destItems = dest.Items;
             var srcItems = src.Items;
 
-            var copyLen = destItems.Length;
+            var copyLen = destItems.Length - srcPosition;
 
             if (copyLen <= 0)
             {
