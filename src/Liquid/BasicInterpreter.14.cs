@@ -578,6 +578,8 @@ namespace BrivoZo.Liquid
             b = v2.Real;
             v1 = vmStack.Pop();
             a = v1.Real;
+            if (b == 0)
+              throw new BasicException(BasicError.DivisionByZero);
             vmStack.Push(new Value(a % b));
             pc++;
             break;
