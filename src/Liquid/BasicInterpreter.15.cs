@@ -1391,9 +1391,10 @@ namespace BrivoZo.Liquid
 
             var exponents = new double[size];
             var total = 0.0;
+            var max = size > 0 ? arrayMax(items, 0, size - 1) : 0.0;
             for (var i = 0; i < size; ++i)
             {
-                exponents[i] = Math.Exp(items[i].Value.Real / temperature);
+                exponents[i] = Math.Exp((items[i].Value.Real - max) / temperature);
                 total += exponents[i];
             }
 
