@@ -168,11 +168,11 @@ namespace BrivoZo.Liquid
         }
         else if (currToken == Token.On)
         {
-          // Skips the selector expression. An ON without GOTO or GOSUB runs to the end and ends in
-          // UnexpectedEndOfProgram.
+          // Skips the selector expression. An ON without GOTO or GOSUB stops at the end of its
+          // statement, so the targets of later lines are still renumbered.
           while (true)
           {
-            if (currToken == Token.Goto || currToken == Token.Gosub)
+            if (currToken == Token.Goto || currToken == Token.Gosub || IsEOL())
             {
               break;
             }
@@ -180,7 +180,7 @@ namespace BrivoZo.Liquid
             GetNextToken();
           }
 
-          while (true)
+          while (!IsEOL())
           {
             GetNextToken();
 
@@ -551,7 +551,15 @@ namespace BrivoZo.Liquid
 
             if (currToken == Token.Identifier)
             {
+              int m = scanner.GetLinePosition(scanner.TokenMarker);
+              int l = formatToken().Length;
               GetNextToken();
+              int r = scanner.GetLinePosition(scanner.TokenMarker) - (m + l);
+
+              if (r > 0)
+              {
+                line += new string(' ', r);
+              }
 
               // A leading "name:" is a label, which is outdented one level from the code around
               // it.
