@@ -457,6 +457,10 @@ namespace BrivoZo.Liquid
           while (true)
           {
             GetNextToken();
+            if (IsEOL() || currToken == Token.EOP)
+            {
+              break;
+            }
             if (currToken == Token.Goto)
             {
               break;
@@ -1000,6 +1004,11 @@ namespace BrivoZo.Liquid
       {
         GetNextToken();
 
+        if (currToken == Token.EOP)
+        {
+          throw new BasicException(BasicError.FunctionWithoutEndFunction);
+        }
+
         // NOTE: This is a bit of a patch to allow the classic style of Liquid Basic labels.
         if (!this.modernMode && currToken == Token.Value)
         {
@@ -1090,6 +1099,11 @@ namespace BrivoZo.Liquid
       while (true)
       {
         GetNextToken();
+
+        if (currToken == Token.EOP)
+        {
+          throw new BasicException(BasicError.FunctionWithoutEndFunction);
+        }
 
         // NOTE: This is a bit of a patch to allow the classic style of Liquid Basic labels.
         if (!this.modernMode && currToken == Token.Value)
