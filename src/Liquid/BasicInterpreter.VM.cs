@@ -996,13 +996,16 @@ namespace BrivoZo.Liquid
 			}
 			// Calculate the scalar index from the subscripts
 			arity = subscripts[0];
+			int stride = 1;
 			for (int i = 1; i < subscripts.Length; i++)
 			{
 				int factor = subscripts[i];
 				// Only the first subscript is used unscaled. Each later subscript is multiplied by
-				// the extent of the dimension before it, so the first subscript varies fastest.
+				// the product of the extents of all dimensions before it, so the first subscript
+				// varies fastest.
 				// Example for DIM A(10, 5): A(3, 2) maps to 3 + 2 * 11 = 25.
-				arity += factor * (array.Dimensions[i - 1] + 1); // Use row-major order
+				stride *= (array.Dimensions[i - 1] + 1);
+				arity += factor * stride; // Use row-major order
 			}
 			return arity;
 		}
