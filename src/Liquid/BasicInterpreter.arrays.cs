@@ -1170,7 +1170,7 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.ArrayNotSquareMatrix);
             }
             // all is well let's get you that array
-            Variable[] itemsToTranspose = arrayToTranspose.Items;
+            Variable[] itemsToTranspose = (Variable[])arrayToTranspose.Items.Clone();
             //
             // Lookup the Array object of the matrix that will be filled
             arrLookup(nameToFill, out Array arrayToFill, true);
@@ -1439,7 +1439,9 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.TypeMismatch);
             }
             // all is well let's get you that array
-            Variable[] items1 = array1.Items;
+            // The operands are read from copies, so a result that is also an operand does not feed
+            // back into the sums.
+            Variable[] items1 = (Variable[])array1.Items.Clone();
             //
             // Lookup the Array object of the matrix2
             arrLookup(nameArray2, out Array array2, true);
@@ -1452,7 +1454,7 @@ namespace BrivoZo.Liquid
             {
                 throw new BasicException(BasicError.TypeMismatch);
             }
-            Variable[] items2 = array2.Items;
+            Variable[] items2 = (Variable[])array2.Items.Clone();
 
             // if so, make sure that the resulting array can hold all the items in it
             arrLookup(nameArray3,out Array array3, true);
@@ -1555,6 +1557,10 @@ namespace BrivoZo.Liquid
                 throw new BasicException(BasicError.TypeMismatch);
             }
             Variable[] items3 = array3.Items;
+            if (items3.Length > items1.Length)
+            {
+                throw new BasicException(BasicError.BadSubscript);
+            }
             // Loops over the result's items and reads the source at the same flat index.
             for (int i=0; i<items3.Length;i++)
             {
