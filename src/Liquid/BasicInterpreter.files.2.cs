@@ -59,7 +59,7 @@ namespace BrivoZo.Liquid
                 switch (access)
                 {
                     case FileAccess.Input:
-                        fileStream = File.Open(filePath, System.IO.FileMode.Open);
+                        fileStream = File.Open(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                         break;
 
                     case FileAccess.Stream:
