@@ -219,7 +219,7 @@ namespace BrivoZo.Liquid
                 TimerId = selectedTimer,
                 Delay = delay,
                 Iterations = iterations,
-                NextRun = quantumEnd + (delay * 1000),
+                NextRun = quantumEnd + (delay * 1000L),
             };
 
             // Removing first keeps at most one queued entry per timer. Switching a timer on twice
