@@ -267,8 +267,9 @@ namespace BrivoZo.Liquid
 			try
 			{
 				int b = 0;
-				// Stops after ENTER or at end of file. Byte 10 is dropped so either line-ending
-				// style works, and every other byte maps straight to a char.
+				// Stops after ENTER, a lone byte 10 or at end of file. A byte 10 right after ENTER
+				// is consumed with it so either line-ending style works, and every other byte maps
+				// straight to a char.
 				while (b != ENTER)
 				{
 					b = fileStream.ReadByte();
@@ -277,8 +278,12 @@ namespace BrivoZo.Liquid
 					switch (b)
 					{
 						case 10:
+							b = ENTER;
 							break;
 						case ENTER:
+							int next = fileStream.ReadByte();
+							if (next != 10 && next != -1)
+								fileStream.Seek(-1, SeekOrigin.Current);
 							break;
 						default:
 							sb.Append((char)b);
@@ -341,8 +346,12 @@ namespace BrivoZo.Liquid
 					switch (b)
 					{
 						case 10:
+							b = ENTER;
 							break;
 						case ENTER:
+							int next = fileStream.ReadByte();
+							if (next != 10 && next != -1)
+								fileStream.Seek(-1, SeekOrigin.Current);
 							break;
 						default:
 							sb.Append((char)b);
