@@ -1240,6 +1240,7 @@ namespace BrivoZo.Liquid
 		{
 			foreach (var node in nodes)
 			{
+				node.Region = 0;
 				if (node.Nodes != null)
 				{
 					addIndex(ref index, node.Nodes);
