@@ -3653,8 +3653,6 @@ namespace BrivoZo.Liquid {
             }
             Tileset current = tilesets[selectedTileset].Tileset;
             replaceTileset(current, tileset);
-            sandbox.ObjectPool.Free(bitmap);
-            bitmap = null;
         }
 
 
