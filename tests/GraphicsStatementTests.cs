@@ -226,7 +226,7 @@ namespace Tests
             uint[] expected =
             {
                 0x80402010, // Write
-                0xBF302F37, // Blend: the ink's alpha weighs the ink
+                0xFF302F37, // Blend: the ink's alpha weighs the ink, and the opaque background stays opaque
                 0x80202010, // Min
                 0xFF404060, // Max
                 0x80000000, // And

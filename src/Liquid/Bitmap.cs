@@ -257,9 +257,9 @@ namespace BrivoZo.Liquid
 			uint rr2 = (alpha * rr + beta * r1) / 255;
 			uint gg2 = (alpha * gg + beta * g1) / 255;
 			uint bb2 = (alpha * bb + beta * b1) / 255;
-			// Alpha is blended with itself as weight, so a half-transparent ink over an opaque
-			// background gives (128*128 + 127*255)/255 = 191.
-			uint aa2 = (alpha * aa + beta * a1) / 255;
+			// Alpha is combined with the over rule, so a half-transparent ink over an opaque
+			// background gives (255*128 + 127*255)/255 = 255.
+			uint aa2 = (255 * aa + beta * a1) / 255;
 			color = rr2 | (gg2 << 8) | (bb2 << 16) | (aa2 << 24);
 			Data[index] = (color & pixelMask) | (backgnd & pixelXorMask);
 		}
