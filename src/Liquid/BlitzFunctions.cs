@@ -1400,7 +1400,7 @@ namespace BrivoZo.Liquid
                 string dest = components[i];
                 // Only a field that both starts and ends with a quote loses its outer quotes. For
                 // example, "\"a,b\"" gives a,b.
-                if (dest[0] == '"' && dest[dest.Length - 1] == '"') {
+                if (dest.Length >= 2 && dest[0] == '"' && dest[dest.Length - 1] == '"') {
                     dest = dest.Substring(1, dest.Length - 2);
                 }
                 // A doubled quote inside the field becomes a single quote.
