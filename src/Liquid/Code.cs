@@ -13,10 +13,14 @@ namespace BrivoZo.Liquid
             {
                 return isSyntaxHighlighted;
             }
-            // Setting this does not create or free the highlighter; only Constructor creates it.
+            // Setting this to true creates the highlighter if it does not exist yet; it is never freed here.
             set
             {
                 isSyntaxHighlighted = value;
+                if (value && syntaxHighlighter == null)
+                {
+                    syntaxHighlighter = sandbox.ObjectFactory.NewSyntaxHighlighter(thisId);
+                }
             }
         }
         
@@ -38,7 +42,7 @@ namespace BrivoZo.Liquid
             
             this.isSyntaxHighlighted = isSyntaxHighlighted;
 
-            // The highlighter exists only when highlighting is requested at construction.
+            // The highlighter is created here only when highlighting is requested at construction.
             if (isSyntaxHighlighted)
             {
                 syntaxHighlighter = sandbox.ObjectFactory.NewSyntaxHighlighter(thisId);
