@@ -169,7 +169,7 @@ namespace BrivoZo.Liquid
                 if (path == "") return false;
                 saveFileAs(path);
             }
-            return true;
+            return !isModified;
         }
         /// <summary>
         /// An empty path prompts with a dialog; any other path is resolved and becomes the new
@@ -184,7 +184,7 @@ namespace BrivoZo.Liquid
                 if (path == "") return false;
             }
             saveFileAs(path);
-            return true;
+            return !isModified;
         }
     }
 }
