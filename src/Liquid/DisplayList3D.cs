@@ -96,6 +96,7 @@ namespace BrivoZo.Liquid
             list1.Clear();
             list2.Clear();
             drawInstructions.Clear();
+            index = 0;
             // The compiled arrays are dropped because they referred to the batch just nested;
             // Compile must run again before drawing the new batch.
             data1 = null;
@@ -176,7 +177,7 @@ namespace BrivoZo.Liquid
         {
             this.mode = mode;
             // The run start is a vertex index, not a float index: 30 floats in list1 give index 3.
-            index = list1.Count / 10;
+            index = (isTextureMapped ? list2.Count : list1.Count) / 10;
         }
 
         public void Vertex(float x, float y, float z)
@@ -298,7 +299,6 @@ namespace BrivoZo.Liquid
         protected override void shutdown()
         {
             //Free all resources
-            sandbox.ObjectPool.Free(image);
             image = null;
             clearImages();
 
