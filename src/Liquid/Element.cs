@@ -243,9 +243,13 @@ public class Element : Entity
 		}
 
 		Attribute attribute = attributes[key];
-		// If no validator has this function, GetValidator returns null, and RemoveValidator then
-		// fails when it reads the null validator's Type.
+		// If no validator has this function, GetValidator returns null and an error is raised.
 		Validator validator = attribute.GetValidator(function);
+		if (validator == null)
+		{
+			RaiseError(ErrorCode.KeyNotFound, function);
+			return;
+		}
 
 		attribute.RemoveValidator(validator);
 	}
