@@ -130,7 +130,7 @@ namespace BrivoZo.Liquid
                 {
                     try
                     {
-                        File.Copy(entry, fullDestination, true);
+                        File.Copy(entry, Directory.Exists(fullDestination) ? System.IO.Path.Combine(fullDestination, System.IO.Path.GetFileName(entry)) : fullDestination, true);
                         numFiles++;
                     }
                     catch (FileNotFoundException)
@@ -229,7 +229,7 @@ namespace BrivoZo.Liquid
 
         public string GetExecutableType(string path)
         {
-            using (BinaryReader p_in = new BinaryReader(File.Open(path, FileMode.Open)))
+            using (BinaryReader p_in = new BinaryReader(File.Open(GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 string str = Reader.ReadString(p_in);
                 if (str.Substring(0, 4) != "LDXv")
@@ -657,7 +657,7 @@ namespace BrivoZo.Liquid
                 {
                     try
                     {
-                        File.Move(entry, fullDestination);
+                        File.Move(entry, Directory.Exists(fullDestination) ? System.IO.Path.Combine(fullDestination, System.IO.Path.GetFileName(entry)) : fullDestination);
                         numFiles++;
                     }
                     catch (FileNotFoundException)
