@@ -223,13 +223,14 @@ namespace BrivoZo.Liquid
             }
             StringBuilder builder = new StringBuilder();
             int currentWidth = 0;
+            int totalWidth = GetWidth(text);
             foreach (char ch in text)
             {
                 if (isAvailable.ContainsKey(ch) && isAvailable[ch])
                 {
                     // Room for the ellipsis is reserved before each character; reaching maxWidth
                     // exactly also trims.
-                    if (currentWidth + width[ch] + ellipsisWidth >= maxWidth)
+                    if (totalWidth >= maxWidth && currentWidth + width[ch] + ellipsisWidth >= maxWidth)
                     {
                         int length = builder.Length;
                         if (length > 0)
@@ -266,13 +267,14 @@ namespace BrivoZo.Liquid
             }
             StringBuilder builder = new StringBuilder();
             int currentWidth = 0;
+            int totalWidth = GetWidth(text);
             // Works from the end backwards so the tail of the text is kept and the ellipsis goes
             // at the front.
             foreach (char ch in text.Reverse())
             {
                 if (isAvailable.ContainsKey(ch) && isAvailable[ch])
                 {
-                    if (currentWidth + width[ch] + ellipsisWidth >= maxWidth)
+                    if (totalWidth >= maxWidth && currentWidth + width[ch] + ellipsisWidth >= maxWidth)
                     {
                         if (builder.Length > 0)
                         {
