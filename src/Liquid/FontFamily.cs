@@ -105,6 +105,10 @@ namespace BrivoZo.Liquid
 
         public void Clear()
         {
+            if (fontRegular == null)
+            {
+                return;
+            }
             foreach (KeyValuePair<int, Font> pair in fontRegular)
             {
                 Font font = pair.Value;
