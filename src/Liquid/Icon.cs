@@ -206,6 +206,9 @@ namespace BrivoZo.Liquid
 			gl.Print(cx - textWidth / 2, y2 - 24 + textHeight / 2 + 1,
 				caption,
 				HorizontalAlignment.Left, VerticalAlignment.Top);
+
+			gl.ClipEnd();
+			gl.PopMatrix();
 		}
 
 		protected override void shutdown()
