@@ -639,7 +639,7 @@ public enum Token
 ,   Modulus
 ,   Power
 
-,   _FirstOperator = 264
+,   _FirstOperator = 263
 ,   _LastOperator = 281
 
 ,   EOP = -1 // End of program
