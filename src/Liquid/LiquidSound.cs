@@ -190,6 +190,8 @@ public class Sound : Object
     protected override void shutdown()
     {
         base.shutdown();
+        outputDevice?.Dispose();
+        audioFile?.Dispose();
         audioFile = null;
         outputDevice = null;
     }
