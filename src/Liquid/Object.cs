@@ -128,7 +128,7 @@ namespace BrivoZo.Liquid
             {
                 // Each subscriber gets its own freshly built event, which is freed right after its
                 // handler returns, so a handler must not keep a reference to it.
-                foreach (var subscriber in events[type])
+                foreach (var subscriber in new List<Object>(events[type]))
                 {
                     var evt = sandbox.ObjectFactory.NewEvent(this, type, arguments, thisId);
                     subscriber.eventHandler(evt);
@@ -159,8 +159,8 @@ namespace BrivoZo.Liquid
             }
         }
         /// <summary>
-        /// Detaches this object from every broadcaster it subscribed to, but the subscriptions list
-        /// itself is not cleared.
+        /// Detaches this object from every broadcaster it subscribed to, then clears the
+        /// subscriptions list.
         /// </summary>
         public void CancelAllSubscriptions()
         {                                   // Used by Dispose() and manually
@@ -184,6 +184,7 @@ namespace BrivoZo.Liquid
                 }
                 subscribers.Remove(this);
             }
+            subscriptions.Clear();
         }
         public void CanFocus(bool state)
         {
@@ -339,7 +340,7 @@ namespace BrivoZo.Liquid
             broadcast = false;
         }
         /// <summary>
-        /// Removes the subscriber list without touching the subscribers' own subscription tuples.
+        /// Removes the subscriber list and the matching subscription tuple from each subscriber.
         /// </summary>
         public void UnregisterEvent(string type)
         {
@@ -347,6 +348,10 @@ namespace BrivoZo.Liquid
             {
                 RaiseError(ErrorCode.EventNotRegistered, type);
                 return;
+            }
+            foreach (var subscriber in events[type])
+            {
+                subscriber.subscriptions.Remove(Tuple.Create(this, type));
             }
             events.Remove(type);
         }
