@@ -107,6 +107,7 @@ namespace BrivoZo.Liquid {
     void bind()
     {
       Graphics.Bind(glFramebuffer);
+      Graphics.Ink = ink;
     }
 
     void unbind()
@@ -324,6 +325,7 @@ namespace BrivoZo.Liquid {
     public void Reset() {
       bind();
       Sprockets.Graphics.Ortho.Reset();
+      ink = Graphics.Ink;
       unbind();
     }
 
