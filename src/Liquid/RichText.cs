@@ -277,6 +277,7 @@ namespace BrivoZo.Liquid
                     if (c.Paper != paper)
                     {
                         sb.Append($"<paper=\"{Color.Cast(c.Paper)}\">");
+                        paper = c.Paper;
                     }
 
                     // Write character
