@@ -56,7 +56,7 @@ public class Root : BackgroundProcess
 
     public ProcessType ParseHeader(string path)
     {
-        using (var file = new BinaryReader(File.Open(path, FileMode.Open)))
+        using (var file = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
         {
             var header = Reader.ReadString(file);
             // The header must be at least 8 characters, with a 4-character tag followed by a
