@@ -223,7 +223,7 @@ namespace BrivoZo.Liquid
                         }
                         
                         // gobble any white space
-                        do { c = code[indexOne++]; indexTwo--; workerLinePosition++; } while(isWhitespace(c));
+                        while(isWhitespace(c)) { c = code[indexOne++]; indexTwo--; workerLinePosition++; }
                     }
                 }
 
