@@ -263,13 +263,14 @@ namespace BrivoZo.Liquid
             // freed before it is copied.
             if (backgroundImage != image || backgroundFit != fit)
             {
+                Image imageCopy = sandbox.ObjectPool.Copy(image) as Image;
                 sandbox.ObjectPool.Free(backgroundImage);
                 backgroundImage = null;
                 sandbox.ObjectPool.Free(backgroundShader);
                 backgroundShader = null;
                 // Opaque black, non-zero, so Clear takes the background path.
                 backgroundColor = 0xff000000;
-                backgroundImage = sandbox.ObjectPool.Copy(image) as Image;
+                backgroundImage = imageCopy;
                 int maxScreenWidth = width;
                 // The image is fitted to the area below the menu bar.
                 int maxScreenHeight = height - Program.MenuBarHeight;
@@ -469,7 +470,7 @@ namespace BrivoZo.Liquid
         /// </summary>
         public void Open()
         {
-            if (state != ScreenState.Opening && state != ScreenState.Closed)
+            if (state != ScreenState.Opening && state != ScreenState.Opened)
             {
                 Move(0, Program.ScreenHeight);
                 // Starts just below the display and slides up to the ceiling; interrupt sets
