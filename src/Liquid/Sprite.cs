@@ -194,8 +194,8 @@ namespace BrivoZo.Liquid
 			var result = 0;
 
 			// Collect this sprite's attributes
-			var ax = GetAttribute("x-position").CastToInt();
-			var ay = GetAttribute("y-position").CastToInt();
+			var ax = GetAttribute("x-position").CastToInt() + vWidth / 2 - (int)Math.Round(vWidth * anchorX);
+			var ay = GetAttribute("y-position").CastToInt() + vHeight / 2 - (int)Math.Round(vHeight * anchorY);
 			var asx = GetAttribute("x-scale").CastToDouble();
 			var asy = GetAttribute("y-scale").CastToDouble();
 			var shz = GetAttribute("z-rotate").CastToDouble();
@@ -206,8 +206,8 @@ namespace BrivoZo.Liquid
 				, (float)asx, (float)asy, shz);
 
 			// Collect other sprite's attributes
-			var bx = other.GetAttribute("x-position").CastToInt();
-			var by = other.GetAttribute("y-position").CastToInt();
+			var bx = other.GetAttribute("x-position").CastToInt() + other.Width / 2 - (int)Math.Round(other.Width * other.AnchorX);
+			var by = other.GetAttribute("y-position").CastToInt() + other.Height / 2 - (int)Math.Round(other.Height * other.AnchorY);
 			var bsx = other.GetAttribute("x-scale").CastToDouble();
 			var bsy = other.GetAttribute("y-scale").CastToDouble();
 			var shw = other.GetAttribute("z-rotate").CastToDouble();
@@ -284,16 +284,16 @@ namespace BrivoZo.Liquid
 		public bool Overlap(Sprite other)
 		{
 			// Compute these vertices
-			var ax = GetAttribute("x-position").CastToInt();
-			var ay = GetAttribute("y-position").CastToInt();
+			var ax = GetAttribute("x-position").CastToInt() + vWidth / 2 - (int)Math.Round(vWidth * anchorX);
+			var ay = GetAttribute("y-position").CastToInt() + vHeight / 2 - (int)Math.Round(vHeight * anchorY);
 			var asx = GetAttribute("x-scale").CastToFloat();
 			var asy = GetAttribute("y-scale").CastToFloat();
 			var shz = GetAttribute("z-rotate").CastToDouble();
 			var av = Sprockets.Graphics.Ortho.GetVertices(vWidth, vHeight, ax, ay, asx, asy, shz);
 
 			// Compute other's vertices
-			var bx = other.GetAttribute("x-position").CastToInt();
-			var by = other.GetAttribute("y-position").CastToInt();
+			var bx = other.GetAttribute("x-position").CastToInt() + other.Width / 2 - (int)Math.Round(other.Width * other.AnchorX);
+			var by = other.GetAttribute("y-position").CastToInt() + other.Height / 2 - (int)Math.Round(other.Height * other.AnchorY);
 			var bsx = other.GetAttribute("x-scale").CastToFloat();
 			var bsy = other.GetAttribute("y-scale").CastToFloat();
 			var shw = other.GetAttribute("z-rotate").CastToDouble();
