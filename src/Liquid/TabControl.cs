@@ -154,13 +154,18 @@ namespace BrivoZo.Liquid
 				return;
 			}
 
+			int oldIndex = tabPages.IndexOf(tabPage);
+			if (oldIndex < 0)
+			{
+				return;
+			}
+
 			// Reported before the page is taken out, so listeners still see it as a member.
 			if (activeTab == tabPage)
 			{
 				BroadcastEvent("tabInactive", $"{activeTab.ThisId}");
 			}
 
-			int oldIndex = tabPages.IndexOf(tabPage);
 			tabPage.Hide();
 			tabPages.Remove(tabPage);
 			BroadcastEvent("tabRemove", $"{tabPage.ThisId}");
