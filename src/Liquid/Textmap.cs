@@ -1347,6 +1347,7 @@ namespace BrivoZo.Liquid
             }
 
             ClearLine(cursorY);
+            var line = cursorY;
             this.autoScroll = false;
 
             if (align.HasValue)
@@ -1373,12 +1374,12 @@ namespace BrivoZo.Liquid
 
             if (ink.HasValue)
             {
-                InkLine(cursorY, ink.Value);
+                InkLine(line, ink.Value);
             }
 
             if (highlight.HasValue)
             {
-                HighlightLine(cursorY, highlight.Value);
+                HighlightLine(line, highlight.Value);
             }
 
             cursorX = x;
@@ -1681,6 +1682,14 @@ namespace BrivoZo.Liquid
                 this.tileset = sandbox.ObjectPool.Copy(tileset) as Tileset;
                 tileWidth = tileset.TileWidth;
                 tileHeight = tileset.TileHeight;
+                width = columns * tileWidth;
+                height = rows * tileHeight;
+
+                if (bitmap != null)
+                {
+                    alloc();
+                }
+
                 isModified = true;
             }
         }
@@ -2405,6 +2414,13 @@ namespace BrivoZo.Liquid
                         {
                             move(cursorY * columns, size - columns - 1, end + 1);
                             fill(end + 1, end + columns);
+
+                            for (var j = rows - 1; j > cursorY + 1; j--)
+                            {
+                                logicalLine[j] = logicalLine[j - 1];
+                            }
+
+                            logicalLine[cursorY + 1] = false;
                             logicalLine[cursorY] = true;
                         }
                     }
