@@ -398,6 +398,9 @@ namespace BrivoZo.Liquid
             bitmap = sandbox.ObjectFactory.NewBitmap(tilemap.bitmap, thisId);
             bitmap.Reset();
             bitmap.Blend();
+            backgroundBitmap = sandbox.ObjectFactory.NewBitmap(columns, rows, thisId);
+            backgroundBitmap.Reset();
+            backgroundBitmap.Write();
             inSync = false;
             isModified = true;
         }
@@ -480,10 +483,10 @@ namespace BrivoZo.Liquid
         {
             tileWidth = tileset.TileWidth;
             tileHeight = tileset.TileHeight;
-            width = columns * tileWidth;
-            height = rows * tileHeight;
             columns = ZONE * 10;
             rows = 50;
+            width = columns * tileWidth;
+            height = rows * tileHeight;
             size = columns * rows;
             ink = 0xffffffff;
             highlight = 0u;
@@ -2096,7 +2099,7 @@ namespace BrivoZo.Liquid
                 }
                 if (cursorInsertMode)
                 {
-                    if (inputBufferLength < maximumInputBufferLength)
+                    if (inputBufferLength < maximumInputBufferLength - 1)
                     {
                         Print((char)key + inputBuffer.Substring(writeX));
                         cursorX = printX + 1;
