@@ -721,6 +721,12 @@ namespace BrivoZo.Liquid
             {
                 char ch = tiles[i];
 
+                if (ch >= maxTileCount)
+                {
+                    RaiseError(ErrorCode.IllegalQuantity, "");
+                    return 0;
+                }
+
                 if (!isAvailable[ch])
                 {
                     RaiseError(ErrorCode.Denied, "");
