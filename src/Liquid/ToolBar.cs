@@ -245,9 +245,10 @@ namespace BrivoZo.Liquid
 			var image = sandbox.GetResourceImage(key);
 			sandbox.ObjectPool.Copy(image);
 
-			// SetButton replaces Width without adjusting the running toolbar width, so a new icon
-			// of another size leaves the total out of step.
+			// SetButton replaces Width and adjusts the running toolbar width by the difference.
+			width -= i.Width;
 			i.Width = image.Width + 8;
+			width += i.Width;
 			i.Button = image;
 			i.Tag = tag;
 			items[index] = i;
