@@ -353,6 +353,11 @@ namespace BrivoZo.Liquid {
             }
 
             TreeNode parent = treeNode.Parent;
+            // The root has no parent, so removing it clears the entire tree.
+            if (parent == null) {
+                Clear();
+                return;
+            }
             // Only the node's own id is freed. Its descendants are detached along with it, and
             // their ids are not recycled.
             parent.Nodes.Remove(treeNode);
@@ -679,15 +684,14 @@ namespace BrivoZo.Liquid {
         /// <summary>
         /// Advances the region counter past a collapsed subtree, so the indices after it follow the
         /// same sequence whatever the expansion state. The sequence must match findRegion, which
-        /// searches collapsed children as well. A child that has its own children adds nothing
-        /// itself, and only its descendants are counted.
+        /// searches collapsed children as well. Every child adds its own step, and then its
+        /// descendants are counted.
         /// </summary>
         private void addIndex(ref int index, List<TreeNode> nodes) {
             foreach (TreeNode tn in nodes) {
+                index += depthLinksPerNode;
                 if (tn.Nodes != null) {
                     addIndex(ref index, tn.Nodes);
-                } else {
-                    index += depthLinksPerNode;
                 }
             }
         }
