@@ -51,6 +51,7 @@ public class UndoManager : Object
 	{
 		historyList.Clear();
 		historyListIndex = 0;
+		redoAvailable = false;
 	}
 
 	public void NoRedos()
@@ -69,8 +70,10 @@ public class UndoManager : Object
 		else
 		{
 			historyList[historyListIndex] = memento;
+			historyList.RemoveRange(historyListIndex + 1, historyList.Count - historyListIndex - 1);
 		}
 		historyListIndex++;
+		redoAvailable = false;
 	}
 
 	public Memento PopMemento()
