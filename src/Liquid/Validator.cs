@@ -78,8 +78,8 @@ public class Validator : Object
 		type = LiquidClass.Double;
 		function = "inRange";
 
-		// The range is written as "min,max" with a comma. Fewer than two parts makes args[1] throw
-		// IndexOutOfRangeException.
+		// The range is written as "min,max" with a comma. Fewer than two parts raises an illegal
+		// quantity error.
 		string[] args = parameters.Split(',');
 
 		if (!double.TryParse(args[0], out double a))
@@ -88,7 +88,7 @@ public class Validator : Object
 			return;
 		}
 
-		if (!double.TryParse(args[1], out double b))
+		if (args.Length < 2 || !double.TryParse(args[1], out double b))
 		{
 			RaiseError(ErrorCode.IllegalQuantity);
 			return;
