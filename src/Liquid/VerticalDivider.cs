@@ -91,7 +91,7 @@ namespace BrivoZo.Liquid {
 
         public override void onMouseUp(Object from, Object to, int region) {
             if (to == this) {
-                if (draggable) {
+                if (draggable || moving) {
                     moving = false;
                 }
                 return;
