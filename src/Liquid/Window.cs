@@ -489,10 +489,10 @@ namespace BrivoZo.Liquid
                 int w = view.Width;
                 int h = view.Height + HEADER;
 
-                // Scrollbar space is added here before ResizeWindow. Note that the horizontal bar
-                // widens and the vertical bar heightens, the opposite of CalcMinMaxSize.
-                if (view.HasHSB) { w += 17; }
-                if (view.HasVSB) { h += 17; }
+                // Scrollbar space is added here before ResizeWindow. The horizontal bar heightens
+                // and the vertical bar widens, as in CalcMinMaxSize.
+                if (view.HasHSB) { h += 17; }
+                if (view.HasVSB) { w += 17; }
                 if (view.IsScrollView) { windowFlags |= WindowBitFlag.Resizable; } else { windowFlags &= ~WindowBitFlag.Resizable; }
                 this.ResizeWindow(w, h);
                 if ((this.windowKitFlags & WindowKitBitFlag.Center) != 0) { this.Center(); this.MoveRelative(-windowWidth / 2, -windowHeight / 2); }
