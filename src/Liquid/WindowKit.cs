@@ -247,7 +247,7 @@ namespace BrivoZo.Liquid
                 {
                     Activate();
 
-                    if ((windowKitFlags & WindowKitBitFlag.Movable) != 0)
+                    if ((windowKitFlags & WindowKitBitFlag.Movable) != 0 && state != WindowState.Closing)
                     {
                         changeState(WindowState.Moving);
                         X = GetAttribute("x-position").CastToInt();
@@ -481,7 +481,8 @@ namespace BrivoZo.Liquid
                         {
                             Alpha(0);
                             changeState(WindowState.Closed);
-                            Deactivate();
+                            sandbox.Compositor.ActivateTopWindow();
+                            BroadcastEvent("windowDeactivate", "");
                             Hide();
                         }
                         else if (!tint.IsInTransition)
@@ -497,7 +498,8 @@ namespace BrivoZo.Liquid
                             else
                             {
                                 changeState(WindowState.Closed);
-                                Deactivate();
+                                sandbox.Compositor.ActivateTopWindow();
+                                BroadcastEvent("windowDeactivate", "");
                                 Hide();
                             }
                         }
