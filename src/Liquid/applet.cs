@@ -334,7 +334,7 @@ namespace BrivoZo.Liquid
                 // message.
                 RunMessagePump(); // get a new message from the OpenTK message queue
 
-                SetState(ProcessState.Running);
+                SetState(ProcessState.Waiting);
                 Update();
                 return null;
             }
