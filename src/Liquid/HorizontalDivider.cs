@@ -127,7 +127,7 @@ namespace BrivoZo.Liquid
         {
             if (object.ReferenceEquals(to, this))
             {
-                if (this.draggable)
+                if (this.draggable || this.moving)
                 {
                     this.moving = false;
                 }
