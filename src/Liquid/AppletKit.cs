@@ -236,25 +236,25 @@ namespace BrivoZo.Liquid
         {
             // The 17 pixels make room for each scrollbar present, and Window.HEADER adds the title
             // bar, so the numbers describe content size. Example: 400x300 with a vertical bar
-            // gives 400 x (317 + HEADER).
-            int resizeWindowWidth = width + (window.View.HasHSB ? 17 : 0);
-            int resizeWindowHeight = height + (window.View.HasVSB ? 17 : 0) + Window.HEADER;
+            // gives 417 x (300 + HEADER).
+            int resizeWindowWidth = width + (window.View.HasVSB ? 17 : 0);
+            int resizeWindowHeight = height + (window.View.HasHSB ? 17 : 0) + Window.HEADER;
 
             window.ResizeWindow(resizeWindowWidth, resizeWindowHeight, true);
         }
 
         public void SetWindowMaxSize(int width, int height)
         {
-            int maxWindowWidth = width + (window.View.HasHSB ? 17 : 0);
-            int maxWindowHeight = height + (window.View.HasVSB ? 17 : 0) + Window.HEADER;
+            int maxWindowWidth = width + (window.View.HasVSB ? 17 : 0);
+            int maxWindowHeight = height + (window.View.HasHSB ? 17 : 0) + Window.HEADER;
 
             window.SetMaxSize(maxWindowWidth, maxWindowHeight);
         }
 
         public void SetWindowMinSize(int width, int height)
         {
-            int minWindowWidth = width + (window.View.HasHSB ? 17 : 0);
-            int minWindowHeight = height + (window.View.HasVSB ? 17 : 0) + Window.HEADER;
+            int minWindowWidth = width + (window.View.HasVSB ? 17 : 0);
+            int minWindowHeight = height + (window.View.HasHSB ? 17 : 0) + Window.HEADER;
 
             window.SetMinSize(minWindowWidth, minWindowHeight);
         }
