@@ -139,7 +139,7 @@ namespace Tests
                 "BITMAP 1 NEW 32, 8: TARGET BITMAP 1: SET TILESET 1: BLIT TILES \"AA\" TO 16, 0 ALIGN 0, 1",
                 "TILESET 1 SAVE \"gfxstmt.lts\": TILESET 2 LOAD \"gfxstmt.lts\"",
                 "TILEMAP 1 NEW 10, 5, 2: TARGET TILEMAP 1: PUT TILE 1, 1, 7: PUT RECT FILL 0, 3, 2, 4, 9",
-                "TILEMAP 1 SAVE \"gfxstmt.ltm\": TILEMAP 2 LOAD \"gfxstmt.ltm\"",
+                "TILEMAP 1 SAVE \"gfxstmt.ltm\": TILEMAP 2 LOAD \"gfxstmt.ltm\": TILEMAP 3 COPY TILEMAP 2: TILEMAP 3 SET TILESET 1",
                 "SCREEN TILEMAP 40, 25: TCLS 32: TLOCATE 3, 2: TPRINT \"AB\";",
                 "TPOKE 0, 90, $FF0000FF, $FF00FF00, 1",
                 "A$ = TCOPY$(2, 1, 3, 1): TPASTE 10, 5, A$",
@@ -156,6 +156,9 @@ namespace Tests
             Tilemap tilemap = program.Run(() => view.Tilemaps[2].Tilemap);
             Assert.Equal(new[] { 10, 5 }, new[] { tilemap.Columns, tilemap.Rows });
             Assert.Equal(new[] { 7, 9, 9 }, program.Run(() => new[] { tilemap.GetTile(1, 1), tilemap.GetTile(0, 3), tilemap.GetTile(2, 4) }));
+            Tilemap copy = program.Run(() => view.Tilemaps[3].Tilemap);
+            Assert.Equal(7, program.Run(() => copy.GetTile(1, 1)));
+            Assert.Same(program.Run(() => view.Tilesets[1].Tileset), program.Run(() => copy.Tileset));
 
             // The text grid: TLOCATE is 1-based, TPRINT writes the character tiles, TPOKE sets a
             // cell's tile, ink, highlight and attributes, TCOPY$/TPASTE copy cells, and

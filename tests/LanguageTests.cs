@@ -111,12 +111,12 @@ namespace Tests
         public void AutoNumbersTypedLinesAndFormatIndentsBlocks()
         {
             // AUTO prompts the next number after each line; an empty numbered line ends it.
-            type("NEW", "AUTO 10", "10 FOR I = 1 TO 2", "PRINT I", "NEXT", "");
+            type("NEW", "AUTO 10", "10 FOR I = 1 TO 2", "PRINT I", "A = I", "NEXT", "");
             var code = program.Run(() => program.Interpreter.Code.ToList());
-            Assert.Equal(new[] { 10, 20, 30 }, code.Select(c => c.Key));
+            Assert.Equal(new[] { 10, 20, 30, 40 }, code.Select(c => c.Key));
 
             type("FORMAT");
-            Assert.Equal("    PRINT I", program.Run(() => program.Interpreter.Code[20]));
+            Assert.Equal(new[] { "    PRINT I", "    A = I" }, program.Run(() => new[] { program.Interpreter.Code[20], program.Interpreter.Code[30] }));
             program.TypeLine("NEW");
         }
 
@@ -211,10 +211,11 @@ namespace Tests
             var lines = program.RunLines(
                 "DIM A(10), B$(2, 3)\nA(3) = 5\nB$(1, 2) = \"HI\"\nPRINT A(3)\nPRINT B$(1, 2)\n" +
                 "DIM C(1,1,1,1,1,1,1,1)\nC(1,1,1,1,1,1,1,1) = 8\nPRINT C(1,1,1,1,1,1,1,1)\n" +
+                "DIM E(1,1,1)\nE(0,1,0) = 1\nE(0,0,1) = 2\nPRINT E(0,1,0)\n" +
                 "REDIM PRESERVE A(20)\nA(20) = 1\nPRINT A(3) + A(20)\nREDIM A(5)\nPRINT A(3)\n" +
                 "DIM X AS INT, Y AS STRING\nX = 3.7\nY = \"S\"\nPRINT X\nPRINT Y\n");
 
-            Assert.Equal(new[] { "5", "HI", "8", "6", "0", "3", "S" }, lines);
+            Assert.Equal(new[] { "5", "HI", "8", "1", "6", "0", "3", "S" }, lines);
         }
 
         [Fact]
@@ -335,10 +336,10 @@ namespace Tests
                 "PRINT MAX(3, 9) - MIN(3, 9) + NORM(3, 4) + LERP(0, 10, 0.5) + BIT.SET(0, 3)\n" +
                 "PRINT LEFT$(\"HELLO\", 2) + MID$(\"HELLO\", 2, 3) + RIGHT$(\"HELLO\", 1) + CHR$(66) + UCASE$(\"ab\") + LCASE$(\"CD\")\n" +
                 "PRINT LEN(\"ABC\") + ASC(\"A\") + VAL(\"12\") + INSTR(\"HELLO\", \"L\")\n" +
-                "PRINT TRIM$(\"  X \") + STRREPEAT$(\"AB\", 2) + STRREVERSE$(\"ABC\") + STRREPLACE$(\"AXA\", \"X\", \"Y\") + PARSE$(\"A,B,C\", 2)\n" +
+                "PRINT TRIM$(\"  X \") + STRREPEAT$(\"AB\", 2) + STRREVERSE$(\"ABC\") + STRREPLACE$(\"AXA\", \"X\", \"Y\") + PARSE$(\"A,B,C\", 2) + PARSE$(\"A,,C\", 3)\n" +
                 "PRINT INT.MAX\nPRINT TEXT.COLUMNS\nPRINT LEN(TIME$) + LEN(DATE$)\nPRINT ERR$(34)\n");
 
-            Assert.Equal(new[] { "55", "10110FF", "17", "24", "HEELLOBABcd", "83", "XABABCBAAYAB",
+            Assert.Equal(new[] { "55", "10110FF", "17", "24", "HEELLOBABcd", "83", "XABABCBAAYABC",
                 "2147483647", "80", "18", "Bad Subscript error" }, lines);
         }
 
@@ -354,6 +355,7 @@ namespace Tests
                 "PRINT 7 MOD 3 + 1\nPRINT 1 + 2 = 3\nPRINT 1 = 1 AND 2 > 3 OR 1 < 2\nPRINT NOT 0\n");
 
             Assert.Equal(new[] { "11", "20", "3", "16", "-4", "2", "-1", "-1", "-1" }, lines);
+            Assert.Contains("Division By Zero error in line 10", program.RunLines("PRINT 7 MOD 0\n"));
         }
 
         [Fact]
@@ -391,6 +393,8 @@ namespace Tests
             Assert.Contains("EXIT FOR Without FOR error in line 20", program.RunLines("WHILE 1\nCONTINUE FOR\nWEND\n"));
             Assert.Contains("FOR Without NEXT error in line 20", program.RunLines("FOR I = 1 TO 2\nPRINT I\n"));
             Assert.Contains("IF Without END IF error in line 20", program.RunLines("IF 1 THEN\nPRINT 1\n"));
+            Assert.Contains("FUNCTION Without END FUNCTION error", program.RunLines("FUNCTION F(X)\nRETURN X\n").FirstOrDefault());
+            Assert.Contains("Syntax error in line 10", program.RunLines("IF 1 PRINT 1\nPRINT 2\n"));
             Assert.Contains("Variable Is Constant error in line 20", program.RunLines("CONST K = 1\nK = 2\n"));
         }
 

@@ -164,6 +164,14 @@ namespace Tests
             Assert.Equal("1,0,1.5", lines[2]);
             Assert.Equal(new[] { "4", "6", "4", "10" }, lines.Skip(3).SelectMany(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
             Assert.False(File.Exists(path));
+
+            // ARRAY COPY from a later start copies the rest of the source; a matrix may be both
+            // operand and result, as in MAT M() = TRN(M()) and MAT M() = M() * N().
+            lines = run("DIM A(4), B(3), M(1,1), N(1,1)\nARRAY A() = [1,2,3,4]\nARRAY COPY A(2) TO B(0)\n"
+                + "M(0,0) = 1: M(0,1) = 2: M(1,0) = 3: M(1,1) = 4\nMAT M() = TRN(M())\nPRINT B(0);\",\";B(1);\",\";B(2);\"|\";M(0,1);\",\";M(1,0)\n"
+                + "MAT N() = CON\nMAT M() = M() * N()\nMAT PRINT M()\n");
+            Assert.Equal("3,4,0|3,2", lines[0]);
+            Assert.Equal(new[] { "4", "4", "6", "6" }, lines.Skip(1).SelectMany(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
         }
 
         [Fact]
@@ -197,6 +205,11 @@ namespace Tests
             Assert.Equal(dir.TrimEnd('/'), folder.TrimEnd('/'));
             Assert.Equal("HELLO, WORLD\r42\r", File.ReadAllText(Path.Combine(dir, "stmts-e.txt")));
             File.Delete(Path.Combine(dir, "stmts-e.txt"));
+
+            // Lines written elsewhere may end in a lone line feed.
+            File.WriteAllText(Path.Combine(dir, "stmts-lf.txt"), "ONE\n2\n");
+            Assert.Equal(new[] { "ONE|2" }, run("OPEN \"stmts-lf.txt\" FOR INPUT AS #1\nLINE INPUT #1, A$\nINPUT #1, B\nCLOSE #1\n"
+                + "FILE DELETE \"stmts-lf.txt\"\nPRINT A$; \"|\"; B\n"));
             Assert.Empty(Directory.GetFileSystemEntries(dir, "stmts-*"));
         }
 
@@ -305,6 +318,8 @@ namespace Tests
                 + "TIMER 1 ON EVERY 100\nWHILE LEN(O$) < 4: WEND\nTIMER 1 OFF\nPAUSE 300\nPRINT O$\n");
             // A is due at 300 and 600, B at 450; TIMER ON restarts A's count and TIMER OFF stops it.
             Assert.Equal(new[] { "ABA", "ABAA" }, lines);
+            // A period of over 2,147,483 ms is still far off.
+            Assert.Equal(new[] { "[]" }, run("O$ = \"\"\nWHEN TIMER 1\nO$ = \"A\"\nEND WHEN\nTIMER 1 ON EVERY 3000000\nPAUSE 200\nTIMER 1 OFF\nPRINT \"[\" + O$ + \"]\"\n"));
 
             Assert.Equal(new[] { "No Timer error in line 10", "Illegal Quantity error in line 30", "Illegal Quantity error" },
                 new[] { run("TIMER 3 ON\n")[0], run("WHEN TIMER 1\nEND WHEN\nTIMER 1 ON EVERY 10\n")[0], replies("TIMER 0 OFF")[0] });
