@@ -14,7 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using NAudio.Wave;
 
-// Imported by BasicInterpreter.3.cs; nothing in it is used.
+// Imported by BasicInterpreter.Compiler.cs; nothing in it is used.
 namespace System.Speech.AudioFormat { }
 
 namespace System.Speech.Synthesis
