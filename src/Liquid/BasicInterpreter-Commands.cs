@@ -1119,18 +1119,10 @@ namespace BrivoZo.Liquid
         /// </summary>
         bool cmdArrayCopy ()
         {
-            int length = (int) vmStack.Pop ().Real;
-            string srcName = vmStack.Pop ().String;
-            int srcPosition = (int) vmStack.Pop ().Real;
+            int destPosition = (int) vmStack.Pop ().Real;
             string destName = vmStack.Pop ().String;
-
-            Array dest;
-            arrLookup (destName, out dest, true);
-
-            if (!dest.IsVector)
-            {
-                throw new BasicException (BasicError.ArrayNotVector);
-            }
+            int srcPosition = (int) vmStack.Pop ().Real;
+            string srcName = vmStack.Pop ().String;
 
             Array src;
             arrLookup (srcName, out src, true);
@@ -1140,31 +1132,39 @@ namespace BrivoZo.Liquid
                 throw new BasicException (BasicError.ArrayNotVector);
             }
 
-            if (dest.VariableType != src.VariableType)
+            Array dest;
+            arrLookup (destName, out dest, true);
+
+            if (!dest.IsVector)
+            {
+                throw new BasicException (BasicError.ArrayNotVector);
+            }
+
+            if (src.VariableType != dest.VariableType)
             {
                 throw new BasicException (BasicError.TypeMismatch);
             }
 
-            var destItems = dest.Items;
             var srcItems = src.Items;
+            var destItems = dest.Items;
 
-            var copyLen = destItems.Length - srcPosition;
+            var copyLen = srcItems.Length - srcPosition;
 
             if (copyLen <= 0)
             {
                 throw new BasicException (BasicError.IllegalQuantity);
             }
-            if (srcPosition < 0 || srcPosition + copyLen > destItems.Length)
+            if (srcPosition < 0 || srcPosition + copyLen > srcItems.Length)
             {
                 throw new BasicException (BasicError.BadSubscript);
             }
 
-            if (length < 0 || length + copyLen > srcItems.Length)
+            if (destPosition < 0 || destPosition + copyLen > destItems.Length)
             {
                 throw new BasicException (BasicError.BadSubscript);
             }
 
-            System.Array.Copy (destItems, srcPosition, srcItems, length, copyLen);
+            System.Array.Copy (srcItems, srcPosition, destItems, destPosition, copyLen);
 
             return false;
         }
@@ -1177,17 +1177,9 @@ namespace BrivoZo.Liquid
         {
             int count = (int) vmStack.Pop ().Real;
             int destPosition = (int) vmStack.Pop ().Real;
-            string srcName = vmStack.Pop ().String;
-            int srcPosition = (int) vmStack.Pop ().Real;
             string destName = vmStack.Pop ().String;
-
-            Array dest;
-            arrLookup (destName, out dest, true);
-
-            if (!dest.IsVector)
-            {
-                throw new BasicException (BasicError.ArrayNotVector);
-            }
+            int srcPosition = (int) vmStack.Pop ().Real;
+            string srcName = vmStack.Pop ().String;
 
             Array src;
             arrLookup (srcName, out src, true);
@@ -1197,29 +1189,37 @@ namespace BrivoZo.Liquid
                 throw new BasicException (BasicError.ArrayNotVector);
             }
 
-            if (dest.VariableType != src.VariableType)
+            Array dest;
+            arrLookup (destName, out dest, true);
+
+            if (!dest.IsVector)
+            {
+                throw new BasicException (BasicError.ArrayNotVector);
+            }
+
+            if (src.VariableType != dest.VariableType)
             {
                 throw new BasicException (BasicError.TypeMismatch);
             }
 
-            var destItems = dest.Items;
             var srcItems = src.Items;
+            var destItems = dest.Items;
 
             if (count <= 0)
             {
                 throw new BasicException (BasicError.IllegalQuantity);
             }
-            if (srcPosition < 0 || srcPosition + count > destItems.Length)
+            if (srcPosition < 0 || srcPosition + count > srcItems.Length)
             {
                 throw new BasicException (BasicError.BadSubscript);
             }
 
-            if (destPosition < 0 || destPosition + count > srcItems.Length)
+            if (destPosition < 0 || destPosition + count > destItems.Length)
             {
                 throw new BasicException (BasicError.BadSubscript);
             }
 
-            System.Array.Copy (destItems, srcPosition, srcItems, destPosition, count);
+            System.Array.Copy (srcItems, srcPosition, destItems, destPosition, count);
 
             return false;
         }
