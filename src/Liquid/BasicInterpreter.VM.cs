@@ -40,11 +40,11 @@ namespace BrivoZo.Liquid
 		private bool cmdTilesetMapChar()
 		{
 			// Arguments are pushed in source order, so they come off in reverse: the last
-			// argument, sy, is popped first.
-			int sy = (int)vmStack.Pop().Real;
-			int sx = (int)vmStack.Pop().Real;
+			// argument, tile, is popped first.
+			int tile = (int)vmStack.Pop().Real;
+			int count = (int)vmStack.Pop().Real;
 			int c = ((int)vmStack.Pop().Real);
-			basicView.TilesetMapChar(c, sy, sx);
+			basicView.TilesetMapChar(c, tile, count);
 			return false;
 		}
 
