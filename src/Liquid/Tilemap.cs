@@ -2248,8 +2248,6 @@ namespace BrivoZo.Liquid
             this.tileHeight = tileHeight;
             width = this.columns * tileWidth;
             height = this.rows * tileHeight;
-            columns = this.columns;
-            rows = this.rows;
             size = this.columns * this.rows;
             background = 0u;
             ink = 0xffffffff;
