@@ -26,7 +26,7 @@ namespace BrivoZo.Liquid
             string path = vmStack.Pop().String;
 
             // Throw error if the index is out of bounds
-            if (index < 1 || index > 80)
+            if (index < 1 || index > MAX_FILES)
             {
                 // Pop order is index, access, path, the reverse of the push order. Indices run
                 // from 1 to 80.
@@ -116,7 +116,7 @@ namespace BrivoZo.Liquid
             int index = (int)vmStack.Pop().Real;
 
             // Throw an exception if the index is out of bounds
-            if (index < 1 || index > 80)
+            if (index < 1 || index > MAX_FILES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }

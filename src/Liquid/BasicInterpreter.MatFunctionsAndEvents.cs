@@ -1214,7 +1214,7 @@ public partial class BasicInterpreter : AppletKit
     public bool blitzEOF(int handle)
     {
         // Standard file handles: Input, Output and Error
-        if (handle < 1 || handle > 80)
+        if (handle < 1 || handle > MAX_FILES)
         {
             throw new BasicException(BasicError.IllegalQuantity);
         }
@@ -1233,7 +1233,7 @@ public partial class BasicInterpreter : AppletKit
     public long blitzLOC(int handle)
     {
         // Standard file handles: Input, Output and Error
-        if (handle < 1 || handle > 80)
+        if (handle < 1 || handle > MAX_FILES)
         {
             throw new BasicException(BasicError.IllegalQuantity);
         }
@@ -1251,7 +1251,7 @@ public partial class BasicInterpreter : AppletKit
     public long blitzLOF(int handle)
     {
         // Standard file handles: Input, Output and Error
-        if (handle < 1 || handle > 80) throw new BasicException(BasicError.IllegalQuantity);
+        if (handle < 1 || handle > MAX_FILES) throw new BasicException(BasicError.IllegalQuantity);
 
         FileInfo fileInfo = files[handle];
         FileStream? fileStream = fileInfo.FileStream;

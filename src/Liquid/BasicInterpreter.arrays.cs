@@ -692,7 +692,7 @@ namespace BrivoZo.Liquid
             // Pop the file index
             int index = (int)vmStack.Pop().Real;
             // Numbered files use indices 1 to 80, the same range as cmdFileOpen.
-            if (index < 1 || index > 80)
+            if (index < 1 || index > MAX_FILES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }
@@ -828,7 +828,7 @@ namespace BrivoZo.Liquid
 
             // Pop the index of the file
             int index = (int)vmStack.Pop().Real;
-            if (index < 1 || index > 80)
+            if (index < 1 || index > MAX_FILES)
             {
                 throw new BasicException(BasicError.IllegalQuantity);
             }

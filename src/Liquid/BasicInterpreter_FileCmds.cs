@@ -18,7 +18,7 @@ namespace BrivoZo.Liquid
 			// File numbers run 1 to 80 and index files directly, so slot 0 is never used. FileInfo
 			// here is the interpreter's per-handle record, not System.IO.FileInfo.
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException( BasicError.IllegalQuantity);
 			}
@@ -55,7 +55,7 @@ namespace BrivoZo.Liquid
 			// number. The 0 to 255 check keeps the byte cast from silently wrapping.
 			int b = (int)vmStack.Pop().Real;
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80) {
+			if (fileId < 1 || fileId > MAX_FILES) {
 				throw new BasicException( BasicError.IllegalQuantity);
 			}
 			if (b < 0 || b > 255)
@@ -91,7 +91,7 @@ namespace BrivoZo.Liquid
 		private bool cmdFileRead()
 		{
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
@@ -128,7 +128,7 @@ namespace BrivoZo.Liquid
 		private bool cmdFileReadString()
 		{
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
@@ -170,7 +170,7 @@ namespace BrivoZo.Liquid
 		{
 			double number = vmStack.Pop().Real;
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
@@ -204,7 +204,7 @@ namespace BrivoZo.Liquid
 		{
 			string str = (string)vmStack.Pop().String;
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
@@ -246,7 +246,7 @@ namespace BrivoZo.Liquid
 		private bool cmdFileInput()
 		{
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
@@ -277,12 +277,12 @@ namespace BrivoZo.Liquid
 						break;
 					switch (b)
 					{
-						case 10:
+						case LINEFEED:
 							b = ENTER;
 							break;
 						case ENTER:
 							int next = fileStream.ReadByte();
-							if (next != 10 && next != -1)
+							if (next != LINEFEED && next != -1)
 								fileStream.Seek(-1, SeekOrigin.Current);
 							break;
 						default:
@@ -316,7 +316,7 @@ namespace BrivoZo.Liquid
 		private bool cmdFileLineInput()
 		{
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
@@ -345,12 +345,12 @@ namespace BrivoZo.Liquid
 						break;
 					switch (b)
 					{
-						case 10:
+						case LINEFEED:
 							b = ENTER;
 							break;
 						case ENTER:
 							int next = fileStream.ReadByte();
-							if (next != 10 && next != -1)
+							if (next != LINEFEED && next != -1)
 								fileStream.Seek(-1, SeekOrigin.Current);
 							break;
 						default:
@@ -374,7 +374,7 @@ namespace BrivoZo.Liquid
 			// cut to its low 8 bits.
 			string str = vmStack.Pop().ToString();
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
@@ -409,7 +409,7 @@ namespace BrivoZo.Liquid
 		private bool cmdFileClose()
 		{
 			int fileId = (int)vmStack.Pop().Real;
-			if (fileId < 1 || fileId > 80)
+			if (fileId < 1 || fileId > MAX_FILES)
 			{
 				throw new BasicException(BasicError.IllegalQuantity);
 			}
