@@ -250,8 +250,8 @@ namespace BrivoZo.Liquid
 			uint g1 = (backgnd >> 8) & 0xFF;
 			uint b1 = (backgnd >> 16) & 0xFF;
 			uint a1 = (backgnd >> 24) & 0xFF;
-			uint alpha = (uint)aa;
-			uint beta = (uint)(255 - aa);
+			uint alpha = aa;
+			uint beta = 255 - aa;
 			// The source alpha weights the new colour. Example: aa=128, rr=255, r1=0 gives
 			// (128*255 + 127*0)/255 = 128.
 			uint rr2 = (alpha * rr + beta * r1) / 255;
