@@ -13,7 +13,8 @@ namespace BrivoZo.Liquid
             {
                 return isSyntaxHighlighted;
             }
-            // Setting this to true creates the highlighter if it does not exist yet; it is never freed here.
+            // Setting this to true creates the highlighter if it does not exist yet; it is never
+            // freed here.
             set
             {
                 isSyntaxHighlighted = value;
