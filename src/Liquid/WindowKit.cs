@@ -187,11 +187,6 @@ namespace BrivoZo.Liquid
 
         public void Deactivate()
         {
-            if (state == WindowState.Closed)
-            {
-                return;
-            }
-
             // Hands activation to whatever is now topmost; callers run this after changing to a
             // hidden state so this window is not chosen again.
             sandbox.Compositor.ActivateTopWindow();
@@ -481,8 +476,7 @@ namespace BrivoZo.Liquid
                         {
                             Alpha(0);
                             changeState(WindowState.Closed);
-                            sandbox.Compositor.ActivateTopWindow();
-                            BroadcastEvent("windowDeactivate", "");
+                            Deactivate();
                             Hide();
                         }
                         else if (!tint.IsInTransition)
@@ -498,8 +492,7 @@ namespace BrivoZo.Liquid
                             else
                             {
                                 changeState(WindowState.Closed);
-                                sandbox.Compositor.ActivateTopWindow();
-                                BroadcastEvent("windowDeactivate", "");
+                                Deactivate();
                                 Hide();
                             }
                         }
