@@ -83,6 +83,18 @@ namespace BrivoZo.Liquid
 			set { anchorY = Util.Clamp(value, 0, 1); }
 		}
 
+		// The centre of the drawn rectangle in world coordinates, the position moved by the anchor.
+		// Example: 32 wide with anchor 0 at x-position 100 gives 116.
+		private int centerX
+		{
+			get { return GetAttribute("x-position").CastToInt() + vWidth / 2 - (int)Math.Round(vWidth * anchorX); }
+		}
+
+		private int centerY
+		{
+			get { return GetAttribute("y-position").CastToInt() + vHeight / 2 - (int)Math.Round(vHeight * anchorY); }
+		}
+
 		public bool MirrorX
 		{
 			get { return mirrorX; }
@@ -194,8 +206,8 @@ namespace BrivoZo.Liquid
 			var result = 0;
 
 			// Collect this sprite's attributes
-			var ax = GetAttribute("x-position").CastToInt() + vWidth / 2 - (int)Math.Round(vWidth * anchorX);
-			var ay = GetAttribute("y-position").CastToInt() + vHeight / 2 - (int)Math.Round(vHeight * anchorY);
+			var ax = centerX;
+			var ay = centerY;
 			var asx = GetAttribute("x-scale").CastToDouble();
 			var asy = GetAttribute("y-scale").CastToDouble();
 			var shz = GetAttribute("z-rotate").CastToDouble();
@@ -206,8 +218,8 @@ namespace BrivoZo.Liquid
 				, (float)asx, (float)asy, shz);
 
 			// Collect other sprite's attributes
-			var bx = other.GetAttribute("x-position").CastToInt() + other.Width / 2 - (int)Math.Round(other.Width * other.AnchorX);
-			var by = other.GetAttribute("y-position").CastToInt() + other.Height / 2 - (int)Math.Round(other.Height * other.AnchorY);
+			var bx = other.centerX;
+			var by = other.centerY;
 			var bsx = other.GetAttribute("x-scale").CastToDouble();
 			var bsy = other.GetAttribute("y-scale").CastToDouble();
 			var shw = other.GetAttribute("z-rotate").CastToDouble();
@@ -284,16 +296,16 @@ namespace BrivoZo.Liquid
 		public bool Overlap(Sprite other)
 		{
 			// Compute these vertices
-			var ax = GetAttribute("x-position").CastToInt() + vWidth / 2 - (int)Math.Round(vWidth * anchorX);
-			var ay = GetAttribute("y-position").CastToInt() + vHeight / 2 - (int)Math.Round(vHeight * anchorY);
+			var ax = centerX;
+			var ay = centerY;
 			var asx = GetAttribute("x-scale").CastToFloat();
 			var asy = GetAttribute("y-scale").CastToFloat();
 			var shz = GetAttribute("z-rotate").CastToDouble();
 			var av = Sprockets.Graphics.Ortho.GetVertices(vWidth, vHeight, ax, ay, asx, asy, shz);
 
 			// Compute other's vertices
-			var bx = other.GetAttribute("x-position").CastToInt() + other.Width / 2 - (int)Math.Round(other.Width * other.AnchorX);
-			var by = other.GetAttribute("y-position").CastToInt() + other.Height / 2 - (int)Math.Round(other.Height * other.AnchorY);
+			var bx = other.centerX;
+			var by = other.centerY;
 			var bsx = other.GetAttribute("x-scale").CastToFloat();
 			var bsy = other.GetAttribute("y-scale").CastToFloat();
 			var shw = other.GetAttribute("z-rotate").CastToDouble();
