@@ -457,11 +457,7 @@ namespace BrivoZo.Liquid
           while (true)
           {
             GetNextToken();
-            if (IsEOL() || currToken == Token.EOP)
-            {
-              break;
-            }
-            if (currToken == Token.Goto)
+            if (currToken == Token.Goto || IsEOL() || currToken == Token.EOP)
             {
               break;
             }
