@@ -41,13 +41,8 @@ namespace BrivoZo.Liquid
             dataType = DataType.Code;
             fileFilter = "Code files (*.ldc;*.ldi)|*.ldc;*.ldi";
             
-            this.isSyntaxHighlighted = isSyntaxHighlighted;
-
-            // The highlighter is created here only when highlighting is requested at construction.
-            if (isSyntaxHighlighted)
-            {
-                syntaxHighlighter = sandbox.ObjectFactory.NewSyntaxHighlighter(thisId);
-            }
+            // The setter creates the highlighter when highlighting is requested.
+            IsSyntaxHighlighted = isSyntaxHighlighted;
         }
         
         public void SyntaxHighlight()
