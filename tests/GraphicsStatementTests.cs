@@ -265,6 +265,8 @@ namespace Tests
                 "ROLL BITMAP RIGHT 1: ROLL BITMAP UP 1",
                 "BITMAP 4 NEW 8, 4: TARGET BITMAP 4: PLOT 2, 1: PLOT 6, 1",
                 "ROLL BITMAP LEFT 1 WINDOW 2, 0, 4, 3: SCROLL BITMAP DOWN 2 WINDOW 6, 0, 7, 3",
+                "BITMAP 7 NEW 8, 4: TARGET BITMAP 7: PLOT 1, 0: ROLL BITMAP RIGHT 10",
+                "BITMAP 8 NEW 8, 4: TARGET BITMAP 8: PLOT 1, 0: SCROLL BITMAP UP 9",
                 "SCREEN TILEMAP 10, 4: PUT TILE 0, 0, 65: PUT TILE 9, 3, 66",
                 "ROLL TILEMAP LEFT 1",
                 "BITMAP 5 TEXTURE \"checkerboard\", \"64,64,4278190335,4278255360\": TARGET BITMAP 5",
@@ -288,6 +290,10 @@ namespace Tests
             Bitmap windowed = bitmap(4);
             Assert.Equal(new[] { Red, Red }, new[] { at(windowed, 4, 1), at(windowed, 6, 3) });
             Assert.Equal(2, windowed.Data.Count(p => p != 0));
+
+            // A count past the bitmap's size wraps round for ROLL and clears it all for SCROLL.
+            Assert.Equal(new[] { Red, 0u }, new[] { at(bitmap(7), 3, 0), at(bitmap(7), 1, 0) });
+            Assert.All(bitmap(8).Data, p => Assert.Equal(0u, p));
 
             Tilemap grid = program.Run(() => view.Screen.FatTilemap.Tilemap);
             Assert.Equal(new[] { 65, 66 }, program.Run(() => new[] { grid.GetTile(9, 0), grid.GetTile(8, 3) }));
@@ -342,6 +348,10 @@ namespace Tests
                 Assert.True(lines.Any(l => l.StartsWith(c.Value + " in line")), c.Key + " gave:\n" + string.Join("\n", lines));
                 program.TypeLine("CLEAR ALL");
             }
+
+            // A save that fails leaves the bitmap modified.
+            Assert.Contains(run("BITMAP 1 NEW 8, 8: TARGET BITMAP 1: PLOT 1, 1: BITMAP 1 SAVE \"gfxstmt-none/x.png\""), l => l.StartsWith("Illegal Operation error in line"));
+            Assert.True(bitmap(1).IsModified);
         }
     }
 }

@@ -263,6 +263,10 @@ namespace Tests
                 "FUNCTION BUMP(REF V)\nV = V + 1\nEND FUNCTION\nQ = 1\nCALL BUMP(REF Q)\nPRINT Q\n");
 
             Assert.Equal(new[] { "8", "5", "11", "120", "2" }, lines);
+
+            // A ref argument must be a string where the parameter is one, and a number where it is not.
+            Assert.Contains("Bad Type error in line 50", program.RunLines("FUNCTION F(REF V)\nV = V + 1\nEND FUNCTION\nS$ = \"A\"\nCALL F(REF S$)\n"));
+            Assert.Contains("Bad Type error in line 50", program.RunLines("FUNCTION F(REF V())\nV(1) = 1\nEND FUNCTION\nDIM S$(3)\nCALL F(REF S$())\n"));
         }
 
         [Fact]
@@ -277,6 +281,7 @@ namespace Tests
                 "FIBER PAIR(A, B)\nPRINT A * 10 + B\nEND FIBER\nSTART PAIR(3, 4)\n");
 
             Assert.Equal(new[] { "F1", "MAIN", "F2", "0", "-1", "20", "30", "34" }, lines);
+            Assert.Contains("Bad Type error in line 40", program.RunLines("FIBER F(REF V)\nEND FIBER\nS$ = \"A\"\nSTART F(REF S$)\n"));
         }
 
         [Fact]

@@ -130,7 +130,7 @@ namespace Tests
         public void ConsoleInputStatementsReadTypedLinesAndKeys()
         {
             var lines = run("INPUT \"NUM\"; A\nLINE INPUT \"TEXT:\"; L$\nPRINT \"KEYS\"\nGETKEY G$\nK$ = \"\"\nWHILE K$ = \"\": GET K$: WEND\n"
-                + "I$ = \"\"\nWHILE I$ = \"\": I$ = INKEY$: WEND\nPRINT A * 2; \"|\"; L$; \"|\"; G$; K$; I$\n", () =>
+                + "I$ = \"\"\nWHILE I$ = \"\": I$ = INKEY$: WEND\nWHILE KEY.PRESSED(200) = 0: WEND\nPRINT A * 2; \"|\"; L$; \"|\"; G$; K$; I$\n", () =>
             {
                 waitForText("NUM?");
                 program.Type("21");
@@ -138,6 +138,8 @@ namespace Tests
                 program.Type("a, \"b\"");
                 waitForText("KEYS");
                 keys("wer");
+                // A key pressed and released before the program looks is still reported once.
+                program.Run(() => { Program.Exec.KeyDown(200); Program.Exec.KeyUp(200); });
             });
 
             Assert.Equal(new[] { "NUM? 21", "TEXT:a, \"b\"", "KEYS", "42|a, \"b\"|wer" }, lines);

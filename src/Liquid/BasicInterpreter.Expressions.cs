@@ -83,7 +83,7 @@ public partial class BasicInterpreter : AppletKit
 
 					varLookup
 						(varname, out Variable v, false);
-					if (v.UserDefinedType != type)
+					if (v.UserDefinedType != type || isString(v.VariableType) != isString(variableType))
 						throw new
 							BasicException(BasicError.BadType);
 				}
@@ -110,7 +110,7 @@ public partial class BasicInterpreter : AppletKit
 
 					arrLookup
 						(varname, out Array arr, true);
-					if (arr.UserDefinedType != type)
+					if (arr.UserDefinedType != type || isString(arr.VariableType) != isString(variableType))
 						throw new
 							BasicException(BasicError.BadType);
 				}
@@ -208,7 +208,7 @@ public partial class BasicInterpreter : AppletKit
 
 					varLookup
 						(varname, out Variable v, false);
-					if (v.UserDefinedType != type)
+					if (v.UserDefinedType != type || isString(v.VariableType) != isString(variableType))
 						throw new
 							BasicException(BasicError.BadType);
 					// Builds a comma separated list of the ref argument names, with "()" marking
@@ -231,7 +231,7 @@ public partial class BasicInterpreter : AppletKit
 
 					arrLookup
 						(varname, out Array arr, true);
-					if (arr.UserDefinedType != type)
+					if (arr.UserDefinedType != type || isString(arr.VariableType) != isString(variableType))
 						throw new
 							BasicException(BasicError.BadType);
 					param_names += varname + "(),";

@@ -210,6 +210,7 @@ public class Image : Document {
     if (!ResourceManager.SaveImage(freeImageFormat, flags, path, Width,
         Height, Data)) {
       RaiseError(ErrorCode.Denied);
+      return;
     }
     isModified = false;
     BroadcastEvent("dataSaved");
@@ -294,6 +295,7 @@ public class Image : Document {
   /// other side; callers have already checked bounds and ordered x1 &lt;= x2, y1 &lt;= y2.
   /// </summary>
   protected void rollDown(int x1, int y1, int x2, int y2, int count = 1) {
+    count %= y2 - y1 + 1;
     uint[] a = new uint[count];
     for (int x = x1; x <= x2; x++) {
       int p1 = (y2 - count) * Width + x;
@@ -322,6 +324,7 @@ public class Image : Document {
   }
 
   protected void rollLeft(int x1, int y1, int x2, int y2, int count = 1) {
+    count %= x2 - x1 + 1;
     uint[] a = new uint[count];
     for (int y = y1; y <= y2; y++) {
       int p1 = y * Width + x1 + count;
@@ -346,6 +349,7 @@ public class Image : Document {
   }
 
   protected void rollRight(int x1, int y1, int x2, int y2, int count = 1) {
+    count %= x2 - x1 + 1;
     uint[] a = new uint[count];
     for (int y = y1; y <= y2; y++) {
       int p1 = y * Width + x2 - count;
@@ -370,6 +374,7 @@ public class Image : Document {
   }
 
   protected void rollUp(int x1, int y1, int x2, int y2, int count = 1) {
+    count %= y2 - y1 + 1;
     uint[] a = new uint[count];
     for (int x = x1; x <= x2; x++) {
       int p1 = (y1 + count) * Width + x;
@@ -398,6 +403,7 @@ public class Image : Document {
   /// instead of wrapping them.
   /// </summary>
   protected void scrollDown(int x1, int y1, int x2, int y2, int count = 1) {
+    count = Math.Min(count, y2 - y1 + 1);
     for (int x = x1; x <= x2; x++) {
       int p1 = (y2 - count) * Width + x;
       int p2 = y2 * Width + x;
@@ -416,6 +422,7 @@ public class Image : Document {
   }
 
   protected void scrollLeft(int x1, int y1, int x2, int y2, int count = 1) {
+    count = Math.Min(count, x2 - x1 + 1);
     for (int y = y1; y <= y2; y++) {
       int p1 = y * Width + x1 + count;
       int p2 = y * Width + x1;
@@ -434,6 +441,7 @@ public class Image : Document {
   }
 
   protected void scrollRight(int x1, int y1, int x2, int y2, int count = 1) {
+    count = Math.Min(count, x2 - x1 + 1);
     for (int y = y1; y <= y2; y++) {
       int p1 = y * Width + x2 - count;
       int p2 = y * Width + x2;
@@ -452,6 +460,7 @@ public class Image : Document {
   }
 
   protected void scrollUp(int x1, int y1, int x2, int y2, int count = 1) {
+    count = Math.Min(count, y2 - y1 + 1);
     for (int x = x1; x <= x2; x++) {          // For each column.
       int p1 = (y1 + count) * Width + x;
       int p2 = y1 * Width + x;

@@ -122,9 +122,8 @@ namespace BrivoZo.Liquid
             {
                 case 0: // initialize
                     {
-                        // A null model is passed on to the request unchanged; the stored model
-                        // field is not used here.
-                        create(prompt, model, size, quality);
+                        // A null model falls back to the model set up by Constructor.
+                        create(prompt, model ?? this.model, size, quality);
                         state = 1;
                         break;
                     }

@@ -1359,20 +1359,17 @@ namespace BrivoZo.Liquid
     }
 
     /// <summary>
-    /// Walks a collapsed subtree only to advance index. A node that has children is not counted
-    /// itself, only its descendants.
+    /// Walks a collapsed subtree only to advance index. Every node is counted, those with children
+    /// too, as the expanded layout counts them.
     /// </summary>
     void addIndex(ref int index, List<SwitcherNode>nodes)
     {
       foreach (SwitcherNode sh in nodes)
       {
+        index += DEPTH_LINKS_PER_NODE;
         if (sh.Nodes != null)
         {
           addIndex(ref index, sh.Nodes);
-        }
-        else
-        {
-          index += DEPTH_LINKS_PER_NODE;
         }
       }
     }

@@ -170,8 +170,8 @@ public static class Input
     }
 
     /// <summary>
-    /// Release clears all three flags, including any latch that WasKeyPressed has not yet read. A
-    /// press and release inside one poll interval is therefore lost.
+    /// Release clears the pressed and held flags but keeps any latch that WasKeyPressed has not yet
+    /// read, so a press and release inside one poll interval is still reported.
     /// </summary>
     public static void KeyUp(int key)
     {
@@ -179,7 +179,6 @@ public static class Input
         {
             keyPressed[key] = false;
             keyState[key] = false;
-            keyLastState[key] = false;
         }
     }
 
